@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
-using ViperExceptions = DataIO.Viper.DriverInterface.ViperExceptions;
 
 namespace eMMC
 {

@@ -1,8 +1,8 @@
 using System;
 using System.Runtime.CompilerServices;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface;
+using DataIO.Viper.DriverInterface.Driver;
 using Newtonsoft.Json;
 using SdPhy;
 

@@ -318,6 +318,7 @@ namespace eMMC
         Boot2.SecureVerifyOperation.Add(new EmmcBoot2VerifyOperation(this.SdApi, this.Parameters));
       }
 
+      this.PostRegionOperations.Add((IRun) new EmmcReadFinalEcsd(this.SdApi, this.Parameters, this.EmmcEcsd));
       this.PostRegionOperations.Add((IRun) new EmmcPowerDownNotification(this.SdApi, this.Parameters, this.EmmcEcsd));
       this.PostRegionOperations.Add((IRun) new EmmcStandAloneCrc(this.SdApi, this.Parameters, this.EmmcEcsd));
       User.SecureVerifyOperation.Add(new EmmcVerifyOperation(this.SdApi, this.Parameters));
@@ -625,7 +626,7 @@ namespace eMMC
           ? $"{EmmcEcsd.EcsdFinalData[index]:X2}-" 
           : $"{EmmcEcsd.EcsdFinalData[index]:X2}";
       }
-      return Newtonsoft.Json.JsonConvert.SerializeObject(new c<int, string, string>(2, cidString, ecsdString));
+      return Newtonsoft.Json.JsonConvert.SerializeObject(new { Version = 2, Cid = cidString, Ecsd = ecsdString });
     }
   }
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using AlgoFoundation;
 using Sd;
 
@@ -12,7 +12,7 @@ namespace eMMC
     [Serializable]
     public class EmmcBoot1BlankCheckOperation : IRepeatDataV3
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         bool initialized;
         private EmmcParameters _parms;

@@ -1,5 +1,5 @@
 using System;
-using AlbeRo.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverBase.Driver;
 
 namespace eMMC
 {

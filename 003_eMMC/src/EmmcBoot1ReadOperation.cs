@@ -1,7 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using Sd;
 using SdPhy;
 

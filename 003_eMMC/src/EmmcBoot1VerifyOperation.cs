@@ -1,8 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using AlgoFoundation;
 using Sd;
 using SdPhy;
@@ -29,7 +29,7 @@ namespace eMMC
     [Serializable]
     public class EmmcBoot1VerifyOperation : IConsumeDataV3
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         bool _initialized;
         EmmcParameters _parms;

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using AlgoFoundation;
 using Sd;
 using SdPhy;
@@ -21,7 +21,7 @@ namespace eMMC
     [Serializable]
     public class EmmcBoot1WriteOperation : IConsumeDataV3
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         bool initialized;
         EmmcParameters _parms;

@@ -3,8 +3,8 @@ using System.Collections.ObjectModel;
 using ViperExceptions;
 using SdPhy;
 using Sd;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 
 namespace eMMC
 {
@@ -15,7 +15,7 @@ namespace eMMC
     [Serializable]
     public class EmmcBoot2BlankCheckOperation : IRepeatDataV3
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private bool initialized;
 
         private EmmcParameters _parms;

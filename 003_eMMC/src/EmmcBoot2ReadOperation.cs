@@ -1,8 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
 using Algo = AlgoFoundation;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using SdPhy;
 using Sd;
 using ViperExceptions;

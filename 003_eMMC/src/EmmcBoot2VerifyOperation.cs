@@ -1,7 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using SdPhy;
 using ViperExceptions;
 
@@ -19,7 +19,7 @@ namespace eMMC
         /// fresh BeginRange.
         /// </summary>
         private bool _initialized;
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private EmmcParameters _parms;
         private ISdApi _api;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using SdPhy;
 using Algo = AlgoFoundation;
 using ViperExceptions;
@@ -15,7 +15,7 @@ namespace eMMC
     [Serializable]
     public class EmmcCheckImagesSizes : IRun
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private string _errorString;
         private ISdApi _api;

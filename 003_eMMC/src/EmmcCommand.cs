@@ -146,6 +146,14 @@ namespace eMMC
         }
 
         /// <summary>
+        /// Gets the CMD23 SET_BLOCK_COUNT command.
+        /// </summary>
+        public static byte SetBlockCount
+        {
+            get { return 23; }
+        }
+
+        /// <summary>
         /// Gets the CMD24 WRITE_BLOCK command.
         /// </summary>
         public static byte WriteBlock

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using SdPhy;
 
 namespace eMMC
@@ -15,7 +15,7 @@ namespace eMMC
         /// <summary>
         /// Common logger used by all Algo drivers
         /// </summary>
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private EmmcParameters parms;
         private ISdApi _api;

@@ -3,7 +3,7 @@
 using System;
 using System.Collections.ObjectModel;
 using AlgoFoundation;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 
 #endregion
 
@@ -196,7 +196,7 @@ namespace eMMC
         private IMemoryRegion _currentRegion;
         private bool _enabled = true;
 
-        protected static readonly AlbeRo.Logger.FENBENOLogger Logger = AlbeRo.Logger.FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DataIO.Logger.DAIOLogger Logger = DataIO.Logger.DAIOLogManager.GetCurrentClassLogger();
 
         #endregion
     }

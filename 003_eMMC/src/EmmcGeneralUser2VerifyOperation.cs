@@ -2,7 +2,7 @@
 
 using System;
 using System.Collections.ObjectModel;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using AlgoFoundation;
 
 #endregion
@@ -188,7 +188,7 @@ namespace eMMC
 
         private bool _enabled = true;
 
-        protected static readonly AlbeRo.Logger.FENBENOLogger Logger = AlbeRo.Logger.FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DataIO.Logger.DAIOLogger Logger = DataIO.Logger.DAIOLogManager.GetCurrentClassLogger();
 
         #endregion
     }

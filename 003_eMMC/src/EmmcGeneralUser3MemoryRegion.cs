@@ -1,6 +1,6 @@
 #region Using
 
-using AlbeRo.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverBase.Driver;
 
 #endregion
 

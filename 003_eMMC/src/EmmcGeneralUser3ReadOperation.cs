@@ -2,9 +2,9 @@ namespace eMMC
 {
     using System;
     using AlgoFoundation;
-    using AlbeRo.Logger;
-    using AlbeRo.Viper.DriverBase.Driver;
-    using AlbeRo.Viper.DriverInterface.Driver;
+    using DataIO.Logger;
+    using DataIO.Viper.DriverBase.Driver;
+    using DataIO.Viper.DriverInterface.Driver;
     using SdPhy;
     using ViperExceptions;
 
@@ -17,7 +17,7 @@ namespace eMMC
         /// <summary>
         /// Logger instance for this class
         /// </summary>
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Region from the last BeginRange; Read needs it for the slice byte size, so BeginRange

@@ -2,7 +2,7 @@
 
 using System;
 using System.Collections.ObjectModel;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using SdPhy;
 using AlgoFoundation;
 using Sd;
@@ -205,7 +205,7 @@ namespace eMMC
         private SdPhy.ISdApi _api;
         private bool _enabled = true;
 
-        protected static readonly AlbeRo.Logger.FENBENOLogger Logger = AlbeRo.Logger.FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DataIO.Logger.DAIOLogger Logger = DataIO.Logger.DAIOLogManager.GetCurrentClassLogger();
 
         #endregion
     }

@@ -1,6 +1,6 @@
 namespace eMMC
 {
-    using AlbeRo.Viper.DriverBase.Driver;
+    using DataIO.Viper.DriverBase.Driver;
 
     /// <summary>
     /// General User Partition 4 memory map implementation.

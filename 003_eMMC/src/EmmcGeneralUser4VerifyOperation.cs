@@ -2,8 +2,8 @@ namespace eMMC
 {
     using System;
     using AlgoFoundation;
-    using AlbeRo.Logger;
-    using AlbeRo.Viper.DriverInterface.Driver;
+    using DataIO.Logger;
+    using DataIO.Viper.DriverInterface.Driver;
     using SdPhy;
     using ViperExceptions;
 
@@ -16,7 +16,7 @@ namespace eMMC
         /// <summary>
         /// Logger instance for this class
         /// </summary>
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private EmmcParameters _parms;
         private ISdApi _api;

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface;
+using DataIO.Viper.DriverInterface.Driver;
 using AlgoFoundation;
 using ViperExceptions;
 using Sd;
@@ -21,7 +21,7 @@ namespace eMMC
     [Serializable]
     public class EmmcInitCardOperation : IRun, IOperation
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Reference pattern for the 128-byte tuning read (command 21). TuneDataHs200 compares each
@@ -787,7 +787,7 @@ namespace eMMC
 
                 // Each tuning read compares only the first 128 bytes against TuningBlock.
                 byte[] data = new byte[512];
-                _api.ReadPageWithFifoNoCrc(ref data, false, 0x200);
+                _api.ReadPageWithFifoNoCrc(out data, false, 0x200);
                 for (int ix2 = 0; ix2 < 128; ix2++)
                 {
                     for (int jx = 0; jx < 8; jx++)

@@ -1,5 +1,4 @@
 using DataIO.Viper.DriverInterface;
-using ViperExceptions = DataIO.Viper.DriverInterface.ViperExceptions;
 using SdPhy;
 using System;
 using System.Text;

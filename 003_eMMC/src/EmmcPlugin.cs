@@ -1,9 +1,9 @@
 using System;
 using System.Collections.ObjectModel;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using Sd;
-using AlbeRo.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverBase.Driver;
 
 namespace eMMC
 {
@@ -28,7 +28,7 @@ namespace eMMC
     [Serializable]
     public class EmmcBlankCheckOperation : IRepeatDataV3
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private bool initialized;
         private EmmcParameters _parms;

@@ -1,7 +1,7 @@
 using System;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface;
+using DataIO.Viper.DriverInterface.Driver;
 using AlgoFoundation;
 using ViperExceptions;
 
@@ -82,12 +82,12 @@ namespace eMMC
             }
         }
 
-        public Boolean Validate(System.Collections.ObjectModel.Collection<AlbeRo.Viper.DriverInterface.Driver.DriverValidationError> errors)
+        public Boolean Validate(System.Collections.ObjectModel.Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError> errors)
         {
             return false;
         }
 
-        public virtual Boolean Test(System.Collections.ObjectModel.Collection<AlbeRo.Viper.DriverInterface.Driver.DriverValidationError> errors)
+        public virtual Boolean Test(System.Collections.ObjectModel.Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError> errors)
         {
             return false;
         }

@@ -2,10 +2,8 @@ namespace eMMC
 {
     using System;
     using AlgoFoundation;
-    using AlgoFoundation.Packages;
     using DataIO.Logger;
     using DataIO.Viper.DriverInterface.Driver;
-    using global::Viper.Plugins.SdCard;
     using SdPhy;
 
     /// <summary>

@@ -2,10 +2,8 @@ namespace eMMC
 {
     using System;
     using AlgoFoundation;
-    using AlgoFoundation.Packages;
     using DataIO.Logger;
     using DataIO.Viper.DriverInterface.Driver;
-    using global::Viper.Plugins.SdCard;
     using SdPhy;
 
     /// <summary>
@@ -90,7 +88,7 @@ namespace eMMC
             var memoryOffset = (uint)slice.SliceOffset;
 
             //Send the CMD23 with block count (number of slices)            
-            api.SendCommand((byte)(EmmcCommand)EmmcCommand.SetBlockCount, (uint)slice.NumberOfSlices, SdResponseType.R1);
+            api.SendCommand(EmmcCommand.SetBlockCount, (uint)slice.NumberOfSlices, SdResponseType.R1);
 
             /////Send the write multi block command///
             SdApiResponse writeStatusResp = api.SendCommand(EmmcCommand.WriteMultBlock, memoryOffset, SdResponseType.R1);
@@ -363,7 +361,7 @@ namespace eMMC
             var memoryOffset = (uint)slice.SliceOffset;
 
             //send CMD23
-            api.SendCommand((byte)(EmmcCommand)EmmcCommand.SetBlockCount, (uint)slice.NumberOfSlices, SdResponseType.R1);
+            api.SendCommand(EmmcCommand.SetBlockCount, (uint)slice.NumberOfSlices, SdResponseType.R1);
 
             /////Send the write multi block command///
             SdApiResponse writeStatusResp = api.SendCommand(EmmcCommand.WriteMultBlock, memoryOffset, SdResponseType.R1);
