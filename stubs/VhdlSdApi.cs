@@ -73,7 +73,7 @@ namespace SdPhy
             Ecsd[192] = 8;                                     // EXT_CSD_REV 5.1
             Ecsd[196] = 0x57;                                  // DEVICE_TYPE: HS200 1.8 V, HS52, HS26
             BitConverter.GetBytes(0x0747C000u).CopyTo(Ecsd, 212);   // SEC_COUNT
-            Ecsd[160] = 0x07;                                  // PARTITIONING_SUPPORT
+            Ecsd[160] = 0x01;                                  // PARTITIONING_SUPPORT: partitioning, no enhancement
             Ecsd[157] = 0x8E; Ecsd[158] = 0x03;                // MAX_ENH_SIZE_MULT
             Ecsd[166] = 0x05;                                  // WR_REL_PARAM
             Ecsd[168] = 32;                                    // RPMB_SIZE_MULT: 4 MB
@@ -227,14 +227,21 @@ namespace SdPhy
             }
         }
 
-        /// <summary>CMD6: access 1 sets bits, 2 clears bits, 3 writes the byte of the eCSD's modes segment.</summary>
+        /// <summary>
+        /// CMD6: access 1 sets bits, 2 clears bits, 3 writes the byte of the eCSD's modes segment. One-time fields
+        /// refuse a second different value, and the partition settings (with WR_REL_SET) refuse any change once
+        /// PARTITION_SETTING_COMPLETED is set.
+        /// </summary>
         private void Switch(int access, int index, byte value)
         {
             if (access == 0)
                 return;
             byte old = Ecsd[index];
             byte next = access == 1 ? (byte)(old | value) : access == 2 ? (byte)(old & ~value) : value;
-            if (index >= 192 || (index == 179 && (next & 7) != 0 && PartitionPages(next & 7) == 0))
+            bool oneTime = (index == 162 || index == 163 || index == 167 || index == 169 || index == 173) && old != 0;
+            bool partitioning = (index >= 136 && index <= 155 || index == 167) && (Ecsd[155] & 1) != 0;
+            if (index >= 192 || ((oneTime || partitioning) && next != old)
+                || (index == 179 && (next & 7) != 0 && PartitionPages(next & 7) == 0))
             {
                 _switchError = true;
                 return;

@@ -52,6 +52,11 @@ namespace eMMC
             {
                 Console.WriteLine("DUT{0}: CMD8 - Read eCSD - Responce value: {1}.", _parms.DutId, response.ResponseValue);
             }
+
+            if (_parms.LoadType == LoadOperationFlag.ReadFromDevice)
+            {
+                PrintExtCsd();
+            }
         }
 
         public bool Validate(Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError> errors)

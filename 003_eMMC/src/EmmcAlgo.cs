@@ -287,7 +287,13 @@ namespace eMMC
 
       this.PowerUp = (IRun) new EmmcPowerUpOperation(this.SdApi, this.Parameters);
       this.PowerDown = (IRun) new EmmcPowerDownOperation(this.SdApi, this.Parameters);
-      this.PreRegionOperations.Add((IRun) new EmmcInitCardOperation(this.SdApi, this.Parameters, this.EmmcEcsd));
+      IRun initCard = new EmmcInitCardOperation(this.SdApi, this.Parameters, this.EmmcEcsd);
+      this.PreRegionOperations.Add(initCard);
+      // Write reliability has to be set before the partition setting is completed.
+      this.PreRegionOperations.Add((IRun) new EmmcEcsd167WriteRelSetting(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PreRegionOperations.Add((IRun) new EmmcEcsd136_156PartitionConfigNoEnhancement(this.SdApi, this.Parameters, this.EmmcEcsd, this.PowerDown, this.PowerUp, initCard));
+      this.PreRegionOperations.Add((IRun) new EmmcEcsd162ResetPinConfig(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PreRegionOperations.Add((IRun) new EmmcEcsd163BkopsEnable(this.SdApi, this.Parameters, this.EmmcEcsd));
 
       this.EraseOperation = (IRun) new EmmcEraseOperationFull(this.SdApi, this.Parameters, this.EmmcEcsd, this.EraseMethod);
       
@@ -318,6 +324,8 @@ namespace eMMC
         Boot2.SecureVerifyOperation.Add(new EmmcBoot2VerifyOperation(this.SdApi, this.Parameters));
       }
 
+      this.PostRegionOperations.Add((IRun) new EmmcEcsd169FwConfig(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PostRegionOperations.Add((IRun) new EmmcEcsd173174WpConfig(this.SdApi, this.Parameters, this.EmmcEcsd));
       this.PostRegionOperations.Add((IRun) new EmmcReadFinalEcsd(this.SdApi, this.Parameters, this.EmmcEcsd));
       this.PostRegionOperations.Add((IRun) new EmmcPowerDownNotification(this.SdApi, this.Parameters, this.EmmcEcsd));
       this.PostRegionOperations.Add((IRun) new EmmcStandAloneCrc(this.SdApi, this.Parameters, this.EmmcEcsd));

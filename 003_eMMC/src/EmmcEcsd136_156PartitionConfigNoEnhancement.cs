@@ -287,7 +287,7 @@ namespace eMMC
             {
                 if (numOfGenPurpose2bytes > _parms.NumUserPages)
                 {
-                    errors.Add(new DriverValidationError((int)EcsdField.eCSD143_GenPartSize1,
+                    errors.Add(new DriverValidationError((int)EcsdField.eCSD146_GenPartSize2,
                         string.Format("eCSD[148:146]: The General Purpose User Partition 2 size does exceed the device limit - Size:{0} - Device Size:{1}"
                                       , numOfGenPurpose2bytes, _parms.NumUserPages)));
                     err = true;
@@ -330,7 +330,7 @@ namespace eMMC
             {
                 if (numOfGenPurpose3bytes > _parms.NumUserPages)
                 {
-                    errors.Add(new DriverValidationError((int)EcsdField.eCSD143_GenPartSize1,
+                    errors.Add(new DriverValidationError((int)EcsdField.eCSD149_GenPartSize3,
                         string.Format("eCSD[151:149]: The General Purpose User Partition 3 size does exceed the device limit - Size:{0} - Device Size:{1}"
                                       , numOfGenPurpose3bytes, _parms.NumUserPages)));
                     err = true;
@@ -373,7 +373,7 @@ namespace eMMC
             {
                 if (numOfGenPurpose4bytes > _parms.NumUserPages)
                 {
-                    errors.Add(new DriverValidationError((int)EcsdField.eCSD143_GenPartSize1,
+                    errors.Add(new DriverValidationError((int)EcsdField.eCSD152_GenPartSize4,
                         string.Format("eCSD[154:152]: The General Purpose User Partition 4 size does exceed the device limit - Size:{0} - Device Size:{1}"
                                       , numOfGenPurpose4bytes, _parms.NumUserPages)));
                     err = true;
@@ -644,7 +644,7 @@ namespace eMMC
             // Size -- general user 3 --  eCSD[151:149]
             if (GenPurposePartition3Size != 0)
             {
-                Logger.Info("   DUT{0} - CMD6 Set General Purpose Partition Size 2 - Size: {1}", _parms.DutId, GenPurposePartition3Size);
+                Logger.Info("   DUT{0} - CMD6 Set General Purpose Partition Size 3 - Size: {1}", _parms.DutId, GenPurposePartition3Size);
 
                 // Indexes 0x95 to 0x97 are eCSD[149] to eCSD[151].
                 param[0] = 0x03950000 + ((GenPurposePartition3Size & 0xFF) << 8);           // eCSD[149] = GEN_PART_SIZE_3
@@ -674,7 +674,7 @@ namespace eMMC
             // Size -- general user 4 --  eCSD[154:152]
             if (GenPurposePartition4Size != 0)
             {
-                Logger.Info("   DUT{0} - CMD6 Set General Purpose Partition Size 2 - Size: {1}", _parms.DutId, GenPurposePartition4Size);
+                Logger.Info("   DUT{0} - CMD6 Set General Purpose Partition Size 4 - Size: {1}", _parms.DutId, GenPurposePartition4Size);
                 // Indexes 0x98 to 0x9A are eCSD[152] to eCSD[154].
                 param[0] = 0x03980000 + ((GenPurposePartition4Size & 0xFF) << 8);           // eCSD[152] = GEN_PART_SIZE_4
                 param[1] = 0x03990000 + ((GenPurposePartition4Size >> 8 & 0xFF) << 8);      // eCSD[153] = GEN_PART_SIZE_4

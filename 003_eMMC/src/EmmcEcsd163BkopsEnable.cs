@@ -1,4 +1,3 @@
-using Algo.eMMC;
 using AlgoFoundation;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;

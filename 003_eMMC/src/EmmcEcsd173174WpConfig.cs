@@ -80,7 +80,7 @@ namespace eMMC
 
                 case EcsdJobOperation.Programming:
                     Logger.Info("DUT{0}   Ecsd173-174 - Boot WP Config Programming & Verify ", _parms.DutId);
-                    if (!(ecsdBootWp == BootWp && CheckBootWpStatus && ecsdBootWp == BootWpStatus))
+                    if (!(ecsdBootWp == BootWp && CheckBootWpStatus && ecsdBootWpStatus == BootWpStatus))
                     {
                         // Bit 2 (PWR_WP_DIS) cannot be cleared once the chip has it set. If the
                         // configuration wants it clear on such a chip, the run fails before

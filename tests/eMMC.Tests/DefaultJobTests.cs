@@ -115,7 +115,7 @@ namespace eMMC.Tests
             var algo = new EmmcAlgo { SdApi = api, EcsdJobOperation = EcsdJobOperation.IgnoreAllEcsd };
             algo.Init();
             algo.PowerUp.Run();
-            algo.PreRegionOperations.Single().Run();
+            algo.PreRegionOperations[0].Run();
             var program = (IConsumeDataV3)algo.User.Operations[0];
             var slice = new Slice(HostRun.Bytes(4096, 5));
             program.BeginRange(algo.User, 0);
