@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.ObjectModel;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
-using DataIO.Viper.DriverInterface.Driver.Algo;
 using AlgoFoundation;
 using ViperExceptions;
 using SdPhy;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
-using DataIO.Viper.DriverInterface.Driver.Algo;
 using AlgoFoundation;
 using ViperExceptions;
 using SdPhy;
