@@ -318,6 +318,50 @@ namespace eMMC
         Boot2.SecureVerifyOperation.Add(new EmmcBoot2VerifyOperation(this.SdApi, this.Parameters));
       }
 
+      if (GeneralUserPartition1Enabled)
+      {
+        GeneralUser1 = new EmmcGeneralUser1MemoryRegion("General Purpose Partition 1", NumUserPages, PageSize, 0, BlankState,
+          MinimumProgrammingPageSize4K, false, 0L);
+        MemoryRegions.Add(GeneralUser1);
+        GeneralUser1.Operations.Add(new EmmcGeneralUser1WriteOperation(this.SdApi, this.Parameters));
+        GeneralUser1.Operations.Add(new EmmcGeneralUser1ReadOperation(this.SdApi, this.Parameters));
+        GeneralUser1.Operations.Add(new EmmcGeneralUser1VerifyOperation(this.SdApi, this.Parameters));
+        GeneralUser1.SecureVerifyOperation.Add(new EmmcGeneralUser1VerifyOperation(this.SdApi, this.Parameters));
+      }
+
+      if (GeneralUserPartition2Enabled)
+      {
+        GeneralUser2 = new EmmcGeneralUser2MemoryRegion("General Purpose Partition 2", NumUserPages, PageSize, 0, BlankState,
+          MinimumProgrammingPageSize4K, false, 0L);
+        MemoryRegions.Add(GeneralUser2);
+        GeneralUser2.Operations.Add(new EmmcGeneralUser2WriteOperation(this.SdApi, this.Parameters));
+        GeneralUser2.Operations.Add(new EmmcGeneralUser2ReadOperation(this.SdApi, this.Parameters));
+        GeneralUser2.Operations.Add(new EmmcGeneralUser2VerifyOperation(this.SdApi, this.Parameters));
+        GeneralUser2.SecureVerifyOperation.Add(new EmmcGeneralUser2VerifyOperation(this.SdApi, this.Parameters));
+      }
+
+      if (GeneralUserPartition3Enabled)
+      {
+        GeneralUser3 = new EmmcGeneralUser3MemoryRegion("General Purpose Partition 3", NumUserPages, PageSize, 0, BlankState,
+          MinimumProgrammingPageSize4K, false, 0L);
+        MemoryRegions.Add(GeneralUser3);
+        GeneralUser3.Operations.Add(new EmmcGeneralUser3WriteOperation(this.SdApi, this.Parameters));
+        GeneralUser3.Operations.Add(new EmmcGeneralUser3ReadOperation(this.SdApi, this.Parameters));
+        GeneralUser3.Operations.Add(new EmmcGeneralUser3VerifyOperation(this.SdApi, this.Parameters));
+        GeneralUser3.SecureVerifyOperation.Add(new EmmcGeneralUser3VerifyOperation(this.SdApi, this.Parameters));
+      }
+
+      if (GeneralUserPartition4Enabled)
+      {
+        GeneralUser4 = new EmmcGeneralUser4MemoryRegion("General Purpose Partition 4", NumUserPages, PageSize, 0, BlankState,
+          MinimumProgrammingPageSize4K, false, 0L);
+        MemoryRegions.Add(GeneralUser4);
+        GeneralUser4.Operations.Add(new EmmcGeneralUser4WriteOperation(this.SdApi, this.Parameters));
+        GeneralUser4.Operations.Add(new EmmcGeneralUser4ReadOperation(this.SdApi, this.Parameters));
+        GeneralUser4.Operations.Add(new EmmcGeneralUser4VerifyOperation(this.SdApi, this.Parameters));
+        GeneralUser4.SecureVerifyOperation.Add(new EmmcGeneralUser4VerifyOperation(this.SdApi, this.Parameters));
+      }
+
       this.PostRegionOperations.Add((IRun) new EmmcReadFinalEcsd(this.SdApi, this.Parameters, this.EmmcEcsd));
       this.PostRegionOperations.Add((IRun) new EmmcPowerDownNotification(this.SdApi, this.Parameters, this.EmmcEcsd));
       this.PostRegionOperations.Add((IRun) new EmmcStandAloneCrc(this.SdApi, this.Parameters, this.EmmcEcsd));

@@ -146,7 +146,7 @@ namespace eMMC
             if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
             {
                 throw new ViperExceptions.ViperException(ErrorCodes.DriverOperationTimedOutError,
-                    $"DUT{_parms.DutId} - General User1: CMD12 - EndRange - Time out error.");
+                    $"DUT{_parms.DutId} - General User2: CMD12 - EndRange - Time out error.");
             }
 
             uint arg;
@@ -160,7 +160,7 @@ namespace eMMC
             if ((response1.ResponseData[0] & 0x80) == 0x80)
             {
                 Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
-                string message2 = $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 1 - This partition might not be setup ";
+                string message2 = $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 2 - This partition might not be setup ";
                 throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, message2);
             }
         }

@@ -153,7 +153,7 @@ namespace eMMC
             if ((response1.ResponseData[0] & 0x80) == 0x80)
             {
                 Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
-                string message = $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 1 - This partition might not be setup ";
+                string message = $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 2 - This partition might not be setup ";
                 throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, message);
             }
         }

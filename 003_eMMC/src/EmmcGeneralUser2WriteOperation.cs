@@ -6,7 +6,6 @@ using AlgoFoundation;
 
 using ViperExceptions;
 
-using DataIO.LumenX.Utilities;
 using DataIO.Logger;
 using SdPhy;
 

@@ -133,7 +133,7 @@ namespace eMMC
             // A true result from the wait means the card timed out while still busy.
             if (_api.WaitForCardNotBusy(this._parms.BusyTimeoutMs))
             {
-                throw new ViperException(ErrorCodes.EMMCTimeout, $"DUT{_parms.DutId} - General User 1: CMD12 - EndRange - Time out error.");
+                throw new ViperException(ErrorCodes.EMMCTimeout, $"DUT{_parms.DutId} - General User 4: CMD12 - EndRange - Time out error.");
             }
 
             // Switches back out of partition 4 after the read.

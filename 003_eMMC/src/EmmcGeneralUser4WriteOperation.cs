@@ -111,7 +111,7 @@ namespace eMMC
         /// </summary>
         public void BeginRange(IMemoryRegion region, long startSliceIndex)
         {
-            Console.WriteLine($"   CMD6: Select General User Partiton 1 ");
+            Console.WriteLine($"   CMD6: Select General User Partiton 4 ");
             // Same select argument as the partition-4 verify and read classes. EndRange sends the
             // matching un-select (top byte 0x02).
             var cardStat = _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, 0x01B30700, SdResponseType.R1B, false);

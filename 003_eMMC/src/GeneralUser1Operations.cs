@@ -7,7 +7,6 @@ using AlgoFoundation;
 
 using ViperExceptions;
 
-using DataIO.LumenX.Utilities;
 using DataIO.Logger;
 using SdPhy;
 
