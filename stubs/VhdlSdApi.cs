@@ -325,24 +325,21 @@ namespace SdPhy
 
         public long GetCrcResultRegisterValue() => _crc == null ? 0 : _crc.GetCurrentHashAsUInt32();
 
-        private string Transfer(long slices, long pageSize, string what)
+        /// <summary>The failure of a transfer of <paramref name="pages"/> pages, or null when the chip can make it.</summary>
+        private SdApiResponse Refused(int state, long pages, string what, bool fromBuffer)
         {
-            long pages = slices * pageSize / Page;
-            if (_position + pages > PartitionPages(Partition))
-                return $"{what} failed: page {_position + pages - 1} is out of range";
-            bool fromBuffer = what == "Write" || (what == "Verify" && !_crcInsteadOfCompare);
-            if (fromBuffer && _buffer.Length < pages * Page)
-                return $"{what} failed: the data buffer holds {_buffer.Length} bytes, {pages * Page} needed";
-            return null;
+            string error = _state != state ? $"{what} failed: no {(state == Rcv ? "write" : "read")} command"
+                : _position + pages > PartitionPages(Partition) ? $"{what} failed: page {_position + pages - 1} is out of range"
+                : fromBuffer && _buffer.Length < pages * Page ? $"{what} failed: the data buffer holds {_buffer.Length} bytes, {pages * Page} needed"
+                : null;
+            return error == null ? null : new SdApiResponse { Fail = true, ResponseString = error };
         }
 
         public SdApiResponse BeginWriteData(long slices, long pageSize)
         {
-            if (_state != Rcv)
-                return new SdApiResponse { Fail = true, ResponseString = "Write failed: no write command" };
-            string error = Transfer(slices, pageSize, "Write");
-            if (error != null)
-                return new SdApiResponse { Fail = true, ResponseString = error };
+            var refused = Refused(Rcv, slices * pageSize / Page, "Write", true);
+            if (refused != null)
+                return refused;
             for (long i = 0; i < slices * pageSize / Page; i++)
             {
                 var data = _buffer.AsSpan((int)(i * Page), Page);
@@ -356,11 +353,9 @@ namespace SdPhy
 
         public SdApiResponse BeginVerifyData(long slices, long pageSize, long sliceSize, long sliceOffset = 0)
         {
-            if (_state != Data)
-                return new SdApiResponse { Fail = true, ResponseString = "Verify failed: no read command" };
-            string error = Transfer(slices, pageSize, "Verify");
-            if (error != null)
-                return new SdApiResponse { Fail = true, ResponseString = error };
+            var refused = Refused(Data, slices * pageSize / Page, "Verify", !_crcInsteadOfCompare);
+            if (refused != null)
+                return refused;
             for (long i = 0; i < slices * pageSize / Page; i++)
             {
                 long page = _position++;
@@ -376,11 +371,9 @@ namespace SdPhy
 
         public SdApiResponse ReadData(long slices, long sliceSize, byte[] data, long timeoutMs)
         {
-            if (_state != Data)
-                return new SdApiResponse { Fail = true, ResponseString = "Read failed: no read command" };
-            string error = Transfer(slices, sliceSize, "Read");
-            if (error != null)
-                return new SdApiResponse { Fail = true, ResponseString = error };
+            var refused = Refused(Data, slices * sliceSize / Page, "Read", false);
+            if (refused != null)
+                return refused;
             for (long i = 0; i < slices * sliceSize / Page; i++)
             {
                 byte[] page = ReadPage(_position++);
