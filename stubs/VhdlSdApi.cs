@@ -47,6 +47,9 @@ namespace SdPhy
         /// <summary>The chip's extended CSD register as the chip holds it.</summary>
         public byte[] Ecsd { get; private set; } = new byte[512];
 
+        /// <summary>Sampling taps (0-63) outside the chip's data eye: the tuning block read there comes back wrong.</summary>
+        public HashSet<int> BadTuningTaps { get; } = new HashSet<int>();
+
         public SdClock ClockSpeed { get; set; }
         public SdDataMode DataMode { get; set; }
         public SdDataWidth DataWidth { get; set; }
@@ -72,8 +75,9 @@ namespace SdPhy
             Array.Reverse(_cid, 7, 6);
             Ecsd[192] = 8;                                     // EXT_CSD_REV 5.1
             Ecsd[196] = 0x57;                                  // DEVICE_TYPE: HS200 1.8 V, HS52, HS26
+            Ecsd[197] = 0x07;                                  // DRIVER_STRENGTH: types 0, 1 and 2
             BitConverter.GetBytes(0x0747C000u).CopyTo(Ecsd, 212);   // SEC_COUNT
-            Ecsd[160] = 0x01;                                  // PARTITIONING_SUPPORT: partitioning, no enhancement
+            Ecsd[160] = 0x07;                                  // PARTITIONING_SUPPORT: partitioning, enhanced and extended attributes
             Ecsd[157] = 0x8E; Ecsd[158] = 0x03;                // MAX_ENH_SIZE_MULT
             Ecsd[166] = 0x05;                                  // WR_REL_PARAM
             Ecsd[168] = 32;                                    // RPMB_SIZE_MULT: 4 MB
@@ -229,8 +233,8 @@ namespace SdPhy
 
         /// <summary>
         /// CMD6: access 1 sets bits, 2 clears bits, 3 writes the byte of the eCSD's modes segment. One-time fields
-        /// refuse a second different value, and the partition settings (with WR_REL_SET) refuse any change once
-        /// PARTITION_SETTING_COMPLETED is set.
+        /// refuse a second different value, the partition settings (with WR_REL_SET) refuse any change once
+        /// PARTITION_SETTING_COMPLETED is set, and HS_TIMING refuses a driver strength that DRIVER_STRENGTH lacks.
         /// </summary>
         private void Switch(int access, int index, byte value)
         {
@@ -241,7 +245,8 @@ namespace SdPhy
             bool oneTime = (index == 162 || index == 163 || index == 167 || index == 169 || index == 173) && old != 0;
             bool partitioning = (index >= 136 && index <= 155 || index == 167) && (Ecsd[155] & 1) != 0;
             if (index >= 192 || ((oneTime || partitioning) && next != old)
-                || (index == 179 && (next & 7) != 0 && PartitionPages(next & 7) == 0))
+                || (index == 179 && (next & 7) != 0 && PartitionPages(next & 7) == 0)
+                || (index == 185 && (Ecsd[197] >> (next >> 4) & 1) == 0))
             {
                 _switchError = true;
                 return;
@@ -428,6 +433,8 @@ namespace SdPhy
                     data[i] = i < pattern.Length ? pattern[i] : (byte)0;
                 else
                     data[i] = (byte)(((pattern[i / 2] >> (i % 2 == 0 ? 4 : 0)) & 0xF) * 0x11);
+                if (BadTuningTaps.Contains((int)(_tuning >> 10 & 31) + (int)(_tuning >> 17 & 1) * 32))
+                    data[i] ^= 0xFF;
             }
         }
 

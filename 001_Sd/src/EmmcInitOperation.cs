@@ -81,8 +81,8 @@ namespace Sd
             //CMD6 access =3, index=183, vaule = 2
             //CMD6 access =3, index=183, vaule = 6
             uint arg = 0x03B70000;
-            // The value byte starts at bit 8. DDR adds 4 and the width adds 2 (8-bit) or 1. For
-            // example, DDR with 8 bits gives value 6 and the argument 0x03B70600.
+            // The value byte starts at bit 8. DDR adds 4 and the width adds 2 (8-bit), 1 (4-bit) or
+            // 0 (1-bit). For example, DDR with 8 bits gives value 6 and the argument 0x03B70600.
             if (this._parms.DataMode == SdDataMode.DDR)
             {
                 arg += (1 << 10);
@@ -92,12 +92,13 @@ namespace Sd
             {
                 arg += (1 << 9); //index =183 value = 2
             }
-            else
+            else if (this._parms.DataWidth == SdDataWidth.Four)
             {
                 arg += (1 << 8);//index =183 value = 1
             }
 
             this._api.SendCommand(SdCommand.SwitchFunc, arg, SdResponseType.R1b);
+            this._api.WaitForCardNotBusy(this._parms.BusyTimeoutMs);
         }
 
         //GetCSD
@@ -172,13 +173,10 @@ namespace Sd
         private void GetRca()
         {
             SdResponse resp;
-            //Get the RCA, keep it in the Parameters for the card
-            //CMD3
-            resp = this._api.SendCommand(SdCommand.SendRca, SdResponseType.ShortResponse);
-            // The RCA goes into the upper 16 bits of the command argument. For example, bytes
-            // [3]=0x12 and [2]=0x34 give 0x12340000.
-            this._parms.Rca = (uint) resp.ResponseData[2] + ((uint) resp.ResponseData[3] << 8);
-            this._parms.Rca <<= 16;
+            //Set the RCA, keep it in the Parameters for the card
+            //CMD3: the host assigns the relative address in the upper 16 bits of the argument.
+            this._parms.Rca = 0x00010000;
+            resp = this._api.SendCommand(SdCommand.SendRca, this._parms.Rca, SdResponseType.ShortResponse);
 
             //CMD9 - Read the CSD
             this._api.SendCommand(SdCommand.SendCsd, this._parms.Rca, SdResponseType.LongResponse);

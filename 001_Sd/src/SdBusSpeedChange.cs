@@ -248,11 +248,8 @@ namespace Sd
                         if ((tuningData[ctr] & (1 << bit)) != (TuningBlock[ctr] & (1 << bit)) &&
                             !badTunings[bit].Contains(i))
                         {
-                            // Each setting is recorded at most once per bit. The break leaves the
-                            // remaining bits of this byte unchecked, so they are caught only by a
-                            // mismatch in another byte.
+                            // Each setting is recorded at most once per bit.
                             badTunings[bit].Add(i);
-                            break;
                         }
                     }
                 }
@@ -390,18 +387,18 @@ namespace Sd
         /// <returns>Returns the tap value that is farthest from all badIndices values</returns>
         internal static int MaxDistanceFromBadIndices(IEnumerable<int> badIndices)
         {
-            // The score is the sum of ring distances to every bad index. The strict > keeps the
+            // The score is the ring distance to the nearest bad index. The strict > keeps the
             // lowest tap on ties, so an empty list returns 0.
             int dist = int.MinValue;
             int index = -1;
 
             foreach (int v in Enumerable.Range(0, 64))
             {
-                int currDist = 0;
+                int currDist = int.MaxValue;
 
                 foreach(int i in badIndices)
                 {
-                    currDist += DistanceModN(v, i);
+                    currDist = Math.Min(currDist, DistanceModN(v, i));
                 }
 
                 if (currDist > dist)

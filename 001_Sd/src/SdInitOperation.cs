@@ -92,10 +92,10 @@ namespace Sd
 
 
                 // With FpgaBit31Issue set the busy bit is never checked, so the loop always runs
-                // to the deadline and goes on with the last response.
+                // to the deadline and goes on with the last response, unless that one timed out.
                 if (DateTime.Now > timeout)
                 {
-                    if (FpgaBit31Issue)
+                    if (FpgaBit31Issue && response.ResponseData != null)
                     {
                         // For FPGA we just continue on...
                         break;

@@ -90,6 +90,7 @@ namespace Sd
                 if (_parameters.DataWidth == SdDataWidth.Four)
                 {
                     ChangeTo4BitBus();
+                    _api.DataWidth = SdDataWidth.Four;
                 }
                 // Only Check for UHS (The only we would have to switch modes)
                 if (_parameters.ClockSpeed == SdClock._100MHz)
@@ -97,7 +98,8 @@ namespace Sd
                     HighSpeedMode();
                 }
                 // The host changes clock and width only after the card has been told to, so both
-                // sides end up matching.
+                // sides end up matching; the width follows at once, since the CMD6 status block
+                // comes on the card's data lines.
                 _api.ClockSpeed = _parameters.ClockSpeed;
                 _api.DataWidth = _parameters.DataWidth;
                 _parameters.IsSdCard = true;
@@ -437,8 +439,9 @@ namespace Sd
                 if (DateTime.Now > timeout)
                 {
                     // With FpgaBit31Issue set, success is never detected, so every call runs to
-                    // the deadline and falls through to the CCS check.
-                    if (FpgaBit31Issue)
+                    // the deadline and falls through to the CCS check, unless the last reply
+                    // timed out.
+                    if (FpgaBit31Issue && response.ResponseData != null)
                     {
                         // For FPGA we just continue on...
                         break;

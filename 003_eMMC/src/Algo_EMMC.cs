@@ -46,11 +46,10 @@ namespace eMMC
             // Reads one block of 512 bytes. EcsdFinalData must hold at least 512 bytes.
             SdApiResponse response = _api.ReadDataEcsd(1, 512, _EmmcEcsd.EcsdFinalData, _parms.BusyTimeoutMs);
 
-            // A failed read is only written to the console and does not throw, so later steps may
-            // see stale or partial final data.
+            // A failed read stops the job, so later steps never see stale or partial final data.
             if (response.Fail)
             {
-                Console.WriteLine("DUT{0}: CMD8 - Read eCSD - Responce value: {1}.", _parms.DutId, response.ResponseValue);
+                throw new ViperException(ErrorCodes.ReadTimedOut, string.Format("DUT{0}: CMD8 - Read eCSD - Responce value: {1}.", _parms.DutId, response.ResponseValue));
             }
 
             if (_parms.LoadType == LoadOperationFlag.ReadFromDevice)

@@ -134,7 +134,8 @@ namespace eMMC
 
             uint arg = (1 << 24) | (179 << 16) | (1 << 8);
             _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, arg, SdPhy.SdResponseType.R1bStatus);
-            _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1Status);
+            if ((_api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1Status).ResponseData[0] & 0x80) == 0x80)
+                throw new ViperExceptions.ViperException(ErrorCodes.BlankCheckOperation, $"DUT{_parms.DutId}: CMD6 - Switch error - Select Boot 1 partition");
 
             if (initialized)
             {

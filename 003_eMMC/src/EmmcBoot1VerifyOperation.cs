@@ -98,7 +98,8 @@ namespace eMMC
             // Boot1 is selected with argument 0x01B30100 (set bits, index 179, value 1) before
             // CMD18. Otherwise the read would come from the user area.
             _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, arg, SdPhy.SdResponseType.R1bStatus);
-            _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1Status);
+            if ((_api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1Status).ResponseData[0] & 0x80) == 0x80)
+                throw new ViperExceptions.ViperException(ErrorCodes.VerifyOperation, $"DUT{_parms.DutId}: CMD6 - Switch error - Select Boot 1 partition");
 
             // for V3 - address is given in units of SLICE/PAGE or LBA
             uint address = (uint)(startSliceIndex * region.SliceSizeBytes);  // units of slice/sector/lba

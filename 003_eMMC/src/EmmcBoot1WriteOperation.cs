@@ -95,7 +95,8 @@ namespace eMMC
             // The CMD6 argument is access (1 = set bits) << 24 | index 179 << 16 | value 1 << 8,
             // which is 0x01B30100. CMD13 then reads the card status after the busy switch.
             _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, arg, SdPhy.SdResponseType.R1bStatus);
-            _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1Status);
+            if ((_api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1Status).ResponseData[0] & 0x80) == 0x80)
+                throw new ViperExceptions.ViperException(ErrorCodes.WriteOperation, $"DUT{_parms.DutId}: CMD6 - Switch error - Select Boot 1 partition");
 
             // for V3 - address is given in units of SLICE/PAGE or LBA
             uint address = (uint)(startSliceIndex * region.SliceSizeBytes);  // units of slice/sector/lba

@@ -106,7 +106,8 @@ namespace eMMC
             // The switch to Boot 2 happens before the sequence check, so a repeated BeginRange
             // still reselects Boot 2 before throwing.
             _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, CMD6_Arg, SdResponseType.ShortBusy, false);           // Cmd6  - Start BOOT Operation
-            _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.Short, false);           // Cmd13 - Send Device Status
+            if ((_api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.Short, false).ResponseData[0] & 0x80) == 0x80)           // Cmd13 - Send Device Status
+                throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.DRIVER_ERROR, $"DUT{_parms.DutId}: CMD6 - Switch error - Select Boot 2 partition");
 
             if (initialized)
                 throw new ViperException(AlgoFoundation.ErrorCodes.INVALID_CALL_SEQUENCE, " VERIFY: BeginRange has already been called ");

@@ -84,7 +84,8 @@ namespace eMMC
             CMD6_Arg = 0x01_B3_02_00;
 
             _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, CMD6_Arg, SdResponseType.ShortBusy, false);           // Cmd6  - Start BOOT Operation
-            _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.Short, false);           // Cmd13 - Send Device Status
+            if ((_api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.Short, false).ResponseData[0] & 0x80) == 0x80)           // Cmd13 - Send Device Status
+                throw new ViperExceptions.ViperException(Algo.ErrorCodes.ReadOperation, $"DUT{_parms.DutId}: CMD6 - Switch error - Select Boot 2 partition");
 
             // Stored before the read starts so later Read calls size their transfers from this
             // region.

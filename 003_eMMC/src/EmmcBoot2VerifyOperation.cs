@@ -84,7 +84,8 @@ namespace eMMC
             uint CMD6_Arg = 0x01_B3_02_00; // Access = 01 (Set Bits)  Index = 0xB3 (Partition Configuration)  Value = 0x02 (Boot 2)
 
             _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, CMD6_Arg, SdResponseType.ShortBusy, false);           // Cmd6  - Start BOOT Operation
-            _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.Short, false);           // Cmd13 - Send Device Status
+            if ((_api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.Short, false).ResponseData[0] & 0x80) == 0x80)           // Cmd13 - Send Device Status
+                throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.VERIFY_FAIL, $"DUT{_parms.DutId}: CMD6 - Switch error - Select Boot 2 partition");
             // Calculate Start Boot2 User Boot Area  - in Pages
             uint boot2Address = (uint)(startSliceIndex * region.SliceSizeBytes);
             // High-capacity devices take a block index; others take a byte address, e.g. index 2

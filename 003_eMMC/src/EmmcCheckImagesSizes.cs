@@ -65,12 +65,11 @@ namespace eMMC
             // Read eMMC_Ecsd
             _api.SendCommand(EmmcCommand.Cmd8SendExtCsd, SdResponseType.None, false);      // Read eMMC_ECSD
 
-            // A failed read is only written to the console; the checks below then run on whatever
-            // the buffer holds.
+            // A failed read stops the check, so it never runs on whatever the buffer holds.
             SdApiResponse response = _api.ReadDataEcsd(1, 512, _EmmcEcsd.EcsdTempData, _parms.BusyTimeoutMs);
             if (response.Fail)
             {
-                Console.WriteLine("DUT{0}: CMD8 - Read eCSD - Responce value: {1}.", _parms.DutId, response.ResponseValue);
+                throw new ViperException(Algo.ErrorCodes.ReadTimedOut, string.Format("DUT{0}: CMD8 - Read eCSD - Responce value: {1}.", _parms.DutId, response.ResponseValue));
             }
 
             // ************  TEST for User Size **********

@@ -19,10 +19,10 @@ namespace eMMC
  
 
         /// <summary>
-        /// Low three bits of eCSD[160]. Run accepts only the pattern 0x01 in these bits; any other
-        /// combination stops the job before anything is written.
+        /// Bit 0 of eCSD[160] (PARTITIONING_EN). Run needs it set, whatever the enhanced and
+        /// extended attribute bits say; without it the job stops before anything is written.
         /// </summary>
-        private const byte ECsd160PartitionSupportMask = 0x07;
+        private const byte ECsd160PartitionSupportMask = 0x01;
         /// <summary>
         /// Bit 0 of eCSD[155]. Once a device reports it set, Run treats the partition layout as
         /// fixed and will not write new sizes.
@@ -129,8 +129,7 @@ namespace eMMC
                 case EcsdJobOperation.IgnoreAllEcsd: { Logger.Info("   DUT{0} - IGNORE all Partition Setup - operation is NOT enabled" , _parms.DutId); break; }
                 case EcsdJobOperation.Programming:
                 { 
-                    // Masked value must be exactly 0x01. A device that reports more or fewer of
-                    // these bits is rejected rather than partitioned.
+                    // A device without partitioning support is rejected rather than partitioned.
                     if (0x01 != (_emmcEcsd.EcsdData[160] & ECsd160PartitionSupportMask))
                     {
                         string errorMsg = string.Format("eCSD[160] Partiton features are not supported - Expected: 0x{0:X} - from device: 0x{1:X} ", 

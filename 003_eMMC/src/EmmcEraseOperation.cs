@@ -131,8 +131,7 @@ namespace eMMC
             Console.WriteLine("   --- >> Erase Method: Trim  << --- ");
             uint erase_start = 0;
             uint erase_end = 1024 * 1024 - 1;
-            // A device of exactly one page never enters the loop, because start 0 is not below 0.
-            while (erase_start < (_usableUserPages - 1))
+            while (erase_start < _usableUserPages)
             {
                 if (erase_end > (_usableUserPages - 1))
                 {
@@ -170,14 +169,13 @@ namespace eMMC
 
         /// <summary>
         /// Each window of 4M pages gets a secure erase and then a second CMD38 with bit 15 set.
-        /// Addresses are divided by 1024, so window edges should stay multiples of 1024 pages.
         /// </summary>
         private void SecureErase()
         {
             Console.WriteLine("   --- >> Erase Method: Secure Erase << --- ");
             uint erase_start = 0;
             uint erase_end = (1024 * 1024) * 4 - 1;
-            while (erase_start < (_usableUserPages - 1))
+            while (erase_start < _usableUserPages)
             {
                 if (erase_end > (_usableUserPages - 1))
                 {
@@ -185,11 +183,8 @@ namespace eMMC
                 }
                 Console.WriteLine($"   ERASE 2GByte start at 0x{erase_start:X} - 0x{erase_end:X} ");
 
-                _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, erase_start / 1024);
-                // The end is rounded down to whole groups of 1024. Example: end 4194303 gives
-                // 4096-1 = 4095. A trailing partial group shorter than 1024 pages maps to the
-                // group before it.
-                _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, (uint)(erase_end + 1) / 1024 - 1);
+                _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, EraseAddress(erase_start, false));
+                _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, EraseAddress(erase_end, true));
                 uint argument = (1u << 31);
                 _api.SendCommand(EmmcCommand.Cmd38Erase, argument, SdPhy.SdResponseType.R1b, true);
                 if (_api.WaitForCardNotBusy(parms.EraseTimeoutMs))
@@ -198,8 +193,8 @@ namespace eMMC
                 }
 
                 argument = (1u << 31) + (1u << 15);  //ERASE and INEXT_STATE
-                _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, erase_start / 1024);
-                _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, (uint)(erase_end + 1) / 1024 - 1);
+                _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, EraseAddress(erase_start, false));
+                _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, EraseAddress(erase_end, true));
                 _api.SendCommand(EmmcCommand.Cmd38Erase, argument, SdPhy.SdResponseType.R1b, true);
                 if (_api.WaitForCardNotBusy(parms.EraseTimeoutMs))
                 {
@@ -212,23 +207,22 @@ namespace eMMC
         }
 
         /// <summary>
-        /// Same two-step secure sequence as SecureErase, but the windows are 1M pages and the
-        /// addresses are passed unscaled.
+        /// Same two-step secure sequence as SecureErase, but the windows are 1M pages.
         /// </summary>
         private void SecureTrim()
         {
             Console.WriteLine("   --- >> Erase Method: Secure Trim  << --- ");
             uint erase_start = 0;
             uint erase_end = 1024 * 1024 - 1;
-            while (erase_start < (_usableUserPages - 1))
+            while (erase_start < _usableUserPages)
             {
                 if (erase_end > (_usableUserPages - 1))
                 {
                     erase_end = (uint)(_usableUserPages - 1);
                 }
                 Console.Write(".");
-                _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, erase_start);
-                _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, erase_end);
+                _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, EraseAddress(erase_start, false));
+                _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, EraseAddress(erase_end, true));
                 uint argument = (1u << 31) + (1u << 0);  //ERASE and TRIM
                 _api.SendCommand(EmmcCommand.Cmd38Erase, argument, SdPhy.SdResponseType.R1b, true);
                 if (_api.WaitForCardNotBusy(parms.EraseTimeoutMs))
@@ -237,8 +231,8 @@ namespace eMMC
                 }
 
                 argument = (1u << 31) + (1u << 15);  //ERASE and INEXT_STATE
-                _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, erase_start);
-                _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, erase_end);
+                _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, EraseAddress(erase_start, false));
+                _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, EraseAddress(erase_end, true));
                 _api.SendCommand(EmmcCommand.Cmd38Erase, argument, SdPhy.SdResponseType.R1b, true);
                 if (_api.WaitForCardNotBusy(parms.EraseTimeoutMs))
                 {
@@ -261,10 +255,10 @@ namespace eMMC
             uint erase_end = _usableUserPages - 1;
             Console.WriteLine(" TRIM start at 0x{0:X} - 0x{1:X} ", erase_start, erase_end);
 
-            var resp = _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, erase_start);
+            var resp = _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, EraseAddress(erase_start, false));
             Console.WriteLine($"   CMD35  Stat (31-0): {resp.ResponseData[3]:X} {resp.ResponseData[2]:X} {resp.ResponseData[1]:X} {resp.ResponseData[0]:X}");
 
-            resp = _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, erase_end);
+            resp = _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, EraseAddress(erase_end, true));
             Console.WriteLine($"   CMD36  Stat (31-0): {resp.ResponseData[3]:X} {resp.ResponseData[2]:X} {resp.ResponseData[1]:X} {resp.ResponseData[0]:X}");
 
             // Bit 31 is zero here, so only the trim bit goes out. The CMD35, CMD36 and CMD38
@@ -287,24 +281,22 @@ namespace eMMC
 
         }
         /// <summary>
-        /// Windows of 8M pages are addressed in groups of 1024 pages. A sanitize follows every
-        /// window, not only the last one.
+        /// Windows of 8M pages. A sanitize follows every window, not only the last one.
         /// </summary>
         private void EraseSanitize()
         {
             Console.WriteLine("   --- >> Erase Method: Erase & Sanitize << --- ");
             uint erase_start = 0;
             uint erase_end = (1024 * 1024 * 8) - 1;
-            uint eraseBlkSize = 1024;
-            while (erase_start < (_usableUserPages - 1))
+            while (erase_start < _usableUserPages)
             {
                 if (erase_end > (_usableUserPages - 1))
                 {
                     erase_end = (uint)(_usableUserPages - 1);
                 }
                 Console.Write(".");
-                _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, erase_start / eraseBlkSize);
-                _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, (uint)(erase_end + 1) / eraseBlkSize - 1);
+                _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, EraseAddress(erase_start, false));
+                _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, EraseAddress(erase_end, true));
                 uint argument = (0 << 31);  //ERASE only
                 _api.SendCommand(EmmcCommand.Cmd38Erase, argument, SdPhy.SdResponseType.R1b, true);
                 if (_api.WaitForCardNotBusy(parms.EraseTimeoutMs))
@@ -335,10 +327,10 @@ namespace eMMC
             uint erase_start = 0;
             uint erase_end = _usableUserPages - 1;
 
-            var resp = _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, erase_start);
+            var resp = _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, EraseAddress(erase_start, false));
             Console.WriteLine($"   CMD35  Stat (31-0): {resp.ResponseData[3]:X} {resp.ResponseData[2]:X} {resp.ResponseData[1]:X} {resp.ResponseData[0]:X}");
 
-            resp = _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, erase_end);
+            resp = _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, EraseAddress(erase_end, true));
             Console.WriteLine($"   CMD36  Stat (31-0): {resp.ResponseData[3]:X} {resp.ResponseData[2]:X} {resp.ResponseData[1]:X} {resp.ResponseData[0]:X}");
 
             uint argument = (0 << 31) + (1 << 1) + (1 << 0);  //ERASE and DISCARD
@@ -358,6 +350,13 @@ namespace eMMC
             }
 
         }
+
+        /// <summary>
+        /// CMD35/CMD36 address of a page: the page itself on SDHC cards, else the byte address of its
+        /// first byte (start) or last byte (end), as Trim computes it.
+        /// </summary>
+        private uint EraseAddress(uint page, bool end) =>
+            parms.SdHc ? page : end ? (uint)((page + 1) * parms.PageSize) - 1 : (uint)(page * parms.PageSize);
 
         /// <summary>
         /// Reads a little-endian bit field out of the raw CSD bytes, least significant bit first.

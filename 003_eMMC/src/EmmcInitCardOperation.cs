@@ -654,11 +654,10 @@ namespace eMMC
                 response = _api.SendCommand(SdCommand.SwitchFunc, task, SdResponseType.R1b);
                 timeout = _api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
                 counter++;
-            } while (((response?.ResponseData?[0] & 0x80) != 0) && timeout && counter < retries);
+            } while ((((response?.ResponseData?[0] & 0x80) != 0) || timeout) && counter < retries);
 
-            // The result is false whenever the loop ran the full retry count, including when the
-            // last attempt passed.
-            if (counter >= retries)
+            // The result is false when the last attempt still timed out or reported a switch error.
+            if (((response?.ResponseData?[0] & 0x80) != 0) || timeout)
             {
                 return false;
             }
@@ -732,9 +731,9 @@ namespace eMMC
         private static int DistanceModN(int a, int b, int n = 64) =>
             Math.Min(EuclideanModN(a - b, n), EuclideanModN(b - a, n));
         /// <summary>
-        /// Returns the tap in 0..63 whose summed circular distance to all failing taps is largest.
+        /// Returns the tap in 0..63 whose circular distance to the nearest failing tap is largest.
         /// Ties keep the lowest tap. An empty list returns 0. For example, failing taps {0, 1} give
-        /// 32 (32 + 31 = 63, tied with 33).
+        /// 32 (31 from tap 1, tied with 33).
         /// </summary>
         internal static int MaxDistanceFromBadIndices(IEnumerable<int> badIndices)
         {
@@ -742,10 +741,10 @@ namespace eMMC
             
             foreach (var testIdx in Enumerable.Range(0, 64))
             {
-                int distFromSamples = 0;
+                int distFromSamples = int.MaxValue;
                 foreach (var badIdx in badIndices)
                 {
-                    distFromSamples += DistanceModN(testIdx, badIdx);
+                    distFromSamples = Math.Min(distFromSamples, DistanceModN(testIdx, badIdx));
                 }
 
                 if (distFromSamples > maxDist)

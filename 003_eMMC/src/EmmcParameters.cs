@@ -196,9 +196,9 @@ namespace eMMC
         public void WriteCmd35StartEraseGroup(ISdApi api, uint startEraseGroup, bool checkStatus = true)
         {
             SdResponse resp = api.SendCommand(35, startEraseGroup, SdResponseType.ResponseR1, false);
-            // Any error bit in this mask, or a transport status other than Pass, aborts the erase
-            // sequence. The card status is read again with CMD13 and logged before the throw.
-            if (((GetErrorCodeValue(resp) & 0x9AD80000) != 0) || (resp.Status != SdResponseStatus.Pass))
+            // With checkStatus, any error bit in this mask, or a transport status other than Pass,
+            // aborts the erase sequence. The card status is read again with CMD13 and logged before the throw.
+            if (checkStatus && (((GetErrorCodeValue(resp) & 0x9AD80000) != 0) || (resp.Status != SdResponseStatus.Pass)))
             {
                 Logger.Info("  CMD35 @ 0x{0:X8} - Stat (31-0):{1}-{2:X8} ",startEraseGroup, resp.Status, GetErrorCodeValue(resp));
                 GetStatus(api);
@@ -213,7 +213,7 @@ namespace eMMC
             // CMD36 uses a narrower mask than CMD35, so bits 31, 27 and 24 do not fail the
             // end-group step. Any change must keep the two masks in step with the rules for each
             // command.
-            if (((GetErrorCodeValue(resp) & 0x12D80000) != 0) || (resp.Status != SdResponseStatus.Pass))
+            if (checkStatus && (((GetErrorCodeValue(resp) & 0x12D80000) != 0) || (resp.Status != SdResponseStatus.Pass)))
             {
                 Logger.Info("  CMD36 @ 0x{0:X8} - Stat (31-0)::{1}-{2:X8} ", endEraseGroup, resp.Status, GetErrorCodeValue(resp));
                 GetStatus(api);

@@ -63,8 +63,8 @@ namespace eMMC
 
                     Console.WriteLine("S E T   H S 2 0 0   /   H S 4 0 0   M o d e ");
 
-                    // This sets the width without the DDR flag. DDR is selected only by the later
-                    // HS_TIMING=3 switch in CheckHs400Mode.
+                    // This sets the width without the DDR flag. For DDR, CheckHs400Mode adds the
+                    // flag to the width before its HS_TIMING=3 switch.
                     Set4Or8BitBusMode();
                     SetHSxxxMode();
                     // The host clock is raised after the card accepts HS200 timing and before any
@@ -72,9 +72,10 @@ namespace eMMC
                     _api.ClockSpeed = _parms.ClockSpeed;
                     CheckHs400Mode();
 
-                    // The host data mode is changed only after the card has finished all CMD6
-                    // switches. In this path DataWidth is never assigned to the host.
+                    // The host data mode and width are changed only after the card has finished
+                    // all CMD6 switches.
                     _api.DataMode = _parms.DataMode;
+                    _api.DataWidth = _parms.DataWidth;
 
                     _api.SimulateData = _parms.Simulate;
                 }
@@ -113,7 +114,7 @@ namespace eMMC
             const uint arg = 0x03b9_0100;
 
             _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, arg, SdResponseType.R1B, false);
-
+            _api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
 
             //Send Status
             SdResponse cmd13Res = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1, false);
@@ -250,14 +251,21 @@ namespace eMMC
         }
 
         /// <summary>
-        /// For Ddr only, writes HS_TIMING = 3 (HS400) after the clock change. For any other data
-        /// mode the card stays in HS200.
+        /// For Ddr only, sets the bus width with the DDR flag and then HS_TIMING = 3 (HS400) after
+        /// the clock change. For any other data mode the card stays in HS200.
         /// </summary>
         private void CheckHs400Mode()
         {
             if (_parms.DataMode == SdDataMode.Ddr)
             {
                 Console.WriteLine("   CMD6: Setup 400 Mode");
+
+                _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, 0x03B70600, SdResponseType.R1B, false);
+                if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs) == true)
+                {
+                    throw new ViperException(ErrorCodes.CardBusy,
+                        $"DUT{_parms.DutId}: CMD6 - Set 8-Bit DDR Mode - Time out error.");
+                }
 
                 const uint arg = 0x03b9_0300;
 

@@ -97,9 +97,9 @@ namespace eMMC
                 SdApiResponse response = _api.SendCommand(EmmcCommand.ReadMultiBlock, address,
                     SdResponseType.Short, false);
 
-                // Bit 7 of byte 3 marks an address out of range; the checksum is turned off before
-                // the exception leaves the range.
-                if ((response.ResponseData[3] & 0x80) == 0x80)
+                // A failed command, or bit 7 of byte 3 (address out of range), ends the range; the
+                // checksum is turned off before the exception leaves it.
+                if (response.Fail || (response.ResponseData[3] & 0x80) == 0x80)
                 {
                     //ADDRESS_OUT_OFF_RANGE
                     _api.SetCrcLoadValue(0, DutCrcMode.None);

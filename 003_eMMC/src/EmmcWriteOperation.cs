@@ -216,8 +216,13 @@ namespace eMMC
                 // Wait until the card is no longer busy finishing the programming before continuing.
                 if (api.WaitForCardNotBusy(_timeout == 0 ? parms.BusyTimeoutMs : _timeout))
                 {
-                    // A true return from WaitForCardNotBusy is treated as a timeout. The timeout
-                    // is not restored and the CRC mode is not reset on this path.
+                    // A true return from WaitForCardNotBusy is treated as a timeout. The default
+                    // timeout and the CRC mode are restored before the throw.
+                    if (parms.BusyTimeoutMs != DefaultWriteTimeoutMs)
+                    {
+                        api.SetWriteTimeOut(DefaultWriteTimeoutMs, "Reset WriteTimeOut");
+                    }
+                    api.SetCrcLoadValue(0u, DutCrcMode.NoCrc);
                     throw new ViperExceptions.ViperException(ErrorCodes.Timeout, $"DUT{parms.DutId}: CMD12 - Time out error.");
                 }
 
@@ -372,6 +377,7 @@ namespace eMMC
                 api.SetCrcLoadValue(0x00, DutCrcMode.NoCrc);
 
                 initialized = false;
+                api.ClockSpeed = parms.ClockSpeed;
 
                 throw new ViperExceptions.ViperException(ErrorCodes.ProgramFailed, $"Page: {memoryOffset} - ADDRESS_OUT_OF_RANGE");
             }
@@ -383,6 +389,7 @@ namespace eMMC
                 api.SetCrcLoadValue(0x00, DutCrcMode.NoCrc);
 
                 initialized = false;
+                api.ClockSpeed = parms.ClockSpeed;
 
                 throw new ViperExceptions.ViperException(ErrorCodes.ProgramFailed, $"Page: {slice.SliceOffset} - {r.ResponseString}");
             }
@@ -401,6 +408,7 @@ namespace eMMC
                 api.SetCrcLoadValue(0x00, DutCrcMode.NoCrc);
 
                 initialized = false;
+                api.ClockSpeed = parms.ClockSpeed;
 
                 throw new ViperExceptions.ViperException(ErrorCodes.ProgramFailed, $"Page: {slice.SliceOffset} - {r.ResponseString}");
             }
@@ -420,8 +428,8 @@ namespace eMMC
 
             initialized = true;
 
-            // The clock is set before programming starts and is restored only at the end of
-            // EndRange, so any exception in between leaves NORMALCLOCK in force.
+            // The clock is set before programming starts and is restored in EndRange, or on the
+            // failure that ends the range early.
             api.ClockSpeed = SdClock.NORMALCLOCK; //This will set the clock speed to normal for Non-Trubo Boost mode operation
             api.SetCrcLoadValue(0u, DutCrcMode.CalcCrc);
 
@@ -452,6 +460,7 @@ namespace eMMC
             {
                 api.SendCommand(EmmcCommand.Cmd12StopTrans, parms.Rca, SdResponseType.R2);
             }
+            api.ClockSpeed = parms.ClockSpeed; //Set back to Tubo Boost Mode       
 
             long dutCrcValue = api.GetCrcResultRegisterValue();
 
@@ -479,10 +488,6 @@ namespace eMMC
                 // No expected value: log the CRC32 result register value.
                 Logger.Info("DUT{0} - EndRange: Write to Chip No Expected CRC32 value, CRC32 value from chip: 0x{1:X8}", parms.DutId, dutCrcValue);
             }
-
-            // Runs only if no CRC mismatch was thrown above; on a mismatch the clock stays at
-            // NORMALCLOCK.
-            api.ClockSpeed = parms.ClockSpeed; //Set back to Tubo Boost Mode       
         }
 
         /// <summary>

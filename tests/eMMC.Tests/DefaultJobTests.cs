@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using DataIO.Viper.DriverBase.Driver;
@@ -126,6 +127,38 @@ namespace eMMC.Tests
             var error = Assert.Throws<ViperException>(() => program.EndRange(new[] { crc + 1 }));
             Assert.Contains("CRC32 ERROR", error.Message);
             Assert.Throws<ViperException>(() => program.EndRange(new[] { crc }));    // the range has ended
+        }
+
+        [Fact]
+        public void BlankCheck_FailsWhenTheChipRefusesTheBootPartitionSwitch()
+        {
+            using var run = new HostRun();
+            var chip = new VhdlSdApi(run.Card);
+            chip.Ecsd[226] = 0;    // BOOT_SIZE_MULT: no boot partitions
+            chip.Save();
+            Assert.False(run.Run("blankcheck", new Dictionary<int, byte[]> { [2] = run.Images[2] }, HostRun.Ignore));
+            Assert.Contains("CMD6 - Switch error - Select Boot 2 partition", run.Output);
+        }
+
+        [Fact]
+        public void Program_FailsWhenTheChipRefusesTheHs200DriveStrength()
+        {
+            using var run = new HostRun();
+            Assert.False(run.Run("program", HostRun.Ignore, "InterfaceDriveStrength=0x40"));
+            Assert.Contains("Failed to transition to HS200 mode", run.Output);
+        }
+
+        [Fact]
+        public void Hs200Tuning_SetsTheTapFarthestFromTheNearestBadTap()
+        {
+            var api = new VhdlSdApi();
+            api.BadTuningTaps.UnionWith(new[] { 0, 1, 2, 3, 32, 33, 34, 35 });
+            var algo = new EmmcAlgo { SdApi = api, EcsdJobOperation = EcsdJobOperation.IgnoreAllEcsd };
+            algo.Init();
+            algo.PowerUp.Run();
+            algo.PreRegionOperations[0].Run();
+            uint tuning = api.GetTuningValues();
+            Assert.Equal(17u, (tuning >> 10 & 31) + (tuning >> 17 & 1) * 32);
         }
 
         [Fact]

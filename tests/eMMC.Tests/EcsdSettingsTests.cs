@@ -98,7 +98,7 @@ namespace eMMC.Tests
             Assert.True(run.Run("algo_read", new Dictionary<int, byte[]>(), HostRun.Ignore), run.Output);
             Assert.Contains("Put(\"algo_read\") -> ok", run.Output);
             Assert.Contains("[155] Partition Complete:              0x01", run.Output);
-            Assert.Contains("[160-175]: 01-00-01-01-00-00-05-01-20-01-00-00-00-10-00-00", run.Output);
+            Assert.Contains("[160-175]: 07-00-01-01-00-00-05-01-20-01-00-00-00-10-00-00", run.Output);
         }
 
         [Theory]
