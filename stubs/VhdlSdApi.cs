@@ -427,13 +427,14 @@ namespace SdPhy
             // The 4-bit tuning pattern; on an 8-bit bus each of its nibbles is sent on all eight lines.
             byte[] pattern = Convert.FromHexString("FF0FFF00FFCCC3CCC33CCCFFFEFFFEEFFFDFFFDDFFFBFFFBBFFF7FFF77F7BDEF" +
                 "FFF0FFF00FFCCC3CCC33CCCFFFEFFFEEFFFDFFFDDFFFBFFFBBFFF7FFF77F7BDE");
+            bool badTap = BadTuningTaps.Contains((int)(_tuning >> 10 & 31) + (int)(_tuning >> 17 & 1) * 32);
             for (int i = 0; i < length && i < pattern.Length * 2; i++)
             {
                 if (DataWidth != SdDataWidth.Eight)
                     data[i] = i < pattern.Length ? pattern[i] : (byte)0;
                 else
                     data[i] = (byte)(((pattern[i / 2] >> (i % 2 == 0 ? 4 : 0)) & 0xF) * 0x11);
-                if (BadTuningTaps.Contains((int)(_tuning >> 10 & 31) + (int)(_tuning >> 17 & 1) * 32))
+                if (badTap)
                     data[i] ^= 0xFF;
             }
         }

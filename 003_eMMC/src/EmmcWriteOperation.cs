@@ -214,22 +214,19 @@ namespace eMMC
                 api.SendCommand(EmmcCommand.Cmd12StopTrans, parms.Rca, SdResponseType.R2, true);
 
                 // Wait until the card is no longer busy finishing the programming before continuing.
-                if (api.WaitForCardNotBusy(_timeout == 0 ? parms.BusyTimeoutMs : _timeout))
-                {
-                    // A true return from WaitForCardNotBusy is treated as a timeout. The default
-                    // timeout and the CRC mode are restored before the throw.
-                    if (parms.BusyTimeoutMs != DefaultWriteTimeoutMs)
-                    {
-                        api.SetWriteTimeOut(DefaultWriteTimeoutMs, "Reset WriteTimeOut");
-                    }
-                    api.SetCrcLoadValue(0u, DutCrcMode.NoCrc);
-                    throw new ViperExceptions.ViperException(ErrorCodes.Timeout, $"DUT{parms.DutId}: CMD12 - Time out error.");
-                }
+                // A true return from WaitForCardNotBusy is treated as a timeout.
+                bool timedOut = api.WaitForCardNotBusy(_timeout == 0 ? parms.BusyTimeoutMs : _timeout);
 
-                // Restore the default write timeout after the card has finished programming.
+                // Restore the default write timeout after the card has finished programming, or timed out.
                 if (parms.BusyTimeoutMs != DefaultWriteTimeoutMs)
                 {
                     api.SetWriteTimeOut(DefaultWriteTimeoutMs, "Reset WriteTimeOut");
+                }
+
+                if (timedOut)
+                {
+                    api.SetCrcLoadValue(0u, DutCrcMode.NoCrc);
+                    throw new ViperExceptions.ViperException(ErrorCodes.Timeout, $"DUT{parms.DutId}: CMD12 - Time out error.");
                 }
             }
 
