@@ -16,9 +16,7 @@ namespace Sd
             // must match the memory parameters mentioned above.
             CommandResponseClocks = 64;
             ClockDelay = 250;
-#pragma warning disable format
             DataWidth = SdPhy.SdDataWidth.d08Bit;
-#pragma warning restore format
             // Zero size means the card has not been read yet; it is filled in from the CSD during
             // initialization.
             SizeInPages = 0;
