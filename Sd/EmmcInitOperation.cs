@@ -125,7 +125,7 @@ namespace Sd
             //HCS
             //Take the Voltage From the Run Time
             //Voltage -> Data Bits
-            uint arg = (uint) 0x40000000;
+            uint arg = 0x40000000;
             // For 1.8 V, 0x80 is ORed into the HCS argument. For 3.3 V, the argument is replaced
             // as a whole. Any other voltage throws before CMD1 is sent.
             switch (this._parms.IoVoltage)

@@ -403,7 +403,7 @@ namespace Sd
             {
                 // The high-capacity request adds bit 30 (HCS) and bit 28. This path never asks for
                 // 1.8 V.
-                ocrValue = (uint)0x50FC0000;
+                ocrValue = 0x50FC0000;
             }
             DateTime timeout = DateTime.Now + TimeSpan.FromMilliseconds(_parameters.InitTimeoutMs);
             SdResponse response;
