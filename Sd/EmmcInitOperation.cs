@@ -172,11 +172,10 @@ namespace Sd
         //GetRCA
         private void GetRca()
         {
-            SdResponse resp;
             //Set the RCA, keep it in the Parameters for the card
             //CMD3: the host assigns the relative address in the upper 16 bits of the argument.
             this._parms.Rca = 0x00010000;
-            resp = this._api.SendCommand(SdCommand.SendRca, this._parms.Rca, SdResponseType.ShortResponse);
+            this._api.SendCommand(SdCommand.SendRca, this._parms.Rca, SdResponseType.ShortResponse);
 
             //CMD9 - Read the CSD
             this._api.SendCommand(SdCommand.SendCsd, this._parms.Rca, SdResponseType.LongResponse);

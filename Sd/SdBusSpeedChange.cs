@@ -61,8 +61,7 @@ namespace Sd
                 // judged at that clock. TuneDataSdr200 asserts that the host is in SDR mode.
                 TuneDataSdr200();
                 // The read-back is only logged.
-                uint val = this._api.GetTuningValues();
-                Console.WriteLine(@"Tuning Value: {0:X8}", val);
+                Console.WriteLine(@"Tuning Value: {0:X8}", this._api.GetTuningValues());
             }
         }
 
@@ -143,7 +142,7 @@ namespace Sd
             _api.SendCommand(SdCommand.AppCmd, _parameters.Rca, SdResponseType.ShortResponse);
 
             //ACMD6
-            SdResponse resp = _api.SendCommand(SdAppCommand.SetBusWidth, 2U, SdResponseType.ShortResponse);
+            _api.SendCommand(SdAppCommand.SetBusWidth, 2U, SdResponseType.ShortResponse);
         }
 
 
@@ -184,22 +183,20 @@ namespace Sd
             if (switchFuncArg == 0)
                 return;
 
-            byte[] dataArgs = new byte[512];
-
             //This just checks that the speed is supported.
 
             //Check status before
             if (switchStatusArg != 0U)
             {
                 _api.SendCommand(SdCommand.SwitchFunc, switchStatusArg, SdResponseType.ShortResponse);
-                _api.ReadPageWithFifoNoCrc(out dataArgs, false, 512);
+                _api.ReadPageWithFifoNoCrc(out _, false, 512);
             }
 
             //explicilty switch the function to the target speed
             _api.SendCommand(SdCommand.SwitchFunc, switchFuncArg, SdResponseType.ShortResponse);
 
             // CMD6 returns a status block on the data lines. It is read here and discarded.
-            _api.ReadPageWithFifoNoCrc(out dataArgs, false, 512);
+            _api.ReadPageWithFifoNoCrc(out _, false, 512);
         }
 
         /// <summary>
@@ -235,7 +232,7 @@ namespace Sd
                 // The setting has to be applied before CMD19, so that the block read back reflects
                 // it.
                 _api.SetTuningValue(tuneVal);
-                SdResponse resp = _api.SendCommand(SdCommand.SendTuningBlock, SdResponseType.ShortResponse);
+                _api.SendCommand(SdCommand.SendTuningBlock, SdResponseType.ShortResponse);
                 _api.ReadPageWithFifoNoCrc(out tuningData, false, 512);
 
                 //Check each byte in the tuning result and add it to the BadTunings list if the result doesn't match

@@ -135,11 +135,9 @@ namespace Sd
             // Mode set, access mode is 001 (high speed)
             _api.SendCommand(SdCommand.SwitchFunc, 0x80FFFFF1, SdResponseType.Short48);
 
-            byte[] temp = new byte[512];
-
             // Takes in the status block that CMD6 returns on the data lines, without a CRC check,
             // and discards it.
-            _api.ReadPageWithFifoNoCrc(out temp, false, 512);
+            _api.ReadPageWithFifoNoCrc(out _, false, 512);
         }
 
         private void SelectCard()
@@ -307,7 +305,7 @@ namespace Sd
 
             _api.SendCommand(SdCommand.AppCmd, SdResponseType.Short48, true);
             // send app command
-            SdResponse response1 = _api.SendCommand(SdAppCommand.SendScr, 0, SdResponseType.Short48, true);
+            _api.SendCommand(SdAppCommand.SendScr, 0, SdResponseType.Short48, true);
 
             // send status
             response = _api.SendCommand(SdCommand.SendStatus, _parameters.Rca, SdResponseType.Short48);
