@@ -221,12 +221,12 @@ namespace Sd
                 // Sweep index i is the effective tap 0-63. Taps 32-63 are set with bit 17 and i-32
                 // in the tap field. The low byte 0xFF applies the setting to all eight data bits.
                 // For example, i=37 gives 5 << 10 | 0xFF | 1 << 17 = 0x214FF.
-                var q = i < 32 ? i : (i - 32);
-                var b = (i > 31);
-                tuneVal = (uint)((q) << 10 | (1 << 8) - 1);
+                var tap = i < 32 ? i : (i - 32);
+                var upperTaps = (i > 31);
+                tuneVal = (uint)((tap) << 10 | (1 << 8) - 1);
 
                 //Set Bit Tuning for each bit
-                if (b)
+                if (upperTaps)
                     tuneVal |= 1 << 17;
 
                 // The setting has to be applied before CMD19, so that the block read back reflects

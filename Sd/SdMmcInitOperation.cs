@@ -311,8 +311,8 @@ namespace Sd
             response = _api.SendCommand(SdCommand.SendStatus, _parameters.Rca, SdResponseType.Short48);
             Logger.Info(@"  CMD13 - Arg: {0:X8} - Status (31-0): {1:X8} ", _parameters.Rca, _parameters.GetErrorCodeValue(response));
 
-            _api.ReadPageWithFifo(out byte[] response2, false, false);
-            _parameters.WriteBufferToLogFile("SCR Data: ", response2, true);
+            _api.ReadPageWithFifo(out byte[] scrData, false, false);
+            _parameters.WriteBufferToLogFile("SCR Data: ", scrData, true);
 
             _api.SendCommand(SdCommand.StopTrans, _parameters.Rca, SdResponseType.Short48Busy);
 
