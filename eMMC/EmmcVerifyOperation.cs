@@ -82,8 +82,8 @@ namespace eMMC
 
             // Slice size and page size are both PageSize here, so one slice is one page;
             // NumberOfSlices pages are verified from SliceOffset.
-            SdApiResponse cmd25rsp = _api.BeginVerifyData(slice.NumberOfSlices, _parms.PageSize, SliceSize, slice.SliceOffset);
-            if (cmd25rsp.Fail)
+            SdApiResponse response = _api.BeginVerifyData(slice.NumberOfSlices, _parms.PageSize, SliceSize, slice.SliceOffset);
+            if (response.Fail)
             {
                 // On failure the CRC engine is returned to NoCrc before throwing, so a later range
                 // does not start with a half-loaded CRC register.
@@ -93,7 +93,7 @@ namespace eMMC
                 // instead of tripping the InvalidSequence check.
                 _initialized = false;
 
-                throw new ViperExceptions.ViperException(ErrorCodes.VerifyFailed, $"Page: {slice.SliceOffset} - {cmd25rsp.ResponseString}");
+                throw new ViperExceptions.ViperException(ErrorCodes.VerifyFailed, $"Page: {slice.SliceOffset} - {response.ResponseString}");
             }
         }
 
@@ -104,14 +104,14 @@ namespace eMMC
         public void EndWrite(IMultiSlice slice)
         {
             // The second argument is passed as zero; the busy timeout comes from the parameters.
-            SdApiResponse cmd25rsp = _api.EndVerifyData(_parms.BusyTimeoutMs, 0);
-            if (cmd25rsp.Fail)
+            SdApiResponse response = _api.EndVerifyData(_parms.BusyTimeoutMs, 0);
+            if (response.Fail)
             {
                 _api.SetCrcLoadValue(0, DutCrcMode.NoCrc);
 
                 _initialized = false;
 
-                throw new ViperExceptions.ViperException(ErrorCodes.VerifyFailed, $"Page: {slice.SliceOffset} - {cmd25rsp.ResponseString}");
+                throw new ViperExceptions.ViperException(ErrorCodes.VerifyFailed, $"Page: {slice.SliceOffset} - {response.ResponseString}");
             }
             
         }
@@ -315,8 +315,8 @@ namespace eMMC
         {
 
             // One slice equals one page, as SliceSize returns PageSize.
-            SdApiResponse cmd25rsp = _api.BeginVerifyData(slice.NumberOfSlices, _parms.PageSize, SliceSize, slice.SliceOffset);
-            if (cmd25rsp.Fail)
+            SdApiResponse response = _api.BeginVerifyData(slice.NumberOfSlices, _parms.PageSize, SliceSize, slice.SliceOffset);
+            if (response.Fail)
             {
                 // Resetting the CRC mode before throwing keeps the next range from inheriting the
                 // preload.
@@ -325,7 +325,7 @@ namespace eMMC
                 _initialized = false;
                 
                 throw new ViperExceptions.ViperException(ErrorCodes.VerifyFailed,
-                    $"Page: {slice.SliceOffset} - {cmd25rsp.ResponseString}");
+                    $"Page: {slice.SliceOffset} - {response.ResponseString}");
             }
         }
 
@@ -336,14 +336,14 @@ namespace eMMC
         public void EndWrite(IMultiSlice slice)
         {
             // Zero is passed as the second argument, as in EmmcVerifyOperation.
-            SdApiResponse cmd25rsp = _api.EndVerifyData(_parms.BusyTimeoutMs, 0);
-            if (cmd25rsp.Fail)
+            SdApiResponse response = _api.EndVerifyData(_parms.BusyTimeoutMs, 0);
+            if (response.Fail)
             {
                 _api.SetCrcLoadValue(0, DutCrcMode.NoCrc);
 
                 _initialized = false;
 
-                throw new ViperExceptions.ViperException(ErrorCodes.VerifyFailed, $"Page: {slice.SliceOffset} - {cmd25rsp.ResponseString}");
+                throw new ViperExceptions.ViperException(ErrorCodes.VerifyFailed, $"Page: {slice.SliceOffset} - {response.ResponseString}");
             }
         }
 
