@@ -383,10 +383,9 @@ namespace eMMC
             }
 
             // Send a command to read multi blocks
-            SdApiResponse response = new SdApiResponse();
             // Unlike EmmcVerifyOperation this always sends the read, even when Simulate is set,
             // and asks for an R1 response so its status can be checked.
-            response = _api.SendCommand(EmmcCommand.ReadMultiBlock, memoryOffset, SdResponseType.R1);
+            SdApiResponse response = _api.SendCommand(EmmcCommand.ReadMultiBlock, memoryOffset, SdResponseType.R1);
             // Bit 0x80 of ResponseData[3] is treated as ADDRESS_OUT_OF_RANGE; on that the CRC mode
             // is reset and the range is abandoned.
             if ((response.ResponseData[3] & 0x80) == 0x80)
