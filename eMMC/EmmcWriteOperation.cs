@@ -111,10 +111,10 @@ namespace eMMC
             }
 
             //Send the write data API call
-            SdApiResponse r = api.BeginWriteData(slice.NumberOfSlices, parms.PageSize);
+            SdApiResponse response = api.BeginWriteData(slice.NumberOfSlices, parms.PageSize);
             // Same cleanup as the address error: timeout restored, CRC mode cleared, range flag
             // dropped so a new range can start.
-            if (r.Fail)
+            if (response.Fail)
             {
                 if (parms.BusyTimeoutMs != DefaultWriteTimeoutMs)
                 {
@@ -125,7 +125,7 @@ namespace eMMC
 
                 initialized = false;
 
-                throw new ViperExceptions.ViperException(ErrorCodes.ProgramFailed, $"Page: {slice.SliceOffset} - {r.ResponseString}");
+                throw new ViperExceptions.ViperException(ErrorCodes.ProgramFailed, $"Page: {slice.SliceOffset} - {response.ResponseString}");
             }
         }
 
@@ -136,8 +136,8 @@ namespace eMMC
         public void EndWrite(IMultiSlice slice)
         {
             // Waits up to BusyTimeoutMs for the data transfer to finish.
-            SdApiResponse r = api.EndWriteData(parms.BusyTimeoutMs);
-            if (r.Fail)
+            SdApiResponse response = api.EndWriteData(parms.BusyTimeoutMs);
+            if (response.Fail)
             {
                 // Restore the default timeout so a failed write does not leave the longer range
                 // timeout in force.
@@ -150,7 +150,7 @@ namespace eMMC
 
                 initialized = false;
 
-                throw new ViperExceptions.ViperException(ErrorCodes.ProgramFailed, $"Page: {slice.SliceOffset} - {r.ResponseString}");
+                throw new ViperExceptions.ViperException(ErrorCodes.ProgramFailed, $"Page: {slice.SliceOffset} - {response.ResponseString}");
             }
         }
 
@@ -380,15 +380,15 @@ namespace eMMC
             }
 
             //Send the write data API call
-            SdApiResponse r = api.BeginWriteData(slice.NumberOfSlices, parms.PageSize);
-            if (r.Fail)
+            SdApiResponse response = api.BeginWriteData(slice.NumberOfSlices, parms.PageSize);
+            if (response.Fail)
             {
                 api.SetCrcLoadValue(0x00, DutCrcMode.NoCrc);
 
                 initialized = false;
                 api.ClockSpeed = parms.ClockSpeed;
 
-                throw new ViperExceptions.ViperException(ErrorCodes.ProgramFailed, $"Page: {slice.SliceOffset} - {r.ResponseString}");
+                throw new ViperExceptions.ViperException(ErrorCodes.ProgramFailed, $"Page: {slice.SliceOffset} - {response.ResponseString}");
             }
         }
 
@@ -399,15 +399,15 @@ namespace eMMC
         public void EndWrite(IMultiSlice slice)
         {
             // Waits up to BusyTimeoutMs for the data transfer to finish.
-            SdApiResponse r = api.EndWriteData(parms.BusyTimeoutMs);
-            if (r.Fail)
+            SdApiResponse response = api.EndWriteData(parms.BusyTimeoutMs);
+            if (response.Fail)
             {
                 api.SetCrcLoadValue(0x00, DutCrcMode.NoCrc);
 
                 initialized = false;
                 api.ClockSpeed = parms.ClockSpeed;
 
-                throw new ViperExceptions.ViperException(ErrorCodes.ProgramFailed, $"Page: {slice.SliceOffset} - {r.ResponseString}");
+                throw new ViperExceptions.ViperException(ErrorCodes.ProgramFailed, $"Page: {slice.SliceOffset} - {response.ResponseString}");
             }
         }
 
