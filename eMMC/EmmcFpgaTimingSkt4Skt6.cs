@@ -130,8 +130,7 @@ namespace eMMC
 
         public virtual bool Test(Collection<DriverValidationError> errors)
         {
-            bool ret = false;            
-            return ret;
+            return false;
         }
 
         public string Get(string msg)
