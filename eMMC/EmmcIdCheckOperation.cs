@@ -138,18 +138,18 @@ namespace eMMC
             }
             // The next six bytes are the unique ID
             byte[] fromCid = new byte[6];
-            byte[] other = new byte[6];
+            byte[] expected = new byte[6];
             for (int i = 0; i < 6; i++)
             {
                 fromCid[i] = _parms.Cid[12 - i];
-                other[i] = _parms.ChipId[2 + i];
+                expected[i] = _parms.ChipId[2 + i];
             }
 
             for (int i = 0; i < 6; i++)
             {
-                if (fromCid[i] != other[i])
+                if (fromCid[i] != expected[i])
                 {
-                    _err = $"Expected: '{other[0]:X}-{other[1]:X}-{other[2]:X}-{other[3]:X}-{other[4]:X}-{other[5]:X}' from Chip '{fromCid[0]:X}-{fromCid[1]:X}" +
+                    _err = $"Expected: '{expected[0]:X}-{expected[1]:X}-{expected[2]:X}-{expected[3]:X}-{expected[4]:X}-{expected[5]:X}' from Chip '{fromCid[0]:X}-{fromCid[1]:X}" +
                         $"-{fromCid[2]:X}-{fromCid[3]:X}-{fromCid[4]:X}-{fromCid[5]:X}'.";
                     Console.WriteLine(_err);
                     retVal = 1;
