@@ -192,8 +192,8 @@ namespace eMMC
                 // With enhanced areas the sector count is accepted anywhere from NumUserPages
                 // minus twice the enhanced total up to NumUserPages. For example, 0x100000 pages
                 // with 0x8000 enhanced gives a minimum of 0xF0000.
-                Int64 payloadMin = (Int64)(_parms.NumUserPages - (2 * actualEnhMemSize));
-                Int64 payloadMax = (Int64)(_parms.NumUserPages);
+                Int64 payloadMin = _parms.NumUserPages - (2 * actualEnhMemSize);
+                Int64 payloadMax = _parms.NumUserPages;
                 Logger.Info($" Enhancements detected - Memory size from device - 0x{actualPayloadMemSize:X} needs to be within Min: 0x{payloadMin:X} and Max: 0x{payloadMax:X}");
 
 
@@ -205,7 +205,7 @@ namespace eMMC
                     return 1;
                 }
             }
-            else if (actualPayloadMemSize != (Int64)(_parms.NumUserPages))
+            else if (actualPayloadMemSize != _parms.NumUserPages)
             {
                 _err = $"Memory size from device - 0x{actualPayloadMemSize:X} - does not match expected size of 0x{_parms.NumUserPages:X}";
                 return 1;
@@ -250,7 +250,7 @@ namespace eMMC
         {
             // The three MAX_ENH_SIZE_MULT bytes form one 24-bit value, MULT0 being the high byte.
             // An expected value of 0 disables the check.
-            Int32 enhMemSize = (Int32)(_emmcEcsd.EcsdData[(int)eMMC.EmmcCommon.SEC_e.MAX_ENH_SIZE_MULT2] +
+            Int32 enhMemSize = (_emmcEcsd.EcsdData[(int)eMMC.EmmcCommon.SEC_e.MAX_ENH_SIZE_MULT2] +
                 (_emmcEcsd.EcsdData[(int)eMMC.EmmcCommon.SEC_e.MAX_ENH_SIZE_MULT1] * 0x100) +
                 (_emmcEcsd.EcsdData[(int)eMMC.EmmcCommon.SEC_e.MAX_ENH_SIZE_MULT0] * 0x10000));
             if ((_parms.EnhUserDataAreaMaxSize != enhMemSize) && (_parms.EnhUserDataAreaMaxSize != 0))
