@@ -176,14 +176,14 @@ namespace eMMC
                    (_emmcEcsd.EcsdData[141] << 8) +
                    (_emmcEcsd.EcsdData[142] << 16))
             * _emmcEcsd.EcsdData[(int)eMMC.EmmcCommon.SEC_e.HC_WP_GRP_SIZE] * _emmcEcsd.EcsdData[(int)eMMC.EmmcCommon.SEC_e.HC_ERASE_GRP_SIZE] * 1024);
-            // This loop adds GP partitions 1-4, three bytes each, starting at byte 143. With r = 4
+            // This loop adds GP partitions 1-4, three bytes each, starting at byte 143. With partition = 4
             // it reads bytes 152-154.
-            for (int r = 1; r < 5; r++)
+            for (int partition = 1; partition < 5; partition++)
             {
                 actualEnhMemSize += (Int64)(
-                    (_emmcEcsd.EcsdData[143 + (r - 1) * 3] +
-                    (_emmcEcsd.EcsdData[143 + 1 + (r - 1) * 3] << 8) +
-                    (_emmcEcsd.EcsdData[143 + 2 + (r - 1) * 3] << 16))
+                    (_emmcEcsd.EcsdData[143 + (partition - 1) * 3] +
+                    (_emmcEcsd.EcsdData[143 + 1 + (partition - 1) * 3] << 8) +
+                    (_emmcEcsd.EcsdData[143 + 2 + (partition - 1) * 3] << 16))
                  * _emmcEcsd.EcsdData[(int)eMMC.EmmcCommon.SEC_e.HC_WP_GRP_SIZE] * _emmcEcsd.EcsdData[(int)eMMC.EmmcCommon.SEC_e.HC_ERASE_GRP_SIZE] * 1024);
             }
             
