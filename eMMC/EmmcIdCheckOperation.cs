@@ -219,15 +219,15 @@ namespace eMMC
             byte bootSizeRead = _emmcEcsd.EcsdData[(int)eMMC.EmmcCommon.EXT_CSD.EXT_CSD_BOOT_SIZE_MULT];
             // Boot size is BOOT_SIZE_MULT × 128 KiB, expressed in pages. For example, 32 × 131072
             // / 512 gives 8192. PageSize must be nonzero. Expected values of 0 skip the check.
-            Int64 calcedValue = (Int64)(bootSizeRead) * 128 * 1024 / _parms.PageSize;
-            if ((_parms.NumBoot1Pages != 0) && (calcedValue != _parms.NumBoot1Pages))
+            Int64 bootSizePages = (Int64)(bootSizeRead) * 128 * 1024 / _parms.PageSize;
+            if ((_parms.NumBoot1Pages != 0) && (bootSizePages != _parms.NumBoot1Pages))
             {
                 _err = $"BOOT_SIZE_MULT from device: {bootSizeRead}*128k does not match expected size of Boot1 {_parms.NumBoot1Pages}*{_parms.PageSize}.";
                 Console.WriteLine(_err);
                 return 1;
             }
 
-            if ((_parms.NumBoot2Pages != 0) && (calcedValue != _parms.NumBoot2Pages))
+            if ((_parms.NumBoot2Pages != 0) && (bootSizePages != _parms.NumBoot2Pages))
             {
                 _err = $"BOOT_SIZE_MULT from device: {bootSizeRead}*128k does not match expected size of Boot2 {_parms.NumBoot2Pages}*{_parms.PageSize}.";
                 Console.WriteLine(_err);
