@@ -126,13 +126,13 @@ namespace eMMC
             byte retVal = 0;
 
             // The first byte is the Manufacturer ID
-            byte firstByte = _parms.ChipId[0];
+            byte manufacturerId = _parms.ChipId[0];
             // The Cid bytes are stored in reverse order, so Cid[15] holds the top byte
             // (manufacturer ID) and Cid[12..7] hold the bytes compared with ChipId[2..7].
             // ChipId[1] is never compared.
-            if (_parms.Cid[15] != firstByte)
+            if (_parms.Cid[15] != manufacturerId)
             {
-                _err = $"DUT{_parms.DutId} Expected: 0x{firstByte:X} - From Chip 0x{_parms.Cid[15]:X}.";
+                _err = $"DUT{_parms.DutId} Expected: 0x{manufacturerId:X} - From Chip 0x{_parms.Cid[15]:X}.";
                 Console.WriteLine(_err);
                 retVal = 1;
             }
