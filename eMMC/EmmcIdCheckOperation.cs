@@ -126,30 +126,30 @@ namespace eMMC
             byte retVal = 0;
 
             // The first byte is the Manufacturer ID
-            byte firstByte = _parms.ChipId[0];
+            byte manufacturerId = _parms.ChipId[0];
             // The Cid bytes are stored in reverse order, so Cid[15] holds the top byte
             // (manufacturer ID) and Cid[12..7] hold the bytes compared with ChipId[2..7].
             // ChipId[1] is never compared.
-            if (_parms.Cid[15] != firstByte)
+            if (_parms.Cid[15] != manufacturerId)
             {
-                _err = $"DUT{_parms.DutId} Expected: 0x{firstByte:X} - From Chip 0x{_parms.Cid[15]:X}.";
+                _err = $"DUT{_parms.DutId} Expected: 0x{manufacturerId:X} - From Chip 0x{_parms.Cid[15]:X}.";
                 Console.WriteLine(_err);
                 retVal = 1;
             }
             // The next six bytes are the unique ID
             byte[] fromCid = new byte[6];
-            byte[] other = new byte[6];
+            byte[] expected = new byte[6];
             for (int i = 0; i < 6; i++)
             {
                 fromCid[i] = _parms.Cid[12 - i];
-                other[i] = _parms.ChipId[2 + i];
+                expected[i] = _parms.ChipId[2 + i];
             }
 
             for (int i = 0; i < 6; i++)
             {
-                if (fromCid[i] != other[i])
+                if (fromCid[i] != expected[i])
                 {
-                    _err = $"Expected: '{other[0]:X}-{other[1]:X}-{other[2]:X}-{other[3]:X}-{other[4]:X}-{other[5]:X}' from Chip '{fromCid[0]:X}-{fromCid[1]:X}" +
+                    _err = $"Expected: '{expected[0]:X}-{expected[1]:X}-{expected[2]:X}-{expected[3]:X}-{expected[4]:X}-{expected[5]:X}' from Chip '{fromCid[0]:X}-{fromCid[1]:X}" +
                         $"-{fromCid[2]:X}-{fromCid[3]:X}-{fromCid[4]:X}-{fromCid[5]:X}'.";
                     Console.WriteLine(_err);
                     retVal = 1;
@@ -176,14 +176,14 @@ namespace eMMC
                    (_emmcEcsd.EcsdData[141] << 8) +
                    (_emmcEcsd.EcsdData[142] << 16))
             * _emmcEcsd.EcsdData[(int)eMMC.EmmcCommon.SEC_e.HC_WP_GRP_SIZE] * _emmcEcsd.EcsdData[(int)eMMC.EmmcCommon.SEC_e.HC_ERASE_GRP_SIZE] * 1024);
-            // This loop adds GP partitions 1-4, three bytes each, starting at byte 143. With r = 4
+            // This loop adds GP partitions 1-4, three bytes each, starting at byte 143. With partition = 4
             // it reads bytes 152-154.
-            for (int r = 1; r < 5; r++)
+            for (int partition = 1; partition < 5; partition++)
             {
                 actualEnhMemSize += (Int64)(
-                    (_emmcEcsd.EcsdData[143 + (r - 1) * 3] +
-                    (_emmcEcsd.EcsdData[143 + 1 + (r - 1) * 3] << 8) +
-                    (_emmcEcsd.EcsdData[143 + 2 + (r - 1) * 3] << 16))
+                    (_emmcEcsd.EcsdData[143 + (partition - 1) * 3] +
+                    (_emmcEcsd.EcsdData[143 + 1 + (partition - 1) * 3] << 8) +
+                    (_emmcEcsd.EcsdData[143 + 2 + (partition - 1) * 3] << 16))
                  * _emmcEcsd.EcsdData[(int)eMMC.EmmcCommon.SEC_e.HC_WP_GRP_SIZE] * _emmcEcsd.EcsdData[(int)eMMC.EmmcCommon.SEC_e.HC_ERASE_GRP_SIZE] * 1024);
             }
             
@@ -192,8 +192,8 @@ namespace eMMC
                 // With enhanced areas the sector count is accepted anywhere from NumUserPages
                 // minus twice the enhanced total up to NumUserPages. For example, 0x100000 pages
                 // with 0x8000 enhanced gives a minimum of 0xF0000.
-                Int64 payloadMin = (Int64)(_parms.NumUserPages - (2 * actualEnhMemSize));
-                Int64 payloadMax = (Int64)(_parms.NumUserPages);
+                Int64 payloadMin = _parms.NumUserPages - (2 * actualEnhMemSize);
+                Int64 payloadMax = _parms.NumUserPages;
                 Logger.Info($" Enhancements detected - Memory size from device - 0x{actualPayloadMemSize:X} needs to be within Min: 0x{payloadMin:X} and Max: 0x{payloadMax:X}");
 
 
@@ -205,7 +205,7 @@ namespace eMMC
                     return 1;
                 }
             }
-            else if (actualPayloadMemSize != (Int64)(_parms.NumUserPages))
+            else if (actualPayloadMemSize != _parms.NumUserPages)
             {
                 _err = $"Memory size from device - 0x{actualPayloadMemSize:X} - does not match expected size of 0x{_parms.NumUserPages:X}";
                 return 1;
@@ -219,15 +219,15 @@ namespace eMMC
             byte bootSizeRead = _emmcEcsd.EcsdData[(int)eMMC.EmmcCommon.EXT_CSD.EXT_CSD_BOOT_SIZE_MULT];
             // Boot size is BOOT_SIZE_MULT × 128 KiB, expressed in pages. For example, 32 × 131072
             // / 512 gives 8192. PageSize must be nonzero. Expected values of 0 skip the check.
-            Int64 calcedValue = (Int64)(bootSizeRead) * 128 * 1024 / _parms.PageSize;
-            if ((_parms.NumBoot1Pages != 0) && (calcedValue != _parms.NumBoot1Pages))
+            Int64 bootSizePages = (Int64)(bootSizeRead) * 128 * 1024 / _parms.PageSize;
+            if ((_parms.NumBoot1Pages != 0) && (bootSizePages != _parms.NumBoot1Pages))
             {
                 _err = $"BOOT_SIZE_MULT from device: {bootSizeRead}*128k does not match expected size of Boot1 {_parms.NumBoot1Pages}*{_parms.PageSize}.";
                 Console.WriteLine(_err);
                 return 1;
             }
 
-            if ((_parms.NumBoot2Pages != 0) && (calcedValue != _parms.NumBoot2Pages))
+            if ((_parms.NumBoot2Pages != 0) && (bootSizePages != _parms.NumBoot2Pages))
             {
                 _err = $"BOOT_SIZE_MULT from device: {bootSizeRead}*128k does not match expected size of Boot2 {_parms.NumBoot2Pages}*{_parms.PageSize}.";
                 Console.WriteLine(_err);
@@ -250,7 +250,7 @@ namespace eMMC
         {
             // The three MAX_ENH_SIZE_MULT bytes form one 24-bit value, MULT0 being the high byte.
             // An expected value of 0 disables the check.
-            Int32 enhMemSize = (Int32)(_emmcEcsd.EcsdData[(int)eMMC.EmmcCommon.SEC_e.MAX_ENH_SIZE_MULT2] +
+            Int32 enhMemSize = (_emmcEcsd.EcsdData[(int)eMMC.EmmcCommon.SEC_e.MAX_ENH_SIZE_MULT2] +
                 (_emmcEcsd.EcsdData[(int)eMMC.EmmcCommon.SEC_e.MAX_ENH_SIZE_MULT1] * 0x100) +
                 (_emmcEcsd.EcsdData[(int)eMMC.EmmcCommon.SEC_e.MAX_ENH_SIZE_MULT0] * 0x10000));
             if ((_parms.EnhUserDataAreaMaxSize != enhMemSize) && (_parms.EnhUserDataAreaMaxSize != 0))
