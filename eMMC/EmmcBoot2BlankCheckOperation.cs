@@ -74,7 +74,7 @@ namespace eMMC
 
         public void BeginWrite(IMultiSlice slice)
         {
-            SdApiResponse response = _api.BeginVerifyData((long)slice.NumberOfSlices, _parms.PageSize, SliceSize, slice.SliceOffset);
+            SdApiResponse response = _api.BeginVerifyData(slice.NumberOfSlices, _parms.PageSize, SliceSize, slice.SliceOffset);
             if (response.Fail)
             {
                 // Driver messages are reworded so a failure reads as a blank-check error rather

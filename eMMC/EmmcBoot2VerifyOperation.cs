@@ -44,7 +44,7 @@ namespace eMMC
         {
             // Passes the slice offset so the compare can report which page differs; a failure
             // resets CRC mode and the sequence flag before throwing.
-            SdApiResponse response = _api.BeginVerifyData((long)slice.NumberOfSlices, _parms.PageSize, SliceSize, slice.SliceOffset);
+            SdApiResponse response = _api.BeginVerifyData(slice.NumberOfSlices, _parms.PageSize, SliceSize, slice.SliceOffset);
             if (response.Fail)
             {
                 _api.SetCrcLoadValue(0, DutCrcMode.CRC_OFF);         // Turn CRC calulation for each page on the CMD line off.

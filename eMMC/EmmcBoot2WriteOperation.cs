@@ -46,7 +46,7 @@ namespace eMMC
             // The length passed is slice count times page size; a failure resets CRC mode and the
             // sequence flag before throwing, so the next BeginRange does not trip the "already
             // called" check.
-            SdApiResponse response = _api.BeginWriteData((long)slice.NumberOfSlices, _parms.PageSize);
+            SdApiResponse response = _api.BeginWriteData(slice.NumberOfSlices, _parms.PageSize);
 
             if (response.Fail)
             {
@@ -86,7 +86,7 @@ namespace eMMC
             //  2) Send CMD13 Qualified with RCA
 
             // Define CMD6 Argument value
-            uint CMD6_Arg = (uint)0x01_B3_02_00; // Access = 01 (Set Bits)  Index = 0xB3 (Partition Configuration)  Value = 0x02 (Boot 2)
+            uint CMD6_Arg = 0x01_B3_02_00; // Access = 01 (Set Bits)  Index = 0xB3 (Partition Configuration)  Value = 0x02 (Boot 2)
 
             _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, CMD6_Arg, SdResponseType.ShortBusy, false);           // Cmd6  - Start BOOT Operation
             if ((_api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.Short, false).ResponseData[0] & 0x80) == 0x80)           // Cmd13 - Send Device Status
@@ -128,7 +128,7 @@ namespace eMMC
             // Select eMMC User Area
             //  1) Send CMD6 Argument set to: 0x02B3_0200   //  Clear Boot 2 bits in Partition Configuration(179)
             //  2) Send CMD13 Qualified with RCA
-            uint CMD6_Arg = (uint)0x02_B3_02_00; // Access = 10 (Clear Bits)  Index = 0xB3  Value = 0x02
+            uint CMD6_Arg = 0x02_B3_02_00; // Access = 10 (Clear Bits)  Index = 0xB3  Value = 0x02
 
             _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, CMD6_Arg, SdResponseType.ShortBusy, false);           // Cmd6  - Stop BOOT Operation
 

@@ -134,7 +134,7 @@ namespace eMMC
             Console.WriteLine("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
             // Bit 7 of the lowest status byte is treated as a switch error, and the operation
             // stops before any data is sent.
-            if (((byte)response1.ResponseData[0] & 0b10000000) == 0b10000000)
+            if ((response1.ResponseData[0] & 0b10000000) == 0b10000000)
             {
                 Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
                 var msg = $"DUT{_parms.DutId}: CMD6 - Switch error - Select General User Partiton 1 - " +
@@ -144,7 +144,7 @@ namespace eMMC
             }
 
             // This will get us the actual start address in byte that we are looking for
-            uint start_address_bytes = (uint)(startSliceIndex * (long)region.SliceSizeBytes);
+            uint start_address_bytes = (uint)(startSliceIndex * region.SliceSizeBytes);
 
             //If the device is not SDHC set the start address in bytes
             if (_parms.SdHc)
@@ -162,7 +162,7 @@ namespace eMMC
                 Console.WriteLine("CMD25 Stat (31-0): {0:X} {1:X} {2:X} {3:X}", response2.ResponseData[3], response2.ResponseData[2], response2.ResponseData[1], response2.ResponseData[0]);
 
                 // bit 31 out of range
-                if (((byte)response2.ResponseData[3] & 0b10000000) == 0b10000000)
+                if ((response2.ResponseData[3] & 0b10000000) == 0b10000000)
                 {
                     throw new ViperException(ErrorCodes.ProgammingOperationFailed, string.Format("Page: {0} - ADDRESS_OUT_OF_RANGE", start_address_bytes));
                 }
@@ -196,7 +196,7 @@ namespace eMMC
             Console.WriteLine("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
             // The partition is left after the transfer has stopped, so a failure here does not
             // undo data already written.
-            if (((byte)response1.ResponseData[0] & 0b10000000) == 0b10000000)
+            if ((response1.ResponseData[0] & 0b10000000) == 0b10000000)
             {
                 Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
                 var msg = $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 1 - " +
@@ -345,7 +345,7 @@ namespace eMMC
             Console.WriteLine("   DUT{0} - CMD6  Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response.ResponseData[3], response.ResponseData[2], response.ResponseData[1], response.ResponseData[0]);
             SdResponse response1 = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
             Console.WriteLine("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
-            if (((byte)response1.ResponseData[0] & 0b10000000) == 0b10000000)
+            if ((response1.ResponseData[0] & 0b10000000) == 0b10000000)
             {
                 Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
                 var msg = $"DUT{_parms.DutId}: CMD6 - Switch error - Select General User Partiton 1 - " +
@@ -355,7 +355,7 @@ namespace eMMC
             }
 
             // This will get us the actual start address in byte that we are looking for
-            uint start_address_bytes = (uint)(startSliceIndex * (long)region.SliceSizeBytes);
+            uint start_address_bytes = (uint)(startSliceIndex * region.SliceSizeBytes);
 
             //If the device is not SDHC set the start address in bytes
             if (_parms.SdHc)
@@ -396,7 +396,7 @@ namespace eMMC
             Console.WriteLine("   DUT{0} - CMD6  Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response.ResponseData[3], response.ResponseData[2], response.ResponseData[1], response.ResponseData[0]);
             SdResponse response1 = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
             Console.WriteLine("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
-            if (((byte)response1.ResponseData[0] & 0b10000000) == 0b10000000)
+            if ((response1.ResponseData[0] & 0b10000000) == 0b10000000)
             {
                 Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
                 var msg = $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 1 - " +
@@ -525,7 +525,7 @@ namespace eMMC
             Console.WriteLine("   DUT{0} - CMD6  Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response.ResponseData[3], response.ResponseData[2], response.ResponseData[1], response.ResponseData[0]);
             SdResponse response1 = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
             Console.WriteLine("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
-            if (((byte)response1.ResponseData[0] & 0b10000000) == 0b10000000)
+            if ((response1.ResponseData[0] & 0b10000000) == 0b10000000)
             {
                 Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
                 var msg = $"DUT{_parms.DutId}: CMD6 - Switch error - Select General User Partiton 1 - " +
@@ -539,7 +539,7 @@ namespace eMMC
             _currentRegion = region;
 
             // This will get us the actual start address in byte that we are looking for
-            uint start_address_bytes = (uint)(startSliceIndex * (long)region.SliceSizeBytes);
+            uint start_address_bytes = (uint)(startSliceIndex * region.SliceSizeBytes);
 
             //If the device is not SDHC set the start address in bytes
             if (_parms.SdHc)
@@ -573,7 +573,7 @@ namespace eMMC
             Console.WriteLine("   DUT{0} - CMD6  Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response.ResponseData[3], response.ResponseData[2], response.ResponseData[1], response.ResponseData[0]);
             SdResponse response1 = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
             Console.WriteLine("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
-            if (((byte)response1.ResponseData[0] & 0b10000000) == 0b10000000)
+            if ((response1.ResponseData[0] & 0b10000000) == 0b10000000)
             {
                 Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
                 var msg = $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 1 - " +
