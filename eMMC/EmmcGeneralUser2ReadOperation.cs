@@ -119,19 +119,19 @@ namespace eMMC
             // The region is stored only after the status check passes, so a failed switch leaves
             // the previous region in place.
             _currentRegion = region;
-            uint aData;
+            uint startAddress;
             // This is a byte address. For example, start index 3 with 512-byte slices gives 1536.
             // The uint cast keeps only the low 32 bits in the default unchecked context.
-            aData = (uint)(startSliceIndex * region.SliceSizeBytes);
+            startAddress = (uint)(startSliceIndex * region.SliceSizeBytes);
 
             // On SdHc parts the address is the block index itself. For example, index 3 is sent as
             // 3.
             if (_parms.SdHc)
             {
-                aData = (uint) (startSliceIndex);
+                startAddress = (uint) (startSliceIndex);
             }
             // No response is requested, so an out-of-range start address is not detected here.
-            _api.SendCommand(EmmcCommand.ReadMultiBlock, aData, SdPhy.SdResponseType.None, false);
+            _api.SendCommand(EmmcCommand.ReadMultiBlock, startAddress, SdPhy.SdResponseType.None, false);
         }
 
         /// <summary>

@@ -110,19 +110,19 @@ namespace eMMC
             }
             
 
-            uint aData;
+            uint startAddress;
             // This is a byte address, for example index 5 × 512 = 2560, truncated to 32 bits by
             // the uint cast.
-            aData = (uint)(startSliceIndex * region.SliceSizeBytes);
+            startAddress = (uint)(startSliceIndex * region.SliceSizeBytes);
 
             // On SdHc parts the block index, for example 5, is sent instead.
             if (_parms.SdHc)
             {
-                aData = (uint)(startSliceIndex);
+                startAddress = (uint)(startSliceIndex);
             }
             if (!_parms.Simulate)
             {
-                _api.SendCommand(EmmcCommand.ReadMultiBlock, aData, SdPhy.SdResponseType.None, false);
+                _api.SendCommand(EmmcCommand.ReadMultiBlock, startAddress, SdPhy.SdResponseType.None, false);
             }
         }
 

@@ -123,23 +123,23 @@ namespace eMMC
                 throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, message2);
             }
 
-            uint aData;
+            uint startAddress;
             // This is a byte address, for example index 2 × 512 = 1024, truncated to 32 bits by
             // the cast.
-            aData = (uint)(startSliceIndex * region.SliceSizeBytes);
+            startAddress = (uint)(startSliceIndex * region.SliceSizeBytes);
 
             //Task #1701 - tolerate writes larget than 4K
             if(_parms.SdHc)
             {
                 // On SdHc parts the block index is used as the address, for example 2.
-                aData = (uint)(startSliceIndex);
+                startAddress = (uint)(startSliceIndex);
             }
 
             if (!_parms.Simulate)
             {
                 // No response is requested, so an invalid start address surfaces only later, when
                 // the verify data is collected.
-                _api.SendCommand(EmmcCommand.ReadMultiBlock, aData, SdPhy.SdResponseType.None, false);
+                _api.SendCommand(EmmcCommand.ReadMultiBlock, startAddress, SdPhy.SdResponseType.None, false);
             }
 
         }

@@ -109,22 +109,22 @@ namespace eMMC
                 throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, message);
             }
 
-            uint aData;
+            uint startAddress;
 
             // This is a byte address, for example index 4 × 512 bytes = 2048. The cast to uint
             // drops anything above 32 bits.
-            aData = (uint)(startSliceIndex * region.SliceSizeBytes);
+            startAddress = (uint)(startSliceIndex * region.SliceSizeBytes);
 
             //Task #1701 - tolerate writes larget than 4K 
             if(_parms.SdHc)
             {
                 // On SdHc parts the block index is sent directly instead, for example 4.
-                aData = (uint)(startSliceIndex);
+                startAddress = (uint)(startSliceIndex);
             }
 
             if (!_parms.Simulate)
             {
-                SdResponse response2 = _api.SendCommand(SdCommand.WriteMultBlock, aData, SdPhy.SdResponseType.R1, false);
+                SdResponse response2 = _api.SendCommand(SdCommand.WriteMultBlock, startAddress, SdPhy.SdResponseType.R1, false);
                 Console.WriteLine("CMD25 Stat (31-0): {0:X} {1:X} {2:X} {3:X}", response2.ResponseData[3], response2.ResponseData[2], response2.ResponseData[1], response2.ResponseData[0]);
 
 
@@ -133,7 +133,7 @@ namespace eMMC
                 if ((response2.ResponseData[3] & 0x80) == 0x80)
                 {
                     throw new ViperExceptions.ViperException(ErrorCodes.DriverFileBeginFailure,
-                         $"Page: {aData} - ADDRESS_OUT_OF_RANGE");
+                         $"Page: {startAddress} - ADDRESS_OUT_OF_RANGE");
                 }
             }
 
