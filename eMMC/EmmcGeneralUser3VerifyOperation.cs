@@ -112,13 +112,13 @@ namespace eMMC
             SdPhy.SdResponse response = _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, arg, SdPhy.SdResponseType.R1B, false);
             Console.WriteLine($"   DUT{_parms.DutId} - CMD6  Stat (31-0): {response.ResponseData[3]:X} {response.ResponseData[2]:X} {response.ResponseData[1]:X} {response.ResponseData[0]:X} ");
             
-             SdPhy.SdResponse response1 = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1, false);
-            Console.WriteLine($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {response1.ResponseData[3]:X} {response1.ResponseData[2]:X} {response1.ResponseData[1]:X} {response1.ResponseData[0]:X} ");
+             SdPhy.SdResponse statusResponse = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1, false);
+            Console.WriteLine($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {statusResponse.ResponseData[3]:X} {statusResponse.ResponseData[2]:X} {statusResponse.ResponseData[1]:X} {statusResponse.ResponseData[0]:X} ");
             // Only bit 7 of the low status byte aborts the operation. Everything else is only
             // printed.
-            if ((response1.ResponseData[0] & 0x80) == 0x80)
+            if ((statusResponse.ResponseData[0] & 0x80) == 0x80)
             {
-                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
+                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
                 string message2 = $"DUT{_parms.DutId}: CMD6 - Switch error - Select General User Partiton 3 - This partition might not be setup ";
                 throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, message2);
             }
@@ -165,13 +165,13 @@ namespace eMMC
             SdPhy.SdResponse response = _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, arg, SdPhy.SdResponseType.R1B, false);
             Console.WriteLine($"   DUT{_parms.DutId} - CMD6  Stat (31-0): {response.ResponseData[3]:X} {response.ResponseData[2]:X} {response.ResponseData[1]:X} {response.ResponseData[0]:X} ");
 
-             SdPhy.SdResponse response1 = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1, false);
-            Console.WriteLine($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {response1.ResponseData[3]:X} {response1.ResponseData[2]:X} {response1.ResponseData[1]:X} {response1.ResponseData[0]:X} ");
+             SdPhy.SdResponse statusResponse = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1, false);
+            Console.WriteLine($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {statusResponse.ResponseData[3]:X} {statusResponse.ResponseData[2]:X} {statusResponse.ResponseData[1]:X} {statusResponse.ResponseData[0]:X} ");
             // The failure raised here is a switch error, not a verify mismatch, even though it
             // comes at the end of a verify range.
-            if ((response1.ResponseData[0] & 0x80) == 0x80)
+            if ((statusResponse.ResponseData[0] & 0x80) == 0x80)
             {
-                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
+                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
                 string message2 = $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 3 - This partition might not be setup ";
                 throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, message2);
             }

@@ -99,12 +99,12 @@ namespace eMMC
             SdPhy.SdResponse response = _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, arg, SdPhy.SdResponseType.R1B, false);
             Console.WriteLine($"   DUT{_parms.DutId} - CMD6  Stat (31-0): {response.ResponseData[3]:X} {response.ResponseData[2]:X} {response.ResponseData[1]:X} {response.ResponseData[0]:X} ");
             
-            SdPhy.SdResponse response1 = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1, false);
-            Console.WriteLine($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {response1.ResponseData[3]:X} {response1.ResponseData[2]:X} {response1.ResponseData[1]:X} {response1.ResponseData[0]:X} ");
+            SdPhy.SdResponse statusResponse = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1, false);
+            Console.WriteLine($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {statusResponse.ResponseData[3]:X} {statusResponse.ResponseData[2]:X} {statusResponse.ResponseData[1]:X} {statusResponse.ResponseData[0]:X} ");
             // Only bit 7 of the low status byte aborts the operation.
-            if ((response1.ResponseData[0] & 0x80) == 0x80)
+            if ((statusResponse.ResponseData[0] & 0x80) == 0x80)
             {
-                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
+                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
                 string message = $"DUT{_parms.DutId}: CMD6 - Switch error - Select General User Partiton 3 - This partition might not be setup ";
                 throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, message);
             }
@@ -124,13 +124,13 @@ namespace eMMC
 
             if (!_parms.Simulate)
             {
-                SdResponse response2 = _api.SendCommand(SdCommand.WriteMultBlock, startAddress, SdPhy.SdResponseType.R1, false);
-                Console.WriteLine("CMD25 Stat (31-0): {0:X} {1:X} {2:X} {3:X}", response2.ResponseData[3], response2.ResponseData[2], response2.ResponseData[1], response2.ResponseData[0]);
+                SdResponse writeResponse = _api.SendCommand(SdCommand.WriteMultBlock, startAddress, SdPhy.SdResponseType.R1, false);
+                Console.WriteLine("CMD25 Stat (31-0): {0:X} {1:X} {2:X} {3:X}", writeResponse.ResponseData[3], writeResponse.ResponseData[2], writeResponse.ResponseData[1], writeResponse.ResponseData[0]);
 
 
                 // Unlike the status check above, this tests bit 7 of the high response byte, and
                 // reports it as an out-of-range address.
-                if ((response2.ResponseData[3] & 0x80) == 0x80)
+                if ((writeResponse.ResponseData[3] & 0x80) == 0x80)
                 {
                     throw new ViperExceptions.ViperException(ErrorCodes.DriverFileBeginFailure,
                          $"Page: {startAddress} - ADDRESS_OUT_OF_RANGE");
@@ -163,15 +163,15 @@ namespace eMMC
             Console.WriteLine($"   DUT{_parms.DutId} - CMD6  Stat (31-0): {response.ResponseData[3]:X} {response.ResponseData[2]:X} {response.ResponseData[1]:X} {response.ResponseData[0]:X} ");
 
 
-             SdPhy.SdResponse response1 = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1, false);
-            Console.WriteLine($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {response1.ResponseData[3]:X} {response1.ResponseData[2]:X} {response1.ResponseData[1]:X} {response1.ResponseData[0]:X} ");
+             SdPhy.SdResponse statusResponse = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1, false);
+            Console.WriteLine($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {statusResponse.ResponseData[3]:X} {statusResponse.ResponseData[2]:X} {statusResponse.ResponseData[1]:X} {statusResponse.ResponseData[0]:X} ");
 
             
             // A failure here is raised after data has already been written, so the range's
             // contents stand even though the operation reports an error.
-            if ((response1.ResponseData[0] & 0x80) == 0x80)
+            if ((statusResponse.ResponseData[0] & 0x80) == 0x80)
             {
-                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
+                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
                 string message = $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 3 - This partition might not be setup ";
                 throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, message);
             }

@@ -130,13 +130,13 @@ namespace eMMC
             Console.WriteLine("   DUT{0} - CMD6  Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response.ResponseData[3], response.ResponseData[2], response.ResponseData[1], response.ResponseData[0]);
             // The switch result is checked with a separate status request, because the switch
             // reply itself is only logged.
-            SdResponse response1 = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
-            Console.WriteLine("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
+            SdResponse statusResponse = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
+            Console.WriteLine("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
             // Bit 7 of the lowest status byte is treated as a switch error, and the operation
             // stops before any data is sent.
-            if ((response1.ResponseData[0] & 0b10000000) == 0b10000000)
+            if ((statusResponse.ResponseData[0] & 0b10000000) == 0b10000000)
             {
-                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
+                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
                 var msg = $"DUT{_parms.DutId}: CMD6 - Switch error - Select General User Partiton 1 - " +
                           $"This partition might not be setup ";
 
@@ -157,12 +157,12 @@ namespace eMMC
             // place.
             if (!_parms.Simulate)
             {
-                SdResponse response2 = _api.SendCommand(Sd.SdCommand.WriteMultBlock, start_address_bytes, SdResponseType.R1);
+                SdResponse writeResponse = _api.SendCommand(Sd.SdCommand.WriteMultBlock, start_address_bytes, SdResponseType.R1);
 
-                Console.WriteLine("CMD25 Stat (31-0): {0:X} {1:X} {2:X} {3:X}", response2.ResponseData[3], response2.ResponseData[2], response2.ResponseData[1], response2.ResponseData[0]);
+                Console.WriteLine("CMD25 Stat (31-0): {0:X} {1:X} {2:X} {3:X}", writeResponse.ResponseData[3], writeResponse.ResponseData[2], writeResponse.ResponseData[1], writeResponse.ResponseData[0]);
 
                 // bit 31 out of range
-                if ((response2.ResponseData[3] & 0b10000000) == 0b10000000)
+                if ((writeResponse.ResponseData[3] & 0b10000000) == 0b10000000)
                 {
                     throw new ViperException(ErrorCodes.ProgammingOperationFailed, string.Format("Page: {0} - ADDRESS_OUT_OF_RANGE", start_address_bytes));
                 }
@@ -192,13 +192,13 @@ namespace eMMC
             uint cmdArg = 0b00000010101100110000010000000000; //CMD6 - Defines Partition to access --> No Access
             SdResponse response = _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArg, SdResponseType.R1b);
             Console.WriteLine("   DUT{0} - CMD6  Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response.ResponseData[3], response.ResponseData[2], response.ResponseData[1], response.ResponseData[0]);
-            SdResponse response1 = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
-            Console.WriteLine("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
+            SdResponse statusResponse = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
+            Console.WriteLine("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
             // The partition is left after the transfer has stopped, so a failure here does not
             // undo data already written.
-            if ((response1.ResponseData[0] & 0b10000000) == 0b10000000)
+            if ((statusResponse.ResponseData[0] & 0b10000000) == 0b10000000)
             {
-                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
+                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
                 var msg = $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 1 - " +
                           $"This partition might not be setup ";
 
@@ -343,11 +343,11 @@ namespace eMMC
             uint cmdArg = 0b00000001101100110000010000000000; //CMD6 - Defines Partition to access --> General User 1
             SdResponse response = _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArg, SdResponseType.R1b);
             Console.WriteLine("   DUT{0} - CMD6  Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response.ResponseData[3], response.ResponseData[2], response.ResponseData[1], response.ResponseData[0]);
-            SdResponse response1 = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
-            Console.WriteLine("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
-            if ((response1.ResponseData[0] & 0b10000000) == 0b10000000)
+            SdResponse statusResponse = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
+            Console.WriteLine("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
+            if ((statusResponse.ResponseData[0] & 0b10000000) == 0b10000000)
             {
-                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
+                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
                 var msg = $"DUT{_parms.DutId}: CMD6 - Switch error - Select General User Partiton 1 - " +
                           $"This partition might not be setup ";
 
@@ -394,11 +394,11 @@ namespace eMMC
             uint cmdArg = 0b00000010101100110000010000000000; //CMD6 - Defines Partition to access --> No Access
             SdResponse response = _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArg, SdResponseType.R1b);
             Console.WriteLine("   DUT{0} - CMD6  Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response.ResponseData[3], response.ResponseData[2], response.ResponseData[1], response.ResponseData[0]);
-            SdResponse response1 = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
-            Console.WriteLine("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
-            if ((response1.ResponseData[0] & 0b10000000) == 0b10000000)
+            SdResponse statusResponse = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
+            Console.WriteLine("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
+            if ((statusResponse.ResponseData[0] & 0b10000000) == 0b10000000)
             {
-                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
+                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
                 var msg = $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 1 - " +
                           $"This partition might not be setup ";
 
@@ -523,11 +523,11 @@ namespace eMMC
             uint cmdArg = 0b00000001101100110000010000000000; //CMD6 - Defines Partition to access --> General User 1
             SdResponse response = _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArg, SdResponseType.R1b);
             Console.WriteLine("   DUT{0} - CMD6  Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response.ResponseData[3], response.ResponseData[2], response.ResponseData[1], response.ResponseData[0]);
-            SdResponse response1 = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
-            Console.WriteLine("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
-            if ((response1.ResponseData[0] & 0b10000000) == 0b10000000)
+            SdResponse statusResponse = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
+            Console.WriteLine("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
+            if ((statusResponse.ResponseData[0] & 0b10000000) == 0b10000000)
             {
-                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
+                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
                 var msg = $"DUT{_parms.DutId}: CMD6 - Switch error - Select General User Partiton 1 - " +
                           $"This partition might not be setup ";
 
@@ -571,11 +571,11 @@ namespace eMMC
             uint cmdArg = 0b00000010101100110000010000000000; //CMD6 - Defines Partition to access --> No Access
             SdResponse response = _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArg, SdResponseType.R1b);
             Console.WriteLine("   DUT{0} - CMD6  Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response.ResponseData[3], response.ResponseData[2], response.ResponseData[1], response.ResponseData[0]);
-            SdResponse response1 = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
-            Console.WriteLine("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
-            if ((response1.ResponseData[0] & 0b10000000) == 0b10000000)
+            SdResponse statusResponse = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
+            Console.WriteLine("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
+            if ((statusResponse.ResponseData[0] & 0b10000000) == 0b10000000)
             {
-                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
+                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
                 var msg = $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 1 - " +
                           $"This partition might not be setup ";
 
