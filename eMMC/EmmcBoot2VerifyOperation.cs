@@ -127,26 +127,26 @@ namespace eMMC
             // - - - - - - - - - - - - - - - - - - - - - - 
             // Turn CRC calulation for each page on the CMD line off.
 
-            long responseData = _api.GetCrcResultRegisterValue();
+            long apiCrc = _api.GetCrcResultRegisterValue();
             _api.SetCrcLoadValue(0, DutCrcMode.CRC_OFF);
 
             // Empty array means no expected value and only logs; a null array would throw.
             if (rangeCrc.Length > 0)
             {
                 // Cast through uint so a negative int CRC matches the unsigned register value.
-                long cExpectedValue = (uint)rangeCrc[0];
-                if (cExpectedValue != responseData)
+                long expectedCrc = (uint)rangeCrc[0];
+                if (expectedCrc != apiCrc)
                 {
-                    throw new ViperException(AlgoFoundation.ErrorCodes.VERIFY_FAIL, string.Format("CRC32 ERROR: Expected CRC32 value = 0x{0:X8}, CRC32 value from chip: 0x{1:X8}", cExpectedValue, responseData));
+                    throw new ViperException(AlgoFoundation.ErrorCodes.VERIFY_FAIL, string.Format("CRC32 ERROR: Expected CRC32 value = 0x{0:X8}, CRC32 value from chip: 0x{1:X8}", expectedCrc, apiCrc));
                 }
                 else
                 {
-                    Logger.Info("DUT{0} - Boot2-Verify EndRange: CRC32 check passed: Expected CRC32 value = 0x{1:X8}, CRC32 value from chip: 0x{2:X8}", _parms.DutId, rangeCrc[0], responseData);
+                    Logger.Info("DUT{0} - Boot2-Verify EndRange: CRC32 check passed: Expected CRC32 value = 0x{1:X8}, CRC32 value from chip: 0x{2:X8}", _parms.DutId, rangeCrc[0], apiCrc);
                 }
             }
             else
             {
-                Logger.Info("DUT{0} - Boot2-Verify EndRange: No Expected CRC32 value, CRC32 value from chip: 0x{1:X8}", _parms.DutId, responseData);
+                Logger.Info("DUT{0} - Boot2-Verify EndRange: No Expected CRC32 value, CRC32 value from chip: 0x{1:X8}", _parms.DutId, apiCrc);
             }
         }
 

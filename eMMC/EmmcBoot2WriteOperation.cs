@@ -139,10 +139,10 @@ namespace eMMC
             // - - - - - - - - - - - - - - 
             // Turn CRC calulation for each page on the CMD line off.
             // Compare expected vs read CRC
-            long responseData;
+            long apiCrc;
             // The CRC register is read before CRC mode is turned off, so the value covers the data
             // sent in this range.
-            responseData = _api.GetCrcResultRegisterValue();
+            apiCrc = _api.GetCrcResultRegisterValue();
             _api.SetCrcLoadValue(0, DutCrcMode.CRC_OFF);
 
             // An empty array skips the comparison and only logs; a null array would throw here.
@@ -150,20 +150,20 @@ namespace eMMC
             {
                 // The int is cast through uint so a CRC with the top bit set compares as positive,
                 // e.g. -1 becomes 0xFFFFFFFF.
-                long cExpectedValue = (uint)rangeCrc[0];
-                if (cExpectedValue != responseData)
+                long expectedCrc = (uint)rangeCrc[0];
+                if (expectedCrc != apiCrc)
                 {
-                    throw new ViperException(AlgoFoundation.ErrorCodes.ERASE_FAIL, string.Format("CRC32 ERROR: Expected CRC32 value = 0x{0:X8}, CRC32 value from chip: 0x{1:X8}", cExpectedValue, responseData));
+                    throw new ViperException(AlgoFoundation.ErrorCodes.ERASE_FAIL, string.Format("CRC32 ERROR: Expected CRC32 value = 0x{0:X8}, CRC32 value from chip: 0x{1:X8}", expectedCrc, apiCrc));
                 }
                 else
                 {
-                    Logger.Info("DUT{0} - Write Boot2 EndRange - CRC32 check passed: Expected CRC32 value = 0x{1:X8}, CRC32 value from chip: 0x{2:X8}", _parms.DutId, rangeCrc[0], responseData);
+                    Logger.Info("DUT{0} - Write Boot2 EndRange - CRC32 check passed: Expected CRC32 value = 0x{1:X8}, CRC32 value from chip: 0x{2:X8}", _parms.DutId, rangeCrc[0], apiCrc);
                 }
 
             }
             else
             {
-                Logger.Info("DUT{0} - EndRange: Write Boot2 to Chip No Expected CRC32 value, CRC32 value from chip: 0x{1:X8}", _parms.DutId, responseData);
+                Logger.Info("DUT{0} - EndRange: Write Boot2 to Chip No Expected CRC32 value, CRC32 value from chip: 0x{1:X8}", _parms.DutId, apiCrc);
             }
         }
 
