@@ -105,8 +105,7 @@ namespace eMMC
             if ((statusResponse.ResponseData[0] & 0x80) == 0x80)
             {
                 Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
-                string message = $"DUT{_parms.DutId}: CMD6 - Switch error - Select General User Partiton 2 - This partition might not be setup ";
-                throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, message);
+                throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, $"DUT{_parms.DutId}: CMD6 - Switch error - Select General User Partiton 2 - This partition might not be setup ");
             }
             
 
@@ -153,8 +152,7 @@ namespace eMMC
             if ((statusResponse.ResponseData[0] & 0x80) == 0x80)
             {
                 Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
-                string message = $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 2 - This partition might not be setup ";
-                throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, message);
+                throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 2 - This partition might not be setup ");
             }
         }
 

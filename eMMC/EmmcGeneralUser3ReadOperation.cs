@@ -121,8 +121,7 @@ namespace eMMC
             if ((respStat.ResponseData[0] & 0x80) == 0x80)
             {
                 Logger.Info($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {respStat.ResponseData[3]:X} {respStat.ResponseData[2]:X} {respStat.ResponseData[1]:X} {respStat.ResponseData[0]:X} ");
-                string msg0 = string.Format("DUT{0}: CMD6 - Switch error - Select General User Partiton 3 - This partition might not be setup ", _parms.DutId);
-                throw new ViperException(ErrorCodes.SwitchError, msg0);
+                throw new ViperException(ErrorCodes.SwitchError, string.Format("DUT{0}: CMD6 - Switch error - Select General User Partiton 3 - This partition might not be setup ", _parms.DutId));
             }
 
             // Stored only after the switch succeeds, so a failed switch leaves the previous region
@@ -167,8 +166,7 @@ namespace eMMC
             if ((respStat.ResponseData[0] & 0x80) == 0x80)
             {
                 Logger.Info($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {respStat.ResponseData[3]:X} {respStat.ResponseData[2]:X} {respStat.ResponseData[1]:X} {respStat.ResponseData[0]:X} ");
-                string msg0 = string.Format("DUT{0}: CMD6 - Switch error - Un-Select General User Partiton 3 - This partition might not be setup ", _parms.DutId);
-                throw new ViperException(ErrorCodes.SwitchError, msg0);
+                throw new ViperException(ErrorCodes.SwitchError, string.Format("DUT{0}: CMD6 - Switch error - Un-Select General User Partiton 3 - This partition might not be setup ", _parms.DutId));
             }
         }
 

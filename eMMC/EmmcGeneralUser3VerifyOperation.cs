@@ -119,8 +119,7 @@ namespace eMMC
             if ((statusResponse.ResponseData[0] & 0x80) == 0x80)
             {
                 Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
-                string message2 = $"DUT{_parms.DutId}: CMD6 - Switch error - Select General User Partiton 3 - This partition might not be setup ";
-                throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, message2);
+                throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, $"DUT{_parms.DutId}: CMD6 - Switch error - Select General User Partiton 3 - This partition might not be setup ");
             }
 
             uint startAddress;
@@ -172,8 +171,7 @@ namespace eMMC
             if ((statusResponse.ResponseData[0] & 0x80) == 0x80)
             {
                 Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
-                string message2 = $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 3 - This partition might not be setup ";
-                throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, message2);
+                throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 3 - This partition might not be setup ");
             }
         }
 

@@ -123,8 +123,7 @@ namespace eMMC
             if ((respStat.ResponseData[0] & 0x80) == 0x80)
             {
                 Logger.Info($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {respStat.ResponseData[3]:X} {respStat.ResponseData[2]:X} {respStat.ResponseData[1]:X} {respStat.ResponseData[0]:X} ");
-                string msg0 = string.Format("DUT{0}: CMD6 - Switch error - Select General User Partiton 4 - This partition might not be setup ", _parms.DutId);
-                throw new ViperException(ErrorCodes.SwitchError, msg0);
+                throw new ViperException(ErrorCodes.SwitchError, string.Format("DUT{0}: CMD6 - Switch error - Select General User Partiton 4 - This partition might not be setup ", _parms.DutId));
             }
 
             // Byte address, for example slice 10 × 512 = 5120. It is truncated to 32 bits by the
@@ -177,8 +176,7 @@ namespace eMMC
             if ((respStat.ResponseData[0] & 0x80) == 0x80)
             {
                 Logger.Info($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {respStat.ResponseData[3]:X} {respStat.ResponseData[2]:X} {respStat.ResponseData[1]:X} {respStat.ResponseData[0]:X} ");
-                string msg0 = string.Format("DUT{0}: CMD6 - Switch error - Un-Select General User Partiton 4 - This partition might not be setup ", _parms.DutId);
-                throw new ViperException(ErrorCodes.SwitchError, msg0);
+                throw new ViperException(ErrorCodes.SwitchError, string.Format("DUT{0}: CMD6 - Switch error - Un-Select General User Partiton 4 - This partition might not be setup ", _parms.DutId));
             }
         }
 
