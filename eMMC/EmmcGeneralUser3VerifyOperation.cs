@@ -77,22 +77,22 @@ namespace eMMC
         {
             // The expected data position is given by the slice offset, and the page size is passed
             // as both the block size and the slice size.
-            SdPhy.SdApiResponse r = _api.BeginVerifyData(slice.NumberOfSlices, _parms.PageSize, SliceSize, slice.SliceOffset);
-            if (r.Fail)
+            SdPhy.SdApiResponse response = _api.BeginVerifyData(slice.NumberOfSlices, _parms.PageSize, SliceSize, slice.SliceOffset);
+            if (response.Fail)
             {
                 throw new ViperExceptions.ViperException(ErrorCodes.DriverFileVerifySliceFileFailure,
-                    $"Page: {slice.SliceOffset} - General User 3 - {r.ResponseString}");
+                    $"Page: {slice.SliceOffset} - General User 3 - {response.ResponseString}");
             }
         }
 
         public void EndWrite(IMultiSlice slice)
         {
             // The second argument is a fixed 0 for every chunk.
-            SdPhy.SdApiResponse r = _api.EndVerifyData(_parms.BusyTimeoutMs, 0);
-            if (r.Fail)
+            SdPhy.SdApiResponse response = _api.EndVerifyData(_parms.BusyTimeoutMs, 0);
+            if (response.Fail)
             {
                 throw new ViperExceptions.ViperException(ErrorCodes.DriverFileVerifySliceFileFailure,
-                    $"Page: {slice.SliceOffset} - General User 3 - {r.ResponseString}");
+                    $"Page: {slice.SliceOffset} - General User 3 - {response.ResponseString}");
             }
         }
 

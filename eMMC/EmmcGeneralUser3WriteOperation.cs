@@ -64,11 +64,11 @@ namespace eMMC
         {
             // Each chunk is written in page-sized blocks. The count comes from the slice and the
             // size from the parameters.
-            SdApiResponse r = _api.BeginWriteData(slice.NumberOfSlices, _parms.PageSize);
-            if (r.Fail)
+            SdApiResponse response = _api.BeginWriteData(slice.NumberOfSlices, _parms.PageSize);
+            if (response.Fail)
             {
                 throw new ViperExceptions.ViperException(ErrorCodes.DriverFileBeginFailure,
-                    $"Page: {slice.SliceOffset} - General User 3 - {r.ResponseString}");
+                    $"Page: {slice.SliceOffset} - General User 3 - {response.ResponseString}");
             }
         }
 
@@ -76,11 +76,11 @@ namespace eMMC
         {
             // Any failure raises the same error code that BeginWrite uses, so the message text is
             // what tells the two apart.
-            SdApiResponse r = _api.EndWriteData(_parms.BusyTimeoutMs);
-            if (r.Fail)
+            SdApiResponse response = _api.EndWriteData(_parms.BusyTimeoutMs);
+            if (response.Fail)
             {
                 throw new ViperExceptions.ViperException(ErrorCodes.DriverFileBeginFailure,
-                    $"Page: {slice.SliceOffset} - General User 3 - {r.ResponseString}");
+                    $"Page: {slice.SliceOffset} - General User 3 - {response.ResponseString}");
             }
         }
 
