@@ -33,11 +33,11 @@ namespace eMMC
             // The 512-byte pattern buffer is filled once with the configured blank state;
             // RepeatData hands out this same array.
             buffer = new byte[512];
-            int count = 0;
+            int i = 0;
             foreach (byte value in buffer)
             {
-                buffer[count] = _parms.BlankState;
-                count++;
+                buffer[i] = _parms.BlankState;
+                i++;
             }
             initialized = false;
         }
