@@ -46,7 +46,7 @@ namespace eMMC
             // The length passed is slice count times page size; a failure resets CRC mode and the
             // sequence flag before throwing, so the next BeginRange does not trip the "already
             // called" check.
-            SdApiResponse response = _api.BeginWriteData((long)slice.NumberOfSlices, _parms.PageSize);
+            SdApiResponse response = _api.BeginWriteData(slice.NumberOfSlices, _parms.PageSize);
 
             if (response.Fail)
             {
@@ -86,7 +86,7 @@ namespace eMMC
             //  2) Send CMD13 Qualified with RCA
 
             // Define CMD6 Argument value
-            uint CMD6_Arg = (uint)0x01_B3_02_00; // Access = 01 (Set Bits)  Index = 0xB3 (Partition Configuration)  Value = 0x02 (Boot 2)
+            uint CMD6_Arg = 0x01_B3_02_00; // Access = 01 (Set Bits)  Index = 0xB3 (Partition Configuration)  Value = 0x02 (Boot 2)
 
             _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, CMD6_Arg, SdResponseType.ShortBusy, false);           // Cmd6  - Start BOOT Operation
             if ((_api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.Short, false).ResponseData[0] & 0x80) == 0x80)           // Cmd13 - Send Device Status
@@ -128,7 +128,7 @@ namespace eMMC
             // Select eMMC User Area
             //  1) Send CMD6 Argument set to: 0x02B3_0200   //  Clear Boot 2 bits in Partition Configuration(179)
             //  2) Send CMD13 Qualified with RCA
-            uint CMD6_Arg = (uint)0x02_B3_02_00; // Access = 10 (Clear Bits)  Index = 0xB3  Value = 0x02
+            uint CMD6_Arg = 0x02_B3_02_00; // Access = 10 (Clear Bits)  Index = 0xB3  Value = 0x02
 
             _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, CMD6_Arg, SdResponseType.ShortBusy, false);           // Cmd6  - Stop BOOT Operation
 
@@ -139,10 +139,10 @@ namespace eMMC
             // - - - - - - - - - - - - - - 
             // Turn CRC calulation for each page on the CMD line off.
             // Compare expected vs read CRC
-            long responseData;
+            long apiCrc;
             // The CRC register is read before CRC mode is turned off, so the value covers the data
             // sent in this range.
-            responseData = _api.GetCrcResultRegisterValue();
+            apiCrc = _api.GetCrcResultRegisterValue();
             _api.SetCrcLoadValue(0, DutCrcMode.CRC_OFF);
 
             // An empty array skips the comparison and only logs; a null array would throw here.
@@ -150,20 +150,20 @@ namespace eMMC
             {
                 // The int is cast through uint so a CRC with the top bit set compares as positive,
                 // e.g. -1 becomes 0xFFFFFFFF.
-                long cExpectedValue = (uint)rangeCrc[0];
-                if (cExpectedValue != responseData)
+                long expectedCrc = (uint)rangeCrc[0];
+                if (expectedCrc != apiCrc)
                 {
-                    throw new ViperException(AlgoFoundation.ErrorCodes.ERASE_FAIL, string.Format("CRC32 ERROR: Expected CRC32 value = 0x{0:X8}, CRC32 value from chip: 0x{1:X8}", cExpectedValue, responseData));
+                    throw new ViperException(AlgoFoundation.ErrorCodes.ERASE_FAIL, string.Format("CRC32 ERROR: Expected CRC32 value = 0x{0:X8}, CRC32 value from chip: 0x{1:X8}", expectedCrc, apiCrc));
                 }
                 else
                 {
-                    Logger.Info("DUT{0} - Write Boot2 EndRange - CRC32 check passed: Expected CRC32 value = 0x{1:X8}, CRC32 value from chip: 0x{2:X8}", _parms.DutId, rangeCrc[0], responseData);
+                    Logger.Info("DUT{0} - Write Boot2 EndRange - CRC32 check passed: Expected CRC32 value = 0x{1:X8}, CRC32 value from chip: 0x{2:X8}", _parms.DutId, rangeCrc[0], apiCrc);
                 }
 
             }
             else
             {
-                Logger.Info("DUT{0} - EndRange: Write Boot2 to Chip No Expected CRC32 value, CRC32 value from chip: 0x{1:X8}", _parms.DutId, responseData);
+                Logger.Info("DUT{0} - EndRange: Write Boot2 to Chip No Expected CRC32 value, CRC32 value from chip: 0x{1:X8}", _parms.DutId, apiCrc);
             }
         }
 

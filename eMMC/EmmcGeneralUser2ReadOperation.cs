@@ -105,33 +105,32 @@ namespace eMMC
             
              // The switch response is only printed. This status query is the only check on whether
              // the switch took effect.
-             SdPhy.SdResponse response1 = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca,SdPhy.SdResponseType.R1, false);
-            Console.WriteLine($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {response1.ResponseData[3]:X} {response1.ResponseData[2]:X} {response1.ResponseData[1]:X} {response1.ResponseData[0]:X} ");
+             SdPhy.SdResponse statusResponse = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca,SdPhy.SdResponseType.R1, false);
+            Console.WriteLine($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {statusResponse.ResponseData[3]:X} {statusResponse.ResponseData[2]:X} {statusResponse.ResponseData[1]:X} {statusResponse.ResponseData[0]:X} ");
             // Bit 7 of the low status byte is the only condition that aborts. Every other status
             // bit is logged and then ignored.
-            if ((response1.ResponseData[0] & 0x80) == 0x80)
+            if ((statusResponse.ResponseData[0] & 0x80) == 0x80)
             {
-                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
-                string message2 = $"DUT{_parms.DutId}: CMD6 - Switch error - Select General User Partiton 2 - This partition might not be setup ";
-                throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, message2);
+                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
+                throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, $"DUT{_parms.DutId}: CMD6 - Switch error - Select General User Partiton 2 - This partition might not be setup ");
             }
 
             // The region is stored only after the status check passes, so a failed switch leaves
             // the previous region in place.
             _currentRegion = region;
-            uint aData;
+            uint startAddress;
             // This is a byte address. For example, start index 3 with 512-byte slices gives 1536.
             // The uint cast keeps only the low 32 bits in the default unchecked context.
-            aData = (uint)(startSliceIndex * region.SliceSizeBytes);
+            startAddress = (uint)(startSliceIndex * region.SliceSizeBytes);
 
             // On SdHc parts the address is the block index itself. For example, index 3 is sent as
             // 3.
             if (_parms.SdHc)
             {
-                aData = (uint) (startSliceIndex);
+                startAddress = (uint) (startSliceIndex);
             }
             // No response is requested, so an out-of-range start address is not detected here.
-            _api.SendCommand(EmmcCommand.ReadMultiBlock, aData, SdPhy.SdResponseType.None, false);
+            _api.SendCommand(EmmcCommand.ReadMultiBlock, startAddress, SdPhy.SdResponseType.None, false);
         }
 
         /// <summary>
@@ -155,13 +154,12 @@ namespace eMMC
             SdPhy.SdResponse response = _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, arg, SdPhy.SdResponseType.R1B, false);
             Console.WriteLine($"   DUT{_parms.DutId} - CMD6  Stat (31-0): {response.ResponseData[3]:X} {response.ResponseData[2]:X} {response.ResponseData[1]:X} {response.ResponseData[0]:X} ");
 
-            SdPhy.SdResponse response1 = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1, false);
-            Console.WriteLine($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {response1.ResponseData[3]:X} {response1.ResponseData[2]:X} {response1.ResponseData[1]:X} {response1.ResponseData[0]:X} ");
-            if ((response1.ResponseData[0] & 0x80) == 0x80)
+            SdPhy.SdResponse statusResponse = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1, false);
+            Console.WriteLine($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {statusResponse.ResponseData[3]:X} {statusResponse.ResponseData[2]:X} {statusResponse.ResponseData[1]:X} {statusResponse.ResponseData[0]:X} ");
+            if ((statusResponse.ResponseData[0] & 0x80) == 0x80)
             {
-                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
-                string message2 = $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 2 - This partition might not be setup ";
-                throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, message2);
+                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
+                throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 2 - This partition might not be setup ");
             }
         }
 

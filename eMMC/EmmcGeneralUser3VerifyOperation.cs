@@ -77,22 +77,22 @@ namespace eMMC
         {
             // The expected data position is given by the slice offset, and the page size is passed
             // as both the block size and the slice size.
-            SdPhy.SdApiResponse r = _api.BeginVerifyData(slice.NumberOfSlices, _parms.PageSize, SliceSize, slice.SliceOffset);
-            if (r.Fail)
+            SdPhy.SdApiResponse response = _api.BeginVerifyData(slice.NumberOfSlices, _parms.PageSize, SliceSize, slice.SliceOffset);
+            if (response.Fail)
             {
                 throw new ViperExceptions.ViperException(ErrorCodes.DriverFileVerifySliceFileFailure,
-                    $"Page: {slice.SliceOffset} - General User 3 - {r.ResponseString}");
+                    $"Page: {slice.SliceOffset} - General User 3 - {response.ResponseString}");
             }
         }
 
         public void EndWrite(IMultiSlice slice)
         {
             // The second argument is a fixed 0 for every chunk.
-            SdPhy.SdApiResponse r = _api.EndVerifyData(_parms.BusyTimeoutMs, 0);
-            if (r.Fail)
+            SdPhy.SdApiResponse response = _api.EndVerifyData(_parms.BusyTimeoutMs, 0);
+            if (response.Fail)
             {
                 throw new ViperExceptions.ViperException(ErrorCodes.DriverFileVerifySliceFileFailure,
-                    $"Page: {slice.SliceOffset} - General User 3 - {r.ResponseString}");
+                    $"Page: {slice.SliceOffset} - General User 3 - {response.ResponseString}");
             }
         }
 
@@ -112,34 +112,33 @@ namespace eMMC
             SdPhy.SdResponse response = _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, arg, SdPhy.SdResponseType.R1B, false);
             Console.WriteLine($"   DUT{_parms.DutId} - CMD6  Stat (31-0): {response.ResponseData[3]:X} {response.ResponseData[2]:X} {response.ResponseData[1]:X} {response.ResponseData[0]:X} ");
             
-             SdPhy.SdResponse response1 = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1, false);
-            Console.WriteLine($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {response1.ResponseData[3]:X} {response1.ResponseData[2]:X} {response1.ResponseData[1]:X} {response1.ResponseData[0]:X} ");
+             SdPhy.SdResponse statusResponse = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1, false);
+            Console.WriteLine($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {statusResponse.ResponseData[3]:X} {statusResponse.ResponseData[2]:X} {statusResponse.ResponseData[1]:X} {statusResponse.ResponseData[0]:X} ");
             // Only bit 7 of the low status byte aborts the operation. Everything else is only
             // printed.
-            if ((response1.ResponseData[0] & 0x80) == 0x80)
+            if ((statusResponse.ResponseData[0] & 0x80) == 0x80)
             {
-                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
-                string message2 = $"DUT{_parms.DutId}: CMD6 - Switch error - Select General User Partiton 3 - This partition might not be setup ";
-                throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, message2);
+                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
+                throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, $"DUT{_parms.DutId}: CMD6 - Switch error - Select General User Partiton 3 - This partition might not be setup ");
             }
 
-            uint aData;
+            uint startAddress;
             // This is a byte address, for example index 2 × 512 = 1024, truncated to 32 bits by
             // the cast.
-            aData = (uint)(startSliceIndex * region.SliceSizeBytes);
+            startAddress = (uint)(startSliceIndex * region.SliceSizeBytes);
 
             //Task #1701 - tolerate writes larget than 4K
             if(_parms.SdHc)
             {
                 // On SdHc parts the block index is used as the address, for example 2.
-                aData = (uint)(startSliceIndex);
+                startAddress = (uint)(startSliceIndex);
             }
 
             if (!_parms.Simulate)
             {
                 // No response is requested, so an invalid start address surfaces only later, when
                 // the verify data is collected.
-                _api.SendCommand(EmmcCommand.ReadMultiBlock, aData, SdPhy.SdResponseType.None, false);
+                _api.SendCommand(EmmcCommand.ReadMultiBlock, startAddress, SdPhy.SdResponseType.None, false);
             }
 
         }
@@ -165,15 +164,14 @@ namespace eMMC
             SdPhy.SdResponse response = _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, arg, SdPhy.SdResponseType.R1B, false);
             Console.WriteLine($"   DUT{_parms.DutId} - CMD6  Stat (31-0): {response.ResponseData[3]:X} {response.ResponseData[2]:X} {response.ResponseData[1]:X} {response.ResponseData[0]:X} ");
 
-             SdPhy.SdResponse response1 = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1, false);
-            Console.WriteLine($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {response1.ResponseData[3]:X} {response1.ResponseData[2]:X} {response1.ResponseData[1]:X} {response1.ResponseData[0]:X} ");
+             SdPhy.SdResponse statusResponse = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdPhy.SdResponseType.R1, false);
+            Console.WriteLine($"   DUT{_parms.DutId} - CMD13 Stat (31-0): {statusResponse.ResponseData[3]:X} {statusResponse.ResponseData[2]:X} {statusResponse.ResponseData[1]:X} {statusResponse.ResponseData[0]:X} ");
             // The failure raised here is a switch error, not a verify mismatch, even though it
             // comes at the end of a verify range.
-            if ((response1.ResponseData[0] & 0x80) == 0x80)
+            if ((statusResponse.ResponseData[0] & 0x80) == 0x80)
             {
-                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, response1.ResponseData[3], response1.ResponseData[2], response1.ResponseData[1], response1.ResponseData[0]);
-                string message2 = $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 3 - This partition might not be setup ";
-                throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, message2);
+                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, statusResponse.ResponseData[3], statusResponse.ResponseData[2], statusResponse.ResponseData[1], statusResponse.ResponseData[0]);
+                throw new ViperExceptions.ViperException(ErrorCodes.UnknownError, $"DUT{_parms.DutId}: CMD6 - Switch error - Un-Select General User Partiton 3 - This partition might not be setup ");
             }
         }
 
