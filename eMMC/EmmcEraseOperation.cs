@@ -55,10 +55,10 @@ namespace eMMC
                 // then divided by PageSize. Example: 4095, 2^9 and 4<<7 give 4096*512*512 bytes,
                 // which is 2097152 pages of 512.
                 long c_size = GetCsdValue(startBit: 62, length: 12);  //CSD[73:62][11:0] specifies the memory size.
-                long c_size_mult = 1 << (int)GetCsdValue(startBit: 80, length: 4);  //CSD[83:80] 'READ_BL_LEN'
-                long block_len = (4 << (int)GetCsdValue(startBit: 47, length: 3));  //CSD[49:47] 'C_SIZE_MULT'
+                long block_len = 1 << (int)GetCsdValue(startBit: 80, length: 4);  //CSD[83:80] 'READ_BL_LEN'
+                long mult = (4 << (int)GetCsdValue(startBit: 47, length: 3));  //CSD[49:47] 'C_SIZE_MULT'
                 // Mem card user data size = BLOCKNR * BLOCK_LEN = (C_SIZE+1) * MULT * BLOCK_LEN 
-                _usableUserPages = (uint)(((c_size + 1) * block_len * c_size_mult) / parms.PageSize);
+                _usableUserPages = (uint)(((c_size + 1) * mult * block_len) / parms.PageSize);
             }
             else
             {
