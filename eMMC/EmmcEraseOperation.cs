@@ -135,7 +135,7 @@ namespace eMMC
             {
                 if (erase_end > (_usableUserPages - 1))
                 {
-                    erase_end = (uint)(_usableUserPages - 1);
+                    erase_end = _usableUserPages - 1;
                 }
 
                 uint erase_startTmp = erase_start;
@@ -179,7 +179,7 @@ namespace eMMC
             {
                 if (erase_end > (_usableUserPages - 1))
                 {
-                    erase_end = (uint)(_usableUserPages - 1);
+                    erase_end = _usableUserPages - 1;
                 }
                 Console.WriteLine($"   ERASE 2GByte start at 0x{erase_start:X} - 0x{erase_end:X} ");
 
@@ -218,7 +218,7 @@ namespace eMMC
             {
                 if (erase_end > (_usableUserPages - 1))
                 {
-                    erase_end = (uint)(_usableUserPages - 1);
+                    erase_end = _usableUserPages - 1;
                 }
                 Console.Write(".");
                 _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, EraseAddress(erase_start, false));
@@ -292,7 +292,7 @@ namespace eMMC
             {
                 if (erase_end > (_usableUserPages - 1))
                 {
-                    erase_end = (uint)(_usableUserPages - 1);
+                    erase_end = _usableUserPages - 1;
                 }
                 Console.Write(".");
                 _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, EraseAddress(erase_start, false));
