@@ -152,8 +152,7 @@ namespace eMMC
                 Console.WriteLine("Trim: Start:0x{0:X} - End: 0x{1:X} - SIZE:0x{2:X}", erase_startTmp, eraseEndTmp, _usableUserPages);
                 _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, erase_startTmp);
                 _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, eraseEndTmp);
-                uint argument = 1;
-                _api.SendCommand(EmmcCommand.Cmd38Erase, argument, SdPhy.SdResponseType.R1b, true);
+                _api.SendCommand(EmmcCommand.Cmd38Erase, 1, SdPhy.SdResponseType.R1b, true);
 
                 // WaitForCardNotBusy returning true is treated as a timeout, and the erase stops
                 // at the first window that times out.
@@ -263,8 +262,7 @@ namespace eMMC
 
             // Bit 31 is zero here, so only the trim bit goes out. The CMD35, CMD36 and CMD38
             // responses are printed for diagnosis, not checked.
-            uint argument = (0 << 31) + (1 << 0);  //ERASE and TRIM
-            resp = _api.SendCommand(EmmcCommand.Cmd38Erase, argument, SdPhy.SdResponseType.R1b, true);
+            resp = _api.SendCommand(EmmcCommand.Cmd38Erase, (0 << 31) + (1 << 0), SdPhy.SdResponseType.R1b, true);  //ERASE and TRIM
             Console.WriteLine($"   CMD38  Stat (31-0): {resp.ResponseData[3]:X} {resp.ResponseData[2]:X} {resp.ResponseData[1]:X} {resp.ResponseData[0]:X}");
 
             if (_api.WaitForCardNotBusy(parms.EraseTimeoutMs))
@@ -272,8 +270,7 @@ namespace eMMC
                 throw new ViperException(ErrorCodes.ReadTimedOut, $"DUT{parms.DutId}: Trim & Sanitize Step1 Time out error.");
             }
 
-            uint argument1 = 0x03A5FF00;
-            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, argument1, SdPhy.SdResponseType.R1b, true);
+            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, 0x03A5FF00, SdPhy.SdResponseType.R1b, true);
             if (_api.WaitForCardNotBusy(parms.EraseTimeoutMs))
             {
                 throw new ViperException(ErrorCodes.ReadTimedOut, $"DUT{parms.DutId}: Trim & Sanitize Step2 Time out error.");
@@ -297,15 +294,13 @@ namespace eMMC
                 Console.Write(".");
                 _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, EraseAddress(erase_start, false));
                 _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, EraseAddress(erase_end, true));
-                uint argument = (0 << 31);  //ERASE only
-                _api.SendCommand(EmmcCommand.Cmd38Erase, argument, SdPhy.SdResponseType.R1b, true);
+                _api.SendCommand(EmmcCommand.Cmd38Erase, (0 << 31), SdPhy.SdResponseType.R1b, true);  //ERASE only
                 if (_api.WaitForCardNotBusy(parms.EraseTimeoutMs))
                 {
                     throw new ViperException(ErrorCodes.ReadTimedOut, $"DUT{parms.DutId}: Erase & Sanitize Step2 Time out error.");
                 }
 
-                uint argument1 = 0x03A5FF00;
-                _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, argument1, SdPhy.SdResponseType.R1b, true);
+                _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, 0x03A5FF00, SdPhy.SdResponseType.R1b, true);
                 if (_api.WaitForCardNotBusy(parms.EraseTimeoutMs))
                 {
                     throw new ViperException(ErrorCodes.ReadTimedOut, $"DUT{parms.DutId}: Erase & Sanitize Step2 Time out error.");
@@ -333,8 +328,7 @@ namespace eMMC
             resp = _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, EraseAddress(erase_end, true));
             Console.WriteLine($"   CMD36  Stat (31-0): {resp.ResponseData[3]:X} {resp.ResponseData[2]:X} {resp.ResponseData[1]:X} {resp.ResponseData[0]:X}");
 
-            uint argument = (0 << 31) + (1 << 1) + (1 << 0);  //ERASE and DISCARD
-            resp = _api.SendCommand(EmmcCommand.Cmd38Erase, argument, SdPhy.SdResponseType.R1b, true);
+            resp = _api.SendCommand(EmmcCommand.Cmd38Erase, (0 << 31) + (1 << 1) + (1 << 0), SdPhy.SdResponseType.R1b, true);  //ERASE and DISCARD
             Console.WriteLine($"   CMD38  Stat (31-0): {resp.ResponseData[3]:X} {resp.ResponseData[2]:X} {resp.ResponseData[1]:X} {resp.ResponseData[0]:X}");
 
             if (_api.WaitForCardNotBusy(parms.EraseTimeoutMs))
@@ -342,8 +336,7 @@ namespace eMMC
                 throw new ViperException(ErrorCodes.ReadTimedOut, $"DUT{parms.DutId}: Discard & Sanitize Step1 Time out error.");
             }
 
-            uint argument1 = 0x03A5FF00;
-            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, argument1, SdPhy.SdResponseType.R1b, true);
+            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, 0x03A5FF00, SdPhy.SdResponseType.R1b, true);
             if (_api.WaitForCardNotBusy(parms.EraseTimeoutMs))
             {
                 throw new ViperException(ErrorCodes.ReadTimedOut, $"DUT{parms.DutId}: Discard & Sanitize Step2 Time out error.");
