@@ -138,20 +138,20 @@ namespace eMMC
                     erase_end = _usableUserPages - 1;
                 }
 
-                uint erase_startTmp = erase_start;
-                uint eraseEndTmp = erase_end;
+                uint startAddress = erase_start;
+                uint endAddress = erase_end;
                 // Cmd35 needs to use bytes when talking to non-sdhc cards
                 if (!parms.SdHc)
                 {
-                    erase_startTmp = (uint)(erase_start * parms.PageSize);
+                    startAddress = (uint)(erase_start * parms.PageSize);
                     // The end address is the last byte of the last page, not the first byte.
                     // Example: pages 0..1 at 512 give bytes 0..1023.
-                    eraseEndTmp = (uint)((erase_end + 1) * parms.PageSize) - 1;
+                    endAddress = (uint)((erase_end + 1) * parms.PageSize) - 1;
                 }
 
-                Console.WriteLine("Trim: Start:0x{0:X} - End: 0x{1:X} - SIZE:0x{2:X}", erase_startTmp, eraseEndTmp, _usableUserPages);
-                _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, erase_startTmp);
-                _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, eraseEndTmp);
+                Console.WriteLine("Trim: Start:0x{0:X} - End: 0x{1:X} - SIZE:0x{2:X}", startAddress, endAddress, _usableUserPages);
+                _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, startAddress);
+                _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, endAddress);
                 _api.SendCommand(EmmcCommand.Cmd38Erase, 1, SdPhy.SdResponseType.R1b, true);
 
                 // WaitForCardNotBusy returning true is treated as a timeout, and the erase stops
