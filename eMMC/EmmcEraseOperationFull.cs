@@ -155,8 +155,7 @@ namespace eMMC
 
                         if (doSanitize)
                         {
-                            uint _argument = 0x03A5FF00;
-                            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, _argument, SdResponseType.R1b, true);
+                            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, 0x03A5FF00, SdResponseType.R1b, true);
                             if (_api.WaitForCardNotBusy(parms.EraseTimeoutMs))
                             {
                                 throw new ViperException(ErrorCodes.ReadTimedOut, $"DUT{parms.DutId}: Sanitize - Time out error.");
@@ -222,8 +221,7 @@ namespace eMMC
         /// </summary>
         private void SetHighErasegroupDef()
         {
-            uint argument = 0x01AF0100; //Set ERASE_GROUP_DEF bit to 1  - Ref: eMMC4.51 Table 199
-            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, argument, SdResponseType.R1b);
+            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, 0x01AF0100, SdResponseType.R1b); //Set ERASE_GROUP_DEF bit to 1  - Ref: eMMC4.51 Table 199
             if (_api.WaitForCardNotBusy(parms.BusyTimeoutMs))
             {
                 throw new ViperException(ErrorCodes.DeviceBusyTimedOut, $"DUT{parms.DutId}: CMD6 - Set High-density earse group definition - Time out error.");
@@ -292,8 +290,7 @@ namespace eMMC
                 if ((cmd13.ResponseData[0] & (1 << 7)) == (1 << 7))
                 {
                     Logger.Info($"   DUT{parms.DutId} - CMD13 Stat (31-0): {cmd13.ResponseData[3]:X} {cmd13.ResponseData[2]:X} {cmd13.ResponseData[1]:X} {cmd13.ResponseData[0]:X} ");
-                    string msg = $"DUT{parms.DutId}: CMD6 - Switch error - Selection Partiton:'{partNumber}' - This partition might not be setup ";
-                    throw new ViperException(ErrorCodes.DeviceFailed, msg);
+                    throw new ViperException(ErrorCodes.DeviceFailed, $"DUT{parms.DutId}: CMD6 - Switch error - Selection Partiton:'{partNumber}' - This partition might not be setup ");
                 }
             }
 
@@ -334,8 +331,7 @@ namespace eMMC
                 if ((cmd13.ResponseData[0] & (1 << 7)) == (1 << 7))
                 {
                     Logger.Info($"   DUT{parms.DutId} - CMD13 Stat (31-0): {cmd13.ResponseData[3]:X} {cmd13.ResponseData[2]:X} {cmd13.ResponseData[1]:X} {cmd13.ResponseData[0]:X} ");
-                    string msg = $"DUT{parms.DutId}: CMD6 - Switch error - Un-Select Partiton:'{partNumber}' - This partition might not be setup ";
-                    throw new ViperException(ErrorCodes.DeviceFailed, msg);
+                    throw new ViperException(ErrorCodes.DeviceFailed, $"DUT{parms.DutId}: CMD6 - Switch error - Un-Select Partiton:'{partNumber}' - This partition might not be setup ");
                 }
             }
         }
