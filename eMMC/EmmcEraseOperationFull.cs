@@ -61,24 +61,24 @@ namespace eMMC
             // Codes outside 1..8 fall through silently and still print that the erase is done.
             switch (method)
             {
-                case 1:  //ERASE
+                case (uint)EmmcEraseMethod.Erase:  //ERASE
                     DoErase(ERASE, eraseSize);
                     break;
-                case 2:  //TRIM
+                case (uint)EmmcEraseMethod.Trim:  //TRIM
                     DoErase(TRIM, eraseSize);
                     break;
-                case 3: //DISCARD
+                case (uint)EmmcEraseMethod.Discard: //DISCARD
                     DoErase(DISCARD, eraseSize);
                     break;
-                case 4: //Secure Erase
+                case (uint)EmmcEraseMethod.SecureErase: //Secure Erase
                     DoErase(SECURE, eraseSize);
                     break;
-                case 5:
+                case (uint)EmmcEraseMethod.SecureTrim:
                     SecureTrim();
                     break;
-                case 6: { DoErase(ERASE, eraseSize, true); } break;
-                case 7: { DoErase(TRIM, eraseSize, true); } break;
-                case 8: { DoErase(DISCARD, eraseSize, true); } break;
+                case (uint)EmmcEraseMethod.EraseSanitize: { DoErase(ERASE, eraseSize, true); } break;
+                case (uint)EmmcEraseMethod.TrimSanitize: { DoErase(TRIM, eraseSize, true); } break;
+                case (uint)EmmcEraseMethod.DiscardSanitize: { DoErase(DISCARD, eraseSize, true); } break;
             }
             Console.WriteLine("E R A S E   D O N E");
         }
