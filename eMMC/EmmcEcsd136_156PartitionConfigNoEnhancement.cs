@@ -233,7 +233,7 @@ namespace eMMC
             bool err = false;
  
             // Parameters eCSD[145:143]
-            long numOfGenPurpose1bytes = (long)(GenPurposePartition1Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize);
+            long numOfGenPurpose1bytes = GenPurposePartition1Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
             if (numOfGenPurpose1bytes != 0)
             {
                 if (numOfGenPurpose1bytes > _parms.NumUserPages)
@@ -248,7 +248,7 @@ namespace eMMC
                 // partition, not against the whole device.
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser1 != 0)     // had data added to the General Purpose Partiton 1
                 {
-                    long pageSize = (long)(GenPurposePartition1Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize);
+                    long pageSize = GenPurposePartition1Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
                     if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser1 > pageSize)
                     {
                         errors.Add(new DriverValidationError((int)EcsdField.eCSD143_GenPartSize1,
@@ -281,7 +281,7 @@ namespace eMMC
             }
 
             // Parameters eCSD[148:146]
-            long numOfGenPurpose2bytes = (long)(GenPurposePartition2Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize);
+            long numOfGenPurpose2bytes = GenPurposePartition2Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
             if (numOfGenPurpose2bytes != 0)
             {
                 if (numOfGenPurpose2bytes > _parms.NumUserPages)
@@ -294,7 +294,7 @@ namespace eMMC
 
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser2 != 0)     // had data added to the General Purpose Partiton 2
                 {
-                    long pageSize = (long)(GenPurposePartition2Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize);
+                    long pageSize = GenPurposePartition2Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
                     if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser2 > pageSize)
                     {
                         errors.Add(new DriverValidationError((int)EcsdField.eCSD146_GenPartSize2,
@@ -324,7 +324,7 @@ namespace eMMC
             }
 
             // Parameters eCSD[151:149]
-            long numOfGenPurpose3bytes = (long)(GenPurposePartition3Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize);
+            long numOfGenPurpose3bytes = GenPurposePartition3Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
             if (numOfGenPurpose3bytes != 0)
             {
                 if (numOfGenPurpose3bytes > _parms.NumUserPages)
@@ -337,7 +337,7 @@ namespace eMMC
 
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser3 != 0)     // had data added to the General Purpose Partiton 3
                 {
-                    long pageSize = (long)(GenPurposePartition3Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize);
+                    long pageSize = GenPurposePartition3Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
                     if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser3 > pageSize)
                     {
                         errors.Add(new DriverValidationError((int)EcsdField.eCSD149_GenPartSize3,
@@ -367,7 +367,7 @@ namespace eMMC
             }
 
             // Parameters eCSD[154:152]
-            long numOfGenPurpose4bytes = (long)(GenPurposePartition4Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize);
+            long numOfGenPurpose4bytes = GenPurposePartition4Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
             if (numOfGenPurpose4bytes != 0)
             {
                 if (numOfGenPurpose4bytes > _parms.NumUserPages)
@@ -380,7 +380,7 @@ namespace eMMC
 
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser4 != 0)     // had data added to the General Purpose Partiton 4
                 {
-                    long pageSize = (long)(GenPurposePartition4Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize);
+                    long pageSize = GenPurposePartition4Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
                     if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser4 > pageSize)
                     {
                         errors.Add(new DriverValidationError((int)EcsdField.eCSD152_GenPartSize4,
@@ -504,8 +504,8 @@ namespace eMMC
             // as bits 31 to 0. Mask 0x80 tests bit 7, the switch error bit of the R1 status.
             if ((resp.ResponseData[0] & 0x80) == 0x80)
             {
-                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, (byte)(resp.ResponseData[3]), (byte)(resp.ResponseData[2])
-                    , (byte)(resp.ResponseData[1]), (byte)(resp.ResponseData[0]));
+                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, resp.ResponseData[3], resp.ResponseData[2]
+                    , resp.ResponseData[1], resp.ResponseData[0]);
 
                 throw new ViperExceptions.ViperException(ErrorCodes.DriverException, string.Format("DUT{0}: CMD6 - Switch error - Setting High-density earse group definition bit ", _parms.DutId));
             }
@@ -601,8 +601,8 @@ namespace eMMC
                     SdResponse resp = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
                     if ((resp.ResponseData[0] & 0x80) == 0x80)
                     {
-                        Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, (byte)(resp.ResponseData[3]), (byte)(resp.ResponseData[2])
-                            , (byte)(resp.ResponseData[1]), (byte)(resp.ResponseData[0]));
+                        Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, resp.ResponseData[3], resp.ResponseData[2]
+                            , resp.ResponseData[1], resp.ResponseData[0]);
 
                         throw new ViperExceptions.ViperException(ErrorCodes.DriverException, string.Format("DUT{0}: CMD6 - Switch error - Setting General Purpose Partition Size 1 - Addr:{1} - Cnt:{2} ", _parms.DutId, GenPurposePartition1Size, i));
                     }
@@ -632,8 +632,8 @@ namespace eMMC
                     SdResponse resp = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
                     if ((resp.ResponseData[0] & 0x80) == 0x80)
                     {
-                        Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, (byte)(resp.ResponseData[3]), (byte)(resp.ResponseData[2])
-                            , (byte)(resp.ResponseData[1]), (byte)(resp.ResponseData[0]));
+                        Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, resp.ResponseData[3], resp.ResponseData[2]
+                            , resp.ResponseData[1], resp.ResponseData[0]);
 
                         throw new ViperExceptions.ViperException(ErrorCodes.DriverException, string.Format("DUT{0}: CMD6 - Switch error - Setting General Purpose Partition Size 2 - Addr:{1} - Cnt:{2} ", _parms.DutId, GenPurposePartition2Size, i));
                     }
@@ -662,8 +662,8 @@ namespace eMMC
                     SdResponse resp = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
                     if ((resp.ResponseData[0] & 0x80) == 0x80)
                     {
-                        Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, (byte)(resp.ResponseData[3]), (byte)(resp.ResponseData[2])
-                            , (byte)(resp.ResponseData[1]), (byte)(resp.ResponseData[0]));
+                        Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, resp.ResponseData[3], resp.ResponseData[2]
+                            , resp.ResponseData[1], resp.ResponseData[0]);
 
                         throw new ViperExceptions.ViperException(ErrorCodes.DriverException, string.Format("DUT{0}: CMD6 - Switch error - Setting General Purpose Partition Size 3 - Addr:{1} - Cnt:{2} ", _parms.DutId, GenPurposePartition3Size, i));
                     }
@@ -691,8 +691,8 @@ namespace eMMC
                     SdResponse resp = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
                     if ((resp.ResponseData[0] & 0x80) == 0x80)
                     {
-                        Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, (byte)(resp.ResponseData[3]), (byte)(resp.ResponseData[2])
-                            , (byte)(resp.ResponseData[1]), (byte)(resp.ResponseData[0]));
+                        Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, resp.ResponseData[3], resp.ResponseData[2]
+                            , resp.ResponseData[1], resp.ResponseData[0]);
 
                         throw new ViperExceptions.ViperException(ErrorCodes.DriverException, string.Format("DUT{0}: CMD6 - Switch error - Setting General Purpose Partition Size 4 - Addr:{1} - Cnt:{2} ", _parms.DutId, GenPurposePartition4Size, i));
                     }
