@@ -117,12 +117,12 @@ namespace eMMC
                     {
                         // CMD6 argument: access mode 0x01 (set bits) in bits 25-24, index 0xA2 =
                         // 162 in bits 23-16, value 0x01 in bits 15-8.
-                        configReset = (uint)0x01A20100;
+                        configReset = 0x01A20100;
                     }
                     else
                     {
                         // Same layout with value 0x02 in bits 15-8.
-                        configReset = (uint)0x01A20200;
+                        configReset = 0x01A20200;
                     }
                     _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, configReset, SdResponseType.R1);
                     // The step fails with ReadTimedOut whenever WaitForCardNotBusy returns true.

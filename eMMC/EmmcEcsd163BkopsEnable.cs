@@ -103,7 +103,7 @@ namespace eMMC
                             "DUT{0}: CMD6: Config BKOPS_EN with value: {1}", _parms.DutId, (byte)BkopsEn));
                     // Only reached with the chip at 0 and BkopsEn on, so the value byte is fixed.
                     // Access 0x01 (set bits), index 0xA3 = 163, value 0x01.
-                    uint configBkops = (uint)0x01A30100;
+                    uint configBkops = 0x01A30100;
                     _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, configBkops, SdResponseType.R1);
                     // The step fails with ReadTimedOut whenever WaitForCardNotBusy returns true.
                     if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))

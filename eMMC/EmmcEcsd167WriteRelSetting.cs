@@ -198,7 +198,7 @@ namespace eMMC
                     // in bits 23-16, and the selection in bits 15-8. For example, a selection of
                     // 0x05 gives 0x03A70500. Write byte replaces the field instead of setting
                     // bits, so protected bits can also be cleared.
-                    uint argCmd6SwitchFunc = (uint)0x03A70000 + ((uint)selectionValue << 8);
+                    uint argCmd6SwitchFunc = 0x03A70000 + ((uint)selectionValue << 8);
                     _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, argCmd6SwitchFunc, SdResponseType.R1);
                     // The step fails with ReadTimedOut whenever WaitForCardNotBusy returns true.
                     if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
