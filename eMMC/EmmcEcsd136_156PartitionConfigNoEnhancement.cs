@@ -233,14 +233,14 @@ namespace eMMC
             bool err = false;
  
             // Parameters eCSD[145:143]
-            long numOfGenPurpose1bytes = GenPurposePartition1Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
-            if (numOfGenPurpose1bytes != 0)
+            long numOfGenPurpose1Pages = GenPurposePartition1Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+            if (numOfGenPurpose1Pages != 0)
             {
-                if (numOfGenPurpose1bytes > _parms.NumUserPages)
+                if (numOfGenPurpose1Pages > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError((int)EcsdField.eCSD143_GenPartSize1,
                         string.Format("eCSD[145:143]: The General Purpose User Partition 1 size does exceed the device limit - Size:{0} - Device Size:{1}"
-                                      , numOfGenPurpose1bytes, _parms.NumUserPages)));
+                                      , numOfGenPurpose1Pages, _parms.NumUserPages)));
                     err = true;
                 }
 
@@ -248,12 +248,12 @@ namespace eMMC
                 // partition, not against the whole device.
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser1 != 0)     // had data added to the General Purpose Partiton 1
                 {
-                    long pageSize = GenPurposePartition1Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
-                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser1 > pageSize)
+                    long partitionPages = GenPurposePartition1Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser1 > partitionPages)
                     {
                         errors.Add(new DriverValidationError((int)EcsdField.eCSD143_GenPartSize1,
                             string.Format("Data in General Purpose Partition 1 of 0x{0:X} pages exceeds the General Purpose Partition 1 size of 0x{1:X} pages",
-                                        _parms.BaseAlgoRef.ActualImageSizesGeneralUser1, pageSize)));
+                                        _parms.BaseAlgoRef.ActualImageSizesGeneralUser1, partitionPages)));
                         err = true;
                     }
                 }
@@ -281,25 +281,25 @@ namespace eMMC
             }
 
             // Parameters eCSD[148:146]
-            long numOfGenPurpose2bytes = GenPurposePartition2Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
-            if (numOfGenPurpose2bytes != 0)
+            long numOfGenPurpose2Pages = GenPurposePartition2Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+            if (numOfGenPurpose2Pages != 0)
             {
-                if (numOfGenPurpose2bytes > _parms.NumUserPages)
+                if (numOfGenPurpose2Pages > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError((int)EcsdField.eCSD146_GenPartSize2,
                         string.Format("eCSD[148:146]: The General Purpose User Partition 2 size does exceed the device limit - Size:{0} - Device Size:{1}"
-                                      , numOfGenPurpose2bytes, _parms.NumUserPages)));
+                                      , numOfGenPurpose2Pages, _parms.NumUserPages)));
                     err = true;
                 }
 
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser2 != 0)     // had data added to the General Purpose Partiton 2
                 {
-                    long pageSize = GenPurposePartition2Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
-                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser2 > pageSize)
+                    long partitionPages = GenPurposePartition2Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser2 > partitionPages)
                     {
                         errors.Add(new DriverValidationError((int)EcsdField.eCSD146_GenPartSize2,
                             string.Format("Data in General Purpose Partition 2 of 0x{0:X} pages exceeds the General Purpose Partition 2 size of 0x{1:X} pages",
-                                        _parms.BaseAlgoRef.ActualImageSizesGeneralUser2, pageSize)));
+                                        _parms.BaseAlgoRef.ActualImageSizesGeneralUser2, partitionPages)));
                         err = true;
                     }
                 }
@@ -324,25 +324,25 @@ namespace eMMC
             }
 
             // Parameters eCSD[151:149]
-            long numOfGenPurpose3bytes = GenPurposePartition3Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
-            if (numOfGenPurpose3bytes != 0)
+            long numOfGenPurpose3Pages = GenPurposePartition3Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+            if (numOfGenPurpose3Pages != 0)
             {
-                if (numOfGenPurpose3bytes > _parms.NumUserPages)
+                if (numOfGenPurpose3Pages > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError((int)EcsdField.eCSD149_GenPartSize3,
                         string.Format("eCSD[151:149]: The General Purpose User Partition 3 size does exceed the device limit - Size:{0} - Device Size:{1}"
-                                      , numOfGenPurpose3bytes, _parms.NumUserPages)));
+                                      , numOfGenPurpose3Pages, _parms.NumUserPages)));
                     err = true;
                 }
 
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser3 != 0)     // had data added to the General Purpose Partiton 3
                 {
-                    long pageSize = GenPurposePartition3Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
-                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser3 > pageSize)
+                    long partitionPages = GenPurposePartition3Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser3 > partitionPages)
                     {
                         errors.Add(new DriverValidationError((int)EcsdField.eCSD149_GenPartSize3,
                             string.Format("Data in General Purpose Partition 3 of 0x{0:X} pages exceeds the General Purpose Partition 3 size of 0x{1:X} pages",
-                                        _parms.BaseAlgoRef.ActualImageSizesGeneralUser3, pageSize)));
+                                        _parms.BaseAlgoRef.ActualImageSizesGeneralUser3, partitionPages)));
                         err = true;
                     }
                 }
@@ -367,25 +367,25 @@ namespace eMMC
             }
 
             // Parameters eCSD[154:152]
-            long numOfGenPurpose4bytes = GenPurposePartition4Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
-            if (numOfGenPurpose4bytes != 0)
+            long numOfGenPurpose4Pages = GenPurposePartition4Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+            if (numOfGenPurpose4Pages != 0)
             {
-                if (numOfGenPurpose4bytes > _parms.NumUserPages)
+                if (numOfGenPurpose4Pages > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError((int)EcsdField.eCSD152_GenPartSize4,
                         string.Format("eCSD[154:152]: The General Purpose User Partition 4 size does exceed the device limit - Size:{0} - Device Size:{1}"
-                                      , numOfGenPurpose4bytes, _parms.NumUserPages)));
+                                      , numOfGenPurpose4Pages, _parms.NumUserPages)));
                     err = true;
                 }
 
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser4 != 0)     // had data added to the General Purpose Partiton 4
                 {
-                    long pageSize = GenPurposePartition4Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
-                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser4 > pageSize)
+                    long partitionPages = GenPurposePartition4Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser4 > partitionPages)
                     {
                         errors.Add(new DriverValidationError((int)EcsdField.eCSD152_GenPartSize4,
                             string.Format("Data in General Purpose Partition 4 of 0x{0:X} pages exceeds the General Purpose Partition 4 size of 0x{1:X} pages",
-                                        _parms.BaseAlgoRef.ActualImageSizesGeneralUser4, pageSize)));
+                                        _parms.BaseAlgoRef.ActualImageSizesGeneralUser4, partitionPages)));
                         err = true;
                     }
                 }
@@ -412,7 +412,7 @@ namespace eMMC
             // The total of all four partitions must fit the user area. When it does, the remainder
             // is stored as the usable user size for other parts of the job. When it does not,
             // UsableUserPartitionSize keeps its earlier value.
-            long lGenPurposePartSize = numOfGenPurpose1bytes + numOfGenPurpose2bytes + numOfGenPurpose3bytes + numOfGenPurpose4bytes;
+            long lGenPurposePartSize = numOfGenPurpose1Pages + numOfGenPurpose2Pages + numOfGenPurpose3Pages + numOfGenPurpose4Pages;
             if (lGenPurposePartSize > _parms.NumUserPages)
             {
                 errors.Add(new DriverValidationError(513,
