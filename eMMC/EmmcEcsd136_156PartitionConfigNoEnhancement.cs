@@ -101,14 +101,14 @@ namespace eMMC
         public uint GenPurposePartition4Size { get; set; }
 
 
-        public EmmcEcsd136_156PartitionConfigNoEnhancement(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo EmmcEcsd, IRun PowerDown, IRun PowerUp, IRun InitCard)
+        public EmmcEcsd136_156PartitionConfigNoEnhancement(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd, IRun powerDown, IRun powerUp, IRun initCard)
         {
             _api = api;
             _parms = parms;
-            _emmcEcsd = EmmcEcsd;
-            _powerDown = PowerDown;
-            _powerUp = PowerUp;
-            _initCard = InitCard;
+            _emmcEcsd = emmcEcsd;
+            _powerDown = powerDown;
+            _powerUp = powerUp;
+            _initCard = initCard;
 
             // Zero means "no partition". SetupPartition skips a zero size, and Validate treats it
             // as unset.
