@@ -144,10 +144,10 @@ namespace eMMC
                         // Sizes differ from the job, but the device already reports setup as
                         // completed. Further writes would not take effect, so this is reported as
                         // an error instead of being attempted.
-                        if (ECsd155PartitionSettingCompletedMask == (_emmcEcsd.EcsdData[155] & ECsd155PartitionSettingCompletedMask))  // bit 0 = 0x01
+                        if (ECsd155PartitionSettingCompletedMask == (_emmcEcsd.EcsdData[(int)EcsdField.eCSD155_Partitions_Setting_Completed] & ECsd155PartitionSettingCompletedMask))  // bit 0 = 0x01
                         {
                             string errorMsg = string.Format("eCSD[155] Partition Setting Completed flag is already set - Expected: 0x{0:X} - from device: 0x{1:X} ",
-                                                            0, _emmcEcsd.EcsdData[155] & ECsd155PartitionSettingCompletedMask);
+                                                            0, _emmcEcsd.EcsdData[(int)EcsdField.eCSD155_Partitions_Setting_Completed] & ECsd155PartitionSettingCompletedMask);
                             throw new ViperExceptions.ViperException(ErrorCodes.CardBusyGen, errorMsg);
                         }
 
@@ -192,7 +192,7 @@ namespace eMMC
 
                         // Bit 0 of the master's eCSD[155] is mirrored into the job, so a finished
                         // master produces a job that also finalises.
-                        PartSettingCompleted = ((_emmcEcsd.EcsdData[155] & 0x01) == 0 ? SfValuePartCompleted.Default : SfValuePartCompleted.NotifyDevice0x1);
+                        PartSettingCompleted = ((_emmcEcsd.EcsdData[(int)EcsdField.eCSD155_Partitions_Setting_Completed] & ECsd155PartitionSettingCompletedMask) == 0 ? SfValuePartCompleted.Default : SfValuePartCompleted.NotifyDevice0x1);
                         // The non-short-circuit | is deliberate. All four Store methods must run
                         // so that every size field is overwritten from the master, even after an
                         // earlier one returns true.
@@ -746,7 +746,7 @@ namespace eMMC
                                                + (ecsdData[(int)EcsdField.eCSD153_GenPartSize4] << 8)
                                                + (ecsdData[(int)EcsdField.eCSD154_GenPartSize4] << 16);
             // Only bit 0 is compared. The other bits of eCSD[155] are logged in full but ignored.
-            byte ePartitionSettingsCompleted = (byte)(ecsdData[(int)EcsdField.eCSD155_Partitions_Setting_Completed] & 0x01); // bit 0 only
+            byte ePartitionSettingsCompleted = (byte)(ecsdData[(int)EcsdField.eCSD155_Partitions_Setting_Completed] & ECsd155PartitionSettingCompletedMask); // bit 0 only
 
             Logger.Info("DUT{0}  - From device  - GPP1-Size:0x{1:X} - GPP2-Size:0x{2:X} - GPP3-Size:0x{3:X} - GPP4-Size:0x{4:X}"
                             , _parms.DutId, genPurposePartition1Size, genPurposePartition2Size, genPurposePartition3Size, genPurposePartition4Size);
