@@ -17,7 +17,7 @@ namespace eMMC
     {
         private EmmcParameters parms;
         private ISdApi _api;
-        private EmmcEcsdAndCo _EmmcEcsd;
+        private EmmcEcsdAndCo _emmcEcsd;
         private uint _usableUserPages = 0;
 
         public bool Optional => true;
@@ -32,7 +32,7 @@ namespace eMMC
         {
             parms = parameters;
             _api = api;
-            _EmmcEcsd = emmcEcsd;
+            _emmcEcsd = emmcEcsd;
             EraseMethod = eraseMethod;
             this.Enabled = true;
         }
@@ -64,7 +64,7 @@ namespace eMMC
             {
                 // High-capacity cards take the sector count from the little-endian 32-bit value in
                 // ECSD bytes 212..215.
-                _usableUserPages = _EmmcEcsd.EcsdData[212] + (_EmmcEcsd.EcsdData[213] * 256u) + (_EmmcEcsd.EcsdData[214] * 65536u) + (_EmmcEcsd.EcsdData[215] * 16777216u);
+                _usableUserPages = _emmcEcsd.EcsdData[212] + (_emmcEcsd.EcsdData[213] * 256u) + (_emmcEcsd.EcsdData[214] * 65536u) + (_emmcEcsd.EcsdData[215] * 16777216u);
             }
             // These two checks keep every later "_usableUserPages - 1" in range. A zero size would
             // wrap the uint to its maximum and erase far past the device.
@@ -360,7 +360,7 @@ namespace eMMC
             long retVal = 0;
             for (long i = 0; i < length; i++)
             {
-                long csdByteValue = _EmmcEcsd.CsdData[(startBit + i) / 8];
+                long csdByteValue = _emmcEcsd.CsdData[(startBit + i) / 8];
                 csdByteValue = (csdByteValue >> ((int)(startBit + i) % 8)) & 1;
                 retVal += (int)(csdByteValue << (int)(i));
             }

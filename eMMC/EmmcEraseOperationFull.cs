@@ -18,7 +18,7 @@ namespace eMMC
         protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private EmmcParameters parms;
         private ISdApi _api;
-        private EmmcEcsdAndCo _EmmcEcsd;
+        private EmmcEcsdAndCo _emmcEcsd;
         private const uint ERASE = (0 << 0);
         private const uint TRIM = (1 << 0);
         private const uint DISCARD = (1 << 1) + (1 << 0);
@@ -31,7 +31,7 @@ namespace eMMC
         {
             parms = parameters;
             _api = api;
-            _EmmcEcsd = emmcEcsd;
+            _emmcEcsd = emmcEcsd;
             EraseMethod = eraseMethod;
             this.Enabled = true;
             _partitionsSize = new uint[7];
@@ -237,19 +237,19 @@ namespace eMMC
         private void SetupPartitionSiteArray()
         {
             // Example: ECSD bytes 221 and 224 of 1 and 1 give an erase group size of 1024 sectors.
-            var eraseGrpSize = (uint)_EmmcEcsd.EcsdData[221] * (uint)_EmmcEcsd.EcsdData[224] * 1024u;  // in 512 byte sectors
+            var eraseGrpSize = (uint)_emmcEcsd.EcsdData[221] * (uint)_emmcEcsd.EcsdData[224] * 1024u;  // in 512 byte sectors
 
-            _partitionsSize[0] = _EmmcEcsd.EcsdData[212] + (_EmmcEcsd.EcsdData[213] * 256u) + (_EmmcEcsd.EcsdData[214] * 65536u) + (_EmmcEcsd.EcsdData[215] * 16777216u);
+            _partitionsSize[0] = _emmcEcsd.EcsdData[212] + (_emmcEcsd.EcsdData[213] * 256u) + (_emmcEcsd.EcsdData[214] * 65536u) + (_emmcEcsd.EcsdData[215] * 16777216u);
             // Both boot partitions use ECSD byte 226 times 256 sectors, so byte 226 = 4 gives 1024
             // sectors each.
-            _partitionsSize[1] = _EmmcEcsd.EcsdData[226] * 256u;
-            _partitionsSize[2] = _EmmcEcsd.EcsdData[226] * 256u;
+            _partitionsSize[1] = _emmcEcsd.EcsdData[226] * 256u;
+            _partitionsSize[2] = _emmcEcsd.EcsdData[226] * 256u;
             // The general-purpose sizes are 24-bit counts multiplied by the erase group size. A
             // partition that was never set up reads as 0 and is skipped.
-            _partitionsSize[3] = (_EmmcEcsd.EcsdData[143] + (_EmmcEcsd.EcsdData[144] * 256u) + (_EmmcEcsd.EcsdData[145] * 65536u)) * eraseGrpSize;
-            _partitionsSize[4] = (_EmmcEcsd.EcsdData[146] + (_EmmcEcsd.EcsdData[147] * 256u) + (_EmmcEcsd.EcsdData[148] * 65536u)) * eraseGrpSize;
-            _partitionsSize[5] = (_EmmcEcsd.EcsdData[149] + (_EmmcEcsd.EcsdData[150] * 256u) + (_EmmcEcsd.EcsdData[151] * 65536u)) * eraseGrpSize;
-            _partitionsSize[6] = (_EmmcEcsd.EcsdData[152] + (_EmmcEcsd.EcsdData[153] * 256u) + (_EmmcEcsd.EcsdData[154] * 65536u)) * eraseGrpSize;
+            _partitionsSize[3] = (_emmcEcsd.EcsdData[143] + (_emmcEcsd.EcsdData[144] * 256u) + (_emmcEcsd.EcsdData[145] * 65536u)) * eraseGrpSize;
+            _partitionsSize[4] = (_emmcEcsd.EcsdData[146] + (_emmcEcsd.EcsdData[147] * 256u) + (_emmcEcsd.EcsdData[148] * 65536u)) * eraseGrpSize;
+            _partitionsSize[5] = (_emmcEcsd.EcsdData[149] + (_emmcEcsd.EcsdData[150] * 256u) + (_emmcEcsd.EcsdData[151] * 65536u)) * eraseGrpSize;
+            _partitionsSize[6] = (_emmcEcsd.EcsdData[152] + (_emmcEcsd.EcsdData[153] * 256u) + (_emmcEcsd.EcsdData[154] * 65536u)) * eraseGrpSize;
         }
 
         /// <summary>
