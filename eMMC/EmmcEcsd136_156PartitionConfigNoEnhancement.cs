@@ -101,14 +101,14 @@ namespace eMMC
         public uint GenPurposePartition4Size { get; set; }
 
 
-        public EmmcEcsd136_156PartitionConfigNoEnhancement(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo EmmcEcsd, IRun PowerDown, IRun PowerUp, IRun InitCard)
+        public EmmcEcsd136_156PartitionConfigNoEnhancement(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd, IRun powerDown, IRun powerUp, IRun initCard)
         {
             _api = api;
             _parms = parms;
-            _emmcEcsd = EmmcEcsd;
-            _powerDown = PowerDown;
-            _powerUp = PowerUp;
-            _initCard = InitCard;
+            _emmcEcsd = emmcEcsd;
+            _powerDown = powerDown;
+            _powerUp = powerUp;
+            _initCard = initCard;
 
             // Zero means "no partition". SetupPartition skips a zero size, and Validate treats it
             // as unset.
@@ -144,10 +144,10 @@ namespace eMMC
                         // Sizes differ from the job, but the device already reports setup as
                         // completed. Further writes would not take effect, so this is reported as
                         // an error instead of being attempted.
-                        if (ECsd155PartitionSettingCompletedMask == (_emmcEcsd.EcsdData[155] & ECsd155PartitionSettingCompletedMask))  // bit 0 = 0x01
+                        if (ECsd155PartitionSettingCompletedMask == (_emmcEcsd.EcsdData[(int)EcsdField.eCSD155_Partitions_Setting_Completed] & ECsd155PartitionSettingCompletedMask))  // bit 0 = 0x01
                         {
                             string errorMsg = string.Format("eCSD[155] Partition Setting Completed flag is already set - Expected: 0x{0:X} - from device: 0x{1:X} ",
-                                                            0, _emmcEcsd.EcsdData[155] & ECsd155PartitionSettingCompletedMask);
+                                                            0, _emmcEcsd.EcsdData[(int)EcsdField.eCSD155_Partitions_Setting_Completed] & ECsd155PartitionSettingCompletedMask);
                             throw new ViperExceptions.ViperException(ErrorCodes.CardBusyGen, errorMsg);
                         }
 
@@ -192,7 +192,7 @@ namespace eMMC
 
                         // Bit 0 of the master's eCSD[155] is mirrored into the job, so a finished
                         // master produces a job that also finalises.
-                        PartSettingCompleted = ((_emmcEcsd.EcsdData[155] & 0x01) == 0 ? SfValuePartCompleted.Default : SfValuePartCompleted.NotifyDevice0x1);
+                        PartSettingCompleted = ((_emmcEcsd.EcsdData[(int)EcsdField.eCSD155_Partitions_Setting_Completed] & ECsd155PartitionSettingCompletedMask) == 0 ? SfValuePartCompleted.Default : SfValuePartCompleted.NotifyDevice0x1);
                         // The non-short-circuit | is deliberate. All four Store methods must run
                         // so that every size field is overwritten from the master, even after an
                         // earlier one returns true.
@@ -233,14 +233,14 @@ namespace eMMC
             bool err = false;
  
             // Parameters eCSD[145:143]
-            long numOfGenPurpose1bytes = (long)(GenPurposePartition1Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize);
-            if (numOfGenPurpose1bytes != 0)
+            long numOfGenPurpose1Pages = GenPurposePartition1Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+            if (numOfGenPurpose1Pages != 0)
             {
-                if (numOfGenPurpose1bytes > _parms.NumUserPages)
+                if (numOfGenPurpose1Pages > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError((int)EcsdField.eCSD143_GenPartSize1,
                         string.Format("eCSD[145:143]: The General Purpose User Partition 1 size does exceed the device limit - Size:{0} - Device Size:{1}"
-                                      , numOfGenPurpose1bytes, _parms.NumUserPages)));
+                                      , numOfGenPurpose1Pages, _parms.NumUserPages)));
                     err = true;
                 }
 
@@ -248,12 +248,12 @@ namespace eMMC
                 // partition, not against the whole device.
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser1 != 0)     // had data added to the General Purpose Partiton 1
                 {
-                    long pageSize = (long)(GenPurposePartition1Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize);
-                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser1 > pageSize)
+                    long partitionPages = GenPurposePartition1Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser1 > partitionPages)
                     {
                         errors.Add(new DriverValidationError((int)EcsdField.eCSD143_GenPartSize1,
                             string.Format("Data in General Purpose Partition 1 of 0x{0:X} pages exceeds the General Purpose Partition 1 size of 0x{1:X} pages",
-                                        _parms.BaseAlgoRef.ActualImageSizesGeneralUser1, pageSize)));
+                                        _parms.BaseAlgoRef.ActualImageSizesGeneralUser1, partitionPages)));
                         err = true;
                     }
                 }
@@ -281,25 +281,25 @@ namespace eMMC
             }
 
             // Parameters eCSD[148:146]
-            long numOfGenPurpose2bytes = (long)(GenPurposePartition2Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize);
-            if (numOfGenPurpose2bytes != 0)
+            long numOfGenPurpose2Pages = GenPurposePartition2Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+            if (numOfGenPurpose2Pages != 0)
             {
-                if (numOfGenPurpose2bytes > _parms.NumUserPages)
+                if (numOfGenPurpose2Pages > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError((int)EcsdField.eCSD146_GenPartSize2,
                         string.Format("eCSD[148:146]: The General Purpose User Partition 2 size does exceed the device limit - Size:{0} - Device Size:{1}"
-                                      , numOfGenPurpose2bytes, _parms.NumUserPages)));
+                                      , numOfGenPurpose2Pages, _parms.NumUserPages)));
                     err = true;
                 }
 
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser2 != 0)     // had data added to the General Purpose Partiton 2
                 {
-                    long pageSize = (long)(GenPurposePartition2Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize);
-                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser2 > pageSize)
+                    long partitionPages = GenPurposePartition2Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser2 > partitionPages)
                     {
                         errors.Add(new DriverValidationError((int)EcsdField.eCSD146_GenPartSize2,
                             string.Format("Data in General Purpose Partition 2 of 0x{0:X} pages exceeds the General Purpose Partition 2 size of 0x{1:X} pages",
-                                        _parms.BaseAlgoRef.ActualImageSizesGeneralUser2, pageSize)));
+                                        _parms.BaseAlgoRef.ActualImageSizesGeneralUser2, partitionPages)));
                         err = true;
                     }
                 }
@@ -324,25 +324,25 @@ namespace eMMC
             }
 
             // Parameters eCSD[151:149]
-            long numOfGenPurpose3bytes = (long)(GenPurposePartition3Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize);
-            if (numOfGenPurpose3bytes != 0)
+            long numOfGenPurpose3Pages = GenPurposePartition3Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+            if (numOfGenPurpose3Pages != 0)
             {
-                if (numOfGenPurpose3bytes > _parms.NumUserPages)
+                if (numOfGenPurpose3Pages > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError((int)EcsdField.eCSD149_GenPartSize3,
                         string.Format("eCSD[151:149]: The General Purpose User Partition 3 size does exceed the device limit - Size:{0} - Device Size:{1}"
-                                      , numOfGenPurpose3bytes, _parms.NumUserPages)));
+                                      , numOfGenPurpose3Pages, _parms.NumUserPages)));
                     err = true;
                 }
 
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser3 != 0)     // had data added to the General Purpose Partiton 3
                 {
-                    long pageSize = (long)(GenPurposePartition3Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize);
-                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser3 > pageSize)
+                    long partitionPages = GenPurposePartition3Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser3 > partitionPages)
                     {
                         errors.Add(new DriverValidationError((int)EcsdField.eCSD149_GenPartSize3,
                             string.Format("Data in General Purpose Partition 3 of 0x{0:X} pages exceeds the General Purpose Partition 3 size of 0x{1:X} pages",
-                                        _parms.BaseAlgoRef.ActualImageSizesGeneralUser3, pageSize)));
+                                        _parms.BaseAlgoRef.ActualImageSizesGeneralUser3, partitionPages)));
                         err = true;
                     }
                 }
@@ -367,25 +367,25 @@ namespace eMMC
             }
 
             // Parameters eCSD[154:152]
-            long numOfGenPurpose4bytes = (long)(GenPurposePartition4Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize);
-            if (numOfGenPurpose4bytes != 0)
+            long numOfGenPurpose4Pages = GenPurposePartition4Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+            if (numOfGenPurpose4Pages != 0)
             {
-                if (numOfGenPurpose4bytes > _parms.NumUserPages)
+                if (numOfGenPurpose4Pages > _parms.NumUserPages)
                 {
                     errors.Add(new DriverValidationError((int)EcsdField.eCSD152_GenPartSize4,
                         string.Format("eCSD[154:152]: The General Purpose User Partition 4 size does exceed the device limit - Size:{0} - Device Size:{1}"
-                                      , numOfGenPurpose4bytes, _parms.NumUserPages)));
+                                      , numOfGenPurpose4Pages, _parms.NumUserPages)));
                     err = true;
                 }
 
                 if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser4 != 0)     // had data added to the General Purpose Partiton 4
                 {
-                    long pageSize = (long)(GenPurposePartition4Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize);
-                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser4 > pageSize)
+                    long partitionPages = GenPurposePartition4Size * 1024 * _parms.HighCapEraseUnitSize * _parms.HighCapWriteProtGroupeSize;
+                    if (_parms.BaseAlgoRef.ActualImageSizesGeneralUser4 > partitionPages)
                     {
                         errors.Add(new DriverValidationError((int)EcsdField.eCSD152_GenPartSize4,
                             string.Format("Data in General Purpose Partition 4 of 0x{0:X} pages exceeds the General Purpose Partition 4 size of 0x{1:X} pages",
-                                        _parms.BaseAlgoRef.ActualImageSizesGeneralUser4, pageSize)));
+                                        _parms.BaseAlgoRef.ActualImageSizesGeneralUser4, partitionPages)));
                         err = true;
                     }
                 }
@@ -412,7 +412,7 @@ namespace eMMC
             // The total of all four partitions must fit the user area. When it does, the remainder
             // is stored as the usable user size for other parts of the job. When it does not,
             // UsableUserPartitionSize keeps its earlier value.
-            long lGenPurposePartSize = numOfGenPurpose1bytes + numOfGenPurpose2bytes + numOfGenPurpose3bytes + numOfGenPurpose4bytes;
+            long lGenPurposePartSize = numOfGenPurpose1Pages + numOfGenPurpose2Pages + numOfGenPurpose3Pages + numOfGenPurpose4Pages;
             if (lGenPurposePartSize > _parms.NumUserPages)
             {
                 errors.Add(new DriverValidationError(513,
@@ -504,8 +504,8 @@ namespace eMMC
             // as bits 31 to 0. Mask 0x80 tests bit 7, the switch error bit of the R1 status.
             if ((resp.ResponseData[0] & 0x80) == 0x80)
             {
-                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, (byte)(resp.ResponseData[3]), (byte)(resp.ResponseData[2])
-                    , (byte)(resp.ResponseData[1]), (byte)(resp.ResponseData[0]));
+                Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, resp.ResponseData[3], resp.ResponseData[2]
+                    , resp.ResponseData[1], resp.ResponseData[0]);
 
                 throw new ViperExceptions.ViperException(ErrorCodes.DriverException, string.Format("DUT{0}: CMD6 - Switch error - Setting High-density earse group definition bit ", _parms.DutId));
             }
@@ -601,8 +601,8 @@ namespace eMMC
                     SdResponse resp = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
                     if ((resp.ResponseData[0] & 0x80) == 0x80)
                     {
-                        Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, (byte)(resp.ResponseData[3]), (byte)(resp.ResponseData[2])
-                            , (byte)(resp.ResponseData[1]), (byte)(resp.ResponseData[0]));
+                        Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, resp.ResponseData[3], resp.ResponseData[2]
+                            , resp.ResponseData[1], resp.ResponseData[0]);
 
                         throw new ViperExceptions.ViperException(ErrorCodes.DriverException, string.Format("DUT{0}: CMD6 - Switch error - Setting General Purpose Partition Size 1 - Addr:{1} - Cnt:{2} ", _parms.DutId, GenPurposePartition1Size, i));
                     }
@@ -632,8 +632,8 @@ namespace eMMC
                     SdResponse resp = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
                     if ((resp.ResponseData[0] & 0x80) == 0x80)
                     {
-                        Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, (byte)(resp.ResponseData[3]), (byte)(resp.ResponseData[2])
-                            , (byte)(resp.ResponseData[1]), (byte)(resp.ResponseData[0]));
+                        Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, resp.ResponseData[3], resp.ResponseData[2]
+                            , resp.ResponseData[1], resp.ResponseData[0]);
 
                         throw new ViperExceptions.ViperException(ErrorCodes.DriverException, string.Format("DUT{0}: CMD6 - Switch error - Setting General Purpose Partition Size 2 - Addr:{1} - Cnt:{2} ", _parms.DutId, GenPurposePartition2Size, i));
                     }
@@ -662,8 +662,8 @@ namespace eMMC
                     SdResponse resp = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
                     if ((resp.ResponseData[0] & 0x80) == 0x80)
                     {
-                        Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, (byte)(resp.ResponseData[3]), (byte)(resp.ResponseData[2])
-                            , (byte)(resp.ResponseData[1]), (byte)(resp.ResponseData[0]));
+                        Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, resp.ResponseData[3], resp.ResponseData[2]
+                            , resp.ResponseData[1], resp.ResponseData[0]);
 
                         throw new ViperExceptions.ViperException(ErrorCodes.DriverException, string.Format("DUT{0}: CMD6 - Switch error - Setting General Purpose Partition Size 3 - Addr:{1} - Cnt:{2} ", _parms.DutId, GenPurposePartition3Size, i));
                     }
@@ -691,8 +691,8 @@ namespace eMMC
                     SdResponse resp = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
                     if ((resp.ResponseData[0] & 0x80) == 0x80)
                     {
-                        Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, (byte)(resp.ResponseData[3]), (byte)(resp.ResponseData[2])
-                            , (byte)(resp.ResponseData[1]), (byte)(resp.ResponseData[0]));
+                        Logger.Info("   DUT{0} - CMD13 Stat (31-0): {1:X} {2:X} {3:X} {4:X} ", _parms.DutId, resp.ResponseData[3], resp.ResponseData[2]
+                            , resp.ResponseData[1], resp.ResponseData[0]);
 
                         throw new ViperExceptions.ViperException(ErrorCodes.DriverException, string.Format("DUT{0}: CMD6 - Switch error - Setting General Purpose Partition Size 4 - Addr:{1} - Cnt:{2} ", _parms.DutId, GenPurposePartition4Size, i));
                     }
@@ -746,7 +746,7 @@ namespace eMMC
                                                + (ecsdData[(int)EcsdField.eCSD153_GenPartSize4] << 8)
                                                + (ecsdData[(int)EcsdField.eCSD154_GenPartSize4] << 16);
             // Only bit 0 is compared. The other bits of eCSD[155] are logged in full but ignored.
-            byte ePartitionSettingsCompleted = (byte)(ecsdData[(int)EcsdField.eCSD155_Partitions_Setting_Completed] & 0x01); // bit 0 only
+            byte ePartitionSettingsCompleted = (byte)(ecsdData[(int)EcsdField.eCSD155_Partitions_Setting_Completed] & ECsd155PartitionSettingCompletedMask); // bit 0 only
 
             Logger.Info("DUT{0}  - From device  - GPP1-Size:0x{1:X} - GPP2-Size:0x{2:X} - GPP3-Size:0x{3:X} - GPP4-Size:0x{4:X}"
                             , _parms.DutId, genPurposePartition1Size, genPurposePartition2Size, genPurposePartition3Size, genPurposePartition4Size);

@@ -17,7 +17,7 @@ namespace eMMC
     {
         private EmmcParameters parms;
         private ISdApi _api;
-        private EmmcEcsdAndCo _EmmcEcsd;
+        private EmmcEcsdAndCo _emmcEcsd;
         private uint _usableUserPages = 0;
 
         public bool Optional => true;
@@ -32,7 +32,7 @@ namespace eMMC
         {
             parms = parameters;
             _api = api;
-            _EmmcEcsd = emmcEcsd;
+            _emmcEcsd = emmcEcsd;
             EraseMethod = eraseMethod;
             this.Enabled = true;
         }
@@ -55,16 +55,16 @@ namespace eMMC
                 // then divided by PageSize. Example: 4095, 2^9 and 4<<7 give 4096*512*512 bytes,
                 // which is 2097152 pages of 512.
                 long c_size = GetCsdValue(startBit: 62, length: 12);  //CSD[73:62][11:0] specifies the memory size.
-                long c_size_mult = 1 << (int)GetCsdValue(startBit: 80, length: 4);  //CSD[83:80] 'READ_BL_LEN'
-                long block_len = (4 << (int)GetCsdValue(startBit: 47, length: 3));  //CSD[49:47] 'C_SIZE_MULT'
+                long block_len = 1 << (int)GetCsdValue(startBit: 80, length: 4);  //CSD[83:80] 'READ_BL_LEN'
+                long mult = (4 << (int)GetCsdValue(startBit: 47, length: 3));  //CSD[49:47] 'C_SIZE_MULT'
                 // Mem card user data size = BLOCKNR * BLOCK_LEN = (C_SIZE+1) * MULT * BLOCK_LEN 
-                _usableUserPages = (uint)(((c_size + 1) * block_len * c_size_mult) / parms.PageSize);
+                _usableUserPages = (uint)(((c_size + 1) * mult * block_len) / parms.PageSize);
             }
             else
             {
                 // High-capacity cards take the sector count from the little-endian 32-bit value in
                 // ECSD bytes 212..215.
-                _usableUserPages = _EmmcEcsd.EcsdData[212] + (_EmmcEcsd.EcsdData[213] * 256u) + (_EmmcEcsd.EcsdData[214] * 65536u) + (_EmmcEcsd.EcsdData[215] * 16777216u);
+                _usableUserPages = _emmcEcsd.EcsdData[212] + (_emmcEcsd.EcsdData[213] * 256u) + (_emmcEcsd.EcsdData[214] * 65536u) + (_emmcEcsd.EcsdData[215] * 16777216u);
             }
             // These two checks keep every later "_usableUserPages - 1" in range. A zero size would
             // wrap the uint to its maximum and erase far past the device.
@@ -135,25 +135,24 @@ namespace eMMC
             {
                 if (erase_end > (_usableUserPages - 1))
                 {
-                    erase_end = (uint)(_usableUserPages - 1);
+                    erase_end = _usableUserPages - 1;
                 }
 
-                uint erase_startTmp = erase_start;
-                uint eraseEndTmp = erase_end;
+                uint startAddress = erase_start;
+                uint endAddress = erase_end;
                 // Cmd35 needs to use bytes when talking to non-sdhc cards
                 if (!parms.SdHc)
                 {
-                    erase_startTmp = (uint)(erase_start * parms.PageSize);
+                    startAddress = (uint)(erase_start * parms.PageSize);
                     // The end address is the last byte of the last page, not the first byte.
                     // Example: pages 0..1 at 512 give bytes 0..1023.
-                    eraseEndTmp = (uint)((erase_end + 1) * parms.PageSize) - 1;
+                    endAddress = (uint)((erase_end + 1) * parms.PageSize) - 1;
                 }
 
-                Console.WriteLine("Trim: Start:0x{0:X} - End: 0x{1:X} - SIZE:0x{2:X}", erase_startTmp, eraseEndTmp, _usableUserPages);
-                _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, erase_startTmp);
-                _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, eraseEndTmp);
-                uint argument = 1;
-                _api.SendCommand(EmmcCommand.Cmd38Erase, argument, SdPhy.SdResponseType.R1b, true);
+                Console.WriteLine("Trim: Start:0x{0:X} - End: 0x{1:X} - SIZE:0x{2:X}", startAddress, endAddress, _usableUserPages);
+                _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, startAddress);
+                _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, endAddress);
+                _api.SendCommand(EmmcCommand.Cmd38Erase, 1, SdPhy.SdResponseType.R1b, true);
 
                 // WaitForCardNotBusy returning true is treated as a timeout, and the erase stops
                 // at the first window that times out.
@@ -179,7 +178,7 @@ namespace eMMC
             {
                 if (erase_end > (_usableUserPages - 1))
                 {
-                    erase_end = (uint)(_usableUserPages - 1);
+                    erase_end = _usableUserPages - 1;
                 }
                 Console.WriteLine($"   ERASE 2GByte start at 0x{erase_start:X} - 0x{erase_end:X} ");
 
@@ -218,7 +217,7 @@ namespace eMMC
             {
                 if (erase_end > (_usableUserPages - 1))
                 {
-                    erase_end = (uint)(_usableUserPages - 1);
+                    erase_end = _usableUserPages - 1;
                 }
                 Console.Write(".");
                 _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, EraseAddress(erase_start, false));
@@ -263,8 +262,7 @@ namespace eMMC
 
             // Bit 31 is zero here, so only the trim bit goes out. The CMD35, CMD36 and CMD38
             // responses are printed for diagnosis, not checked.
-            uint argument = (0 << 31) + (1 << 0);  //ERASE and TRIM
-            resp = _api.SendCommand(EmmcCommand.Cmd38Erase, argument, SdPhy.SdResponseType.R1b, true);
+            resp = _api.SendCommand(EmmcCommand.Cmd38Erase, (0 << 31) + (1 << 0), SdPhy.SdResponseType.R1b, true);  //ERASE and TRIM
             Console.WriteLine($"   CMD38  Stat (31-0): {resp.ResponseData[3]:X} {resp.ResponseData[2]:X} {resp.ResponseData[1]:X} {resp.ResponseData[0]:X}");
 
             if (_api.WaitForCardNotBusy(parms.EraseTimeoutMs))
@@ -272,8 +270,7 @@ namespace eMMC
                 throw new ViperException(ErrorCodes.ReadTimedOut, $"DUT{parms.DutId}: Trim & Sanitize Step1 Time out error.");
             }
 
-            uint argument1 = 0x03A5FF00;
-            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, argument1, SdPhy.SdResponseType.R1b, true);
+            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, 0x03A5FF00, SdPhy.SdResponseType.R1b, true);
             if (_api.WaitForCardNotBusy(parms.EraseTimeoutMs))
             {
                 throw new ViperException(ErrorCodes.ReadTimedOut, $"DUT{parms.DutId}: Trim & Sanitize Step2 Time out error.");
@@ -292,20 +289,18 @@ namespace eMMC
             {
                 if (erase_end > (_usableUserPages - 1))
                 {
-                    erase_end = (uint)(_usableUserPages - 1);
+                    erase_end = _usableUserPages - 1;
                 }
                 Console.Write(".");
                 _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, EraseAddress(erase_start, false));
                 _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, EraseAddress(erase_end, true));
-                uint argument = (0 << 31);  //ERASE only
-                _api.SendCommand(EmmcCommand.Cmd38Erase, argument, SdPhy.SdResponseType.R1b, true);
+                _api.SendCommand(EmmcCommand.Cmd38Erase, (0 << 31), SdPhy.SdResponseType.R1b, true);  //ERASE only
                 if (_api.WaitForCardNotBusy(parms.EraseTimeoutMs))
                 {
                     throw new ViperException(ErrorCodes.ReadTimedOut, $"DUT{parms.DutId}: Erase & Sanitize Step2 Time out error.");
                 }
 
-                uint argument1 = 0x03A5FF00;
-                _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, argument1, SdPhy.SdResponseType.R1b, true);
+                _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, 0x03A5FF00, SdPhy.SdResponseType.R1b, true);
                 if (_api.WaitForCardNotBusy(parms.EraseTimeoutMs))
                 {
                     throw new ViperException(ErrorCodes.ReadTimedOut, $"DUT{parms.DutId}: Erase & Sanitize Step2 Time out error.");
@@ -333,8 +328,7 @@ namespace eMMC
             resp = _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, EraseAddress(erase_end, true));
             Console.WriteLine($"   CMD36  Stat (31-0): {resp.ResponseData[3]:X} {resp.ResponseData[2]:X} {resp.ResponseData[1]:X} {resp.ResponseData[0]:X}");
 
-            uint argument = (0 << 31) + (1 << 1) + (1 << 0);  //ERASE and DISCARD
-            resp = _api.SendCommand(EmmcCommand.Cmd38Erase, argument, SdPhy.SdResponseType.R1b, true);
+            resp = _api.SendCommand(EmmcCommand.Cmd38Erase, (0 << 31) + (1 << 1) + (1 << 0), SdPhy.SdResponseType.R1b, true);  //ERASE and DISCARD
             Console.WriteLine($"   CMD38  Stat (31-0): {resp.ResponseData[3]:X} {resp.ResponseData[2]:X} {resp.ResponseData[1]:X} {resp.ResponseData[0]:X}");
 
             if (_api.WaitForCardNotBusy(parms.EraseTimeoutMs))
@@ -342,8 +336,7 @@ namespace eMMC
                 throw new ViperException(ErrorCodes.ReadTimedOut, $"DUT{parms.DutId}: Discard & Sanitize Step1 Time out error.");
             }
 
-            uint argument1 = 0x03A5FF00;
-            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, argument1, SdPhy.SdResponseType.R1b, true);
+            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, 0x03A5FF00, SdPhy.SdResponseType.R1b, true);
             if (_api.WaitForCardNotBusy(parms.EraseTimeoutMs))
             {
                 throw new ViperException(ErrorCodes.ReadTimedOut, $"DUT{parms.DutId}: Discard & Sanitize Step2 Time out error.");
@@ -367,7 +360,7 @@ namespace eMMC
             long retVal = 0;
             for (long i = 0; i < length; i++)
             {
-                long csdByteValue = _EmmcEcsd.CsdData[(startBit + i) / 8];
+                long csdByteValue = _emmcEcsd.CsdData[(startBit + i) / 8];
                 csdByteValue = (csdByteValue >> ((int)(startBit + i) % 8)) & 1;
                 retVal += (int)(csdByteValue << (int)(i));
             }

@@ -18,7 +18,7 @@ namespace eMMC
         protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private EmmcParameters parms;
         private ISdApi _api;
-        private EmmcEcsdAndCo _EmmcEcsd;
+        private EmmcEcsdAndCo _emmcEcsd;
         private const uint ERASE = (0 << 0);
         private const uint TRIM = (1 << 0);
         private const uint DISCARD = (1 << 1) + (1 << 0);
@@ -31,7 +31,7 @@ namespace eMMC
         {
             parms = parameters;
             _api = api;
-            _EmmcEcsd = emmcEcsd;
+            _emmcEcsd = emmcEcsd;
             EraseMethod = eraseMethod;
             this.Enabled = true;
             _partitionsSize = new uint[7];
@@ -61,24 +61,24 @@ namespace eMMC
             // Codes outside 1..8 fall through silently and still print that the erase is done.
             switch (method)
             {
-                case 1:  //ERASE
+                case (uint)EmmcEraseMethod.Erase:  //ERASE
                     DoErase(ERASE, eraseSize);
                     break;
-                case 2:  //TRIM
+                case (uint)EmmcEraseMethod.Trim:  //TRIM
                     DoErase(TRIM, eraseSize);
                     break;
-                case 3: //DISCARD
+                case (uint)EmmcEraseMethod.Discard: //DISCARD
                     DoErase(DISCARD, eraseSize);
                     break;
-                case 4: //Secure Erase
+                case (uint)EmmcEraseMethod.SecureErase: //Secure Erase
                     DoErase(SECURE, eraseSize);
                     break;
-                case 5:
+                case (uint)EmmcEraseMethod.SecureTrim:
                     SecureTrim();
                     break;
-                case 6: { DoErase(ERASE, eraseSize, true); } break;
-                case 7: { DoErase(TRIM, eraseSize, true); } break;
-                case 8: { DoErase(DISCARD, eraseSize, true); } break;
+                case (uint)EmmcEraseMethod.EraseSanitize: { DoErase(ERASE, eraseSize, true); } break;
+                case (uint)EmmcEraseMethod.TrimSanitize: { DoErase(TRIM, eraseSize, true); } break;
+                case (uint)EmmcEraseMethod.DiscardSanitize: { DoErase(DISCARD, eraseSize, true); } break;
             }
             Console.WriteLine("E R A S E   D O N E");
         }
@@ -155,8 +155,7 @@ namespace eMMC
 
                         if (doSanitize)
                         {
-                            uint _argument = 0x03A5FF00;
-                            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, _argument, SdResponseType.R1b, true);
+                            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, 0x03A5FF00, SdResponseType.R1b, true);
                             if (_api.WaitForCardNotBusy(parms.EraseTimeoutMs))
                             {
                                 throw new ViperException(ErrorCodes.ReadTimedOut, $"DUT{parms.DutId}: Sanitize - Time out error.");
@@ -222,8 +221,7 @@ namespace eMMC
         /// </summary>
         private void SetHighErasegroupDef()
         {
-            uint argument = 0x01AF0100; //Set ERASE_GROUP_DEF bit to 1  - Ref: eMMC4.51 Table 199
-            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, argument, SdResponseType.R1b);
+            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, 0x01AF0100, SdResponseType.R1b); //Set ERASE_GROUP_DEF bit to 1  - Ref: eMMC4.51 Table 199
             if (_api.WaitForCardNotBusy(parms.BusyTimeoutMs))
             {
                 throw new ViperException(ErrorCodes.DeviceBusyTimedOut, $"DUT{parms.DutId}: CMD6 - Set High-density earse group definition - Time out error.");
@@ -239,19 +237,19 @@ namespace eMMC
         private void SetupPartitionSiteArray()
         {
             // Example: ECSD bytes 221 and 224 of 1 and 1 give an erase group size of 1024 sectors.
-            var eraseGrpSize = (uint)_EmmcEcsd.EcsdData[221] * (uint)_EmmcEcsd.EcsdData[224] * 1024u;  // in 512 byte sectors
+            var eraseGrpSize = (uint)_emmcEcsd.EcsdData[221] * (uint)_emmcEcsd.EcsdData[224] * 1024u;  // in 512 byte sectors
 
-            _partitionsSize[0] = _EmmcEcsd.EcsdData[212] + (_EmmcEcsd.EcsdData[213] * 256u) + (_EmmcEcsd.EcsdData[214] * 65536u) + (_EmmcEcsd.EcsdData[215] * 16777216u);
+            _partitionsSize[0] = _emmcEcsd.EcsdData[212] + (_emmcEcsd.EcsdData[213] * 256u) + (_emmcEcsd.EcsdData[214] * 65536u) + (_emmcEcsd.EcsdData[215] * 16777216u);
             // Both boot partitions use ECSD byte 226 times 256 sectors, so byte 226 = 4 gives 1024
             // sectors each.
-            _partitionsSize[1] = _EmmcEcsd.EcsdData[226] * 256u;
-            _partitionsSize[2] = _EmmcEcsd.EcsdData[226] * 256u;
+            _partitionsSize[1] = _emmcEcsd.EcsdData[226] * 256u;
+            _partitionsSize[2] = _emmcEcsd.EcsdData[226] * 256u;
             // The general-purpose sizes are 24-bit counts multiplied by the erase group size. A
             // partition that was never set up reads as 0 and is skipped.
-            _partitionsSize[3] = (_EmmcEcsd.EcsdData[143] + (_EmmcEcsd.EcsdData[144] * 256u) + (_EmmcEcsd.EcsdData[145] * 65536u)) * eraseGrpSize;
-            _partitionsSize[4] = (_EmmcEcsd.EcsdData[146] + (_EmmcEcsd.EcsdData[147] * 256u) + (_EmmcEcsd.EcsdData[148] * 65536u)) * eraseGrpSize;
-            _partitionsSize[5] = (_EmmcEcsd.EcsdData[149] + (_EmmcEcsd.EcsdData[150] * 256u) + (_EmmcEcsd.EcsdData[151] * 65536u)) * eraseGrpSize;
-            _partitionsSize[6] = (_EmmcEcsd.EcsdData[152] + (_EmmcEcsd.EcsdData[153] * 256u) + (_EmmcEcsd.EcsdData[154] * 65536u)) * eraseGrpSize;
+            _partitionsSize[3] = (_emmcEcsd.EcsdData[143] + (_emmcEcsd.EcsdData[144] * 256u) + (_emmcEcsd.EcsdData[145] * 65536u)) * eraseGrpSize;
+            _partitionsSize[4] = (_emmcEcsd.EcsdData[146] + (_emmcEcsd.EcsdData[147] * 256u) + (_emmcEcsd.EcsdData[148] * 65536u)) * eraseGrpSize;
+            _partitionsSize[5] = (_emmcEcsd.EcsdData[149] + (_emmcEcsd.EcsdData[150] * 256u) + (_emmcEcsd.EcsdData[151] * 65536u)) * eraseGrpSize;
+            _partitionsSize[6] = (_emmcEcsd.EcsdData[152] + (_emmcEcsd.EcsdData[153] * 256u) + (_emmcEcsd.EcsdData[154] * 65536u)) * eraseGrpSize;
         }
 
         /// <summary>
@@ -292,8 +290,7 @@ namespace eMMC
                 if ((cmd13.ResponseData[0] & (1 << 7)) == (1 << 7))
                 {
                     Logger.Info($"   DUT{parms.DutId} - CMD13 Stat (31-0): {cmd13.ResponseData[3]:X} {cmd13.ResponseData[2]:X} {cmd13.ResponseData[1]:X} {cmd13.ResponseData[0]:X} ");
-                    string msg = $"DUT{parms.DutId}: CMD6 - Switch error - Selection Partiton:'{partNumber}' - This partition might not be setup ";
-                    throw new ViperException(ErrorCodes.DeviceFailed, msg);
+                    throw new ViperException(ErrorCodes.DeviceFailed, $"DUT{parms.DutId}: CMD6 - Switch error - Selection Partiton:'{partNumber}' - This partition might not be setup ");
                 }
             }
 
@@ -334,8 +331,7 @@ namespace eMMC
                 if ((cmd13.ResponseData[0] & (1 << 7)) == (1 << 7))
                 {
                     Logger.Info($"   DUT{parms.DutId} - CMD13 Stat (31-0): {cmd13.ResponseData[3]:X} {cmd13.ResponseData[2]:X} {cmd13.ResponseData[1]:X} {cmd13.ResponseData[0]:X} ");
-                    string msg = $"DUT{parms.DutId}: CMD6 - Switch error - Un-Select Partiton:'{partNumber}' - This partition might not be setup ";
-                    throw new ViperException(ErrorCodes.DeviceFailed, msg);
+                    throw new ViperException(ErrorCodes.DeviceFailed, $"DUT{parms.DutId}: CMD6 - Switch error - Un-Select Partiton:'{partNumber}' - This partition might not be setup ");
                 }
             }
         }
