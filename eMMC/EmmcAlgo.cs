@@ -168,17 +168,17 @@ namespace eMMC
       DeviceMenuName = "DummyAlgo";
       DevicePackage = "BGA153";
       AdapterListString = "110008,310008";
-      this.NumUserPages = (long) 0x747C000;
+      this.NumUserPages = 0x747C000;
       this.ChipId = new byte[8]
       {
-        (byte) 0x11,
-        (byte) 0x22,
-        (byte) 0x33,
-        (byte) 0x44,
-        (byte) 0x55,
-        (byte) 0x66,
-        (byte) 0x77,
-        (byte) 0x88
+        0x11,
+        0x22,
+        0x33,
+        0x44,
+        0x55,
+        0x66,
+        0x77,
+        0x88
       };
       EraseMethod = EmmcEraseMethod.Trim;
       this.IoVoltage = SdVoltage.Low;
@@ -208,9 +208,9 @@ namespace eMMC
       EnhanceUserAreaMaxSize = 0;
       EcsdJobOperation = EcsdJobOperation.DefaultReadLfmSelection;
       BlankState = 0;
-      this.JobProcessEnum = (Enum) JobProgVerifyProcess.Default;
-      this.JobBceProcessEnum = (Enum) JobBceProcess.Blank;
-      this.JobSecureProcessEnum =  (Enum) JobSecureProcess.Default;
+      this.JobProcessEnum = JobProgVerifyProcess.Default;
+      this.JobBceProcessEnum = JobBceProcess.Blank;
+      this.JobSecureProcessEnum =  JobSecureProcess.Default;
       BlankCheckTimeTurboBoost = 0.11;
       ProgrammingTimeTurboBoost = 0.11;
       VerifyTimeTurboBoost = 0.11;
@@ -285,21 +285,21 @@ namespace eMMC
       if (NumBoot1Pages != 0L) MemoryRegions.Add(Boot1);
       if (NumBoot2Pages != 0L) MemoryRegions.Add(Boot2);
 
-      this.PowerUp = (IRun) new EmmcPowerUpOperation(this.SdApi, this.Parameters);
-      this.PowerDown = (IRun) new EmmcPowerDownOperation(this.SdApi, this.Parameters);
+      this.PowerUp = new EmmcPowerUpOperation(this.SdApi, this.Parameters);
+      this.PowerDown = new EmmcPowerDownOperation(this.SdApi, this.Parameters);
       IRun initCard = new EmmcInitCardOperation(this.SdApi, this.Parameters, this.EmmcEcsd);
       this.PreRegionOperations.Add(initCard);
       // Write reliability has to be set before the partition setting is completed.
-      this.PreRegionOperations.Add((IRun) new EmmcEcsd167WriteRelSetting(this.SdApi, this.Parameters, this.EmmcEcsd));
-      this.PreRegionOperations.Add((IRun) new EmmcEcsd136_156PartitionConfigNoEnhancement(this.SdApi, this.Parameters, this.EmmcEcsd, this.PowerDown, this.PowerUp, initCard));
-      this.PreRegionOperations.Add((IRun) new EmmcEcsd162ResetPinConfig(this.SdApi, this.Parameters, this.EmmcEcsd));
-      this.PreRegionOperations.Add((IRun) new EmmcEcsd163BkopsEnable(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PreRegionOperations.Add(new EmmcEcsd167WriteRelSetting(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PreRegionOperations.Add(new EmmcEcsd136_156PartitionConfigNoEnhancement(this.SdApi, this.Parameters, this.EmmcEcsd, this.PowerDown, this.PowerUp, initCard));
+      this.PreRegionOperations.Add(new EmmcEcsd162ResetPinConfig(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PreRegionOperations.Add(new EmmcEcsd163BkopsEnable(this.SdApi, this.Parameters, this.EmmcEcsd));
 
-      this.EraseOperation = (IRun) new EmmcEraseOperationFull(this.SdApi, this.Parameters, this.EmmcEcsd, this.EraseMethod);
+      this.EraseOperation = new EmmcEraseOperationFull(this.SdApi, this.Parameters, this.EmmcEcsd, this.EraseMethod);
       
       User.BlankCheckOperation.Add(new EmmcBlankCheckOperation(SdApi, Parameters));
-      this.PreRegionOperationsSet2.Add((IRun) new EmmcPowerDownNotificationSetup(this.SdApi, this.Parameters, this.EmmcEcsd));
-      this.PreRegionOperationsSet2.Add((IRun) new EmmcDummyOperation(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PreRegionOperationsSet2.Add(new EmmcPowerDownNotificationSetup(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PreRegionOperationsSet2.Add(new EmmcDummyOperation(this.SdApi, this.Parameters, this.EmmcEcsd));
 
       //Operations with Read/Write/Verify
       User.Operations.Add(new EmmcWriteOperation(this.SdApi, this.Parameters, 0));
@@ -368,13 +368,13 @@ namespace eMMC
         GeneralUser4.SecureVerifyOperation.Add(new EmmcGeneralUser4VerifyOperation(this.SdApi, this.Parameters));
       }
 
-      this.PostRegionOperations.Add((IRun) new EmmcEcsd169FwConfig(this.SdApi, this.Parameters, this.EmmcEcsd));
-      this.PostRegionOperations.Add((IRun) new EmmcEcsd173174WpConfig(this.SdApi, this.Parameters, this.EmmcEcsd));
-      this.PostRegionOperations.Add((IRun) new EmmcReadFinalEcsd(this.SdApi, this.Parameters, this.EmmcEcsd));
-      this.PostRegionOperations.Add((IRun) new EmmcPowerDownNotification(this.SdApi, this.Parameters, this.EmmcEcsd));
-      this.PostRegionOperations.Add((IRun) new EmmcStandAloneCrc(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PostRegionOperations.Add(new EmmcEcsd169FwConfig(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PostRegionOperations.Add(new EmmcEcsd173174WpConfig(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PostRegionOperations.Add(new EmmcReadFinalEcsd(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PostRegionOperations.Add(new EmmcPowerDownNotification(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PostRegionOperations.Add(new EmmcStandAloneCrc(this.SdApi, this.Parameters, this.EmmcEcsd));
       User.SecureVerifyOperation.Add(new EmmcVerifyOperation(this.SdApi, this.Parameters));
-      this.PostRegionOperationsSet2.Add((IRun) new EmmcDummyOperation(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PostRegionOperationsSet2.Add(new EmmcDummyOperation(this.SdApi, this.Parameters, this.EmmcEcsd));
     }
 
     public override bool Validate(ref Collection<DriverValidationError> errors)
@@ -463,25 +463,25 @@ namespace eMMC
       int count = pre.Count;
       for (int index = 0; index < count; ++index)
       {
-        if (((IOperation) pre[index]).Validate(errors))
+        if (pre[index].Validate(errors))
           flag = true;
       }
       count = preSet2.Count;
       for (int index = 0; index < count; ++index)
       {
-        if (((IOperation) preSet2[index]).Validate(errors))
+        if (preSet2[index].Validate(errors))
           flag = true;
       }
       count = post.Count;
       for (int index = 0; index < count; ++index)
       {
-        if (((IOperation) post[index]).Validate(errors))
+        if (post[index].Validate(errors))
           flag = true;
       }
       count = postSet2.Count;
       for (int index = 0; index < count; ++index)
       {
-        if (((IOperation) postSet2[index]).Validate(errors))
+        if (postSet2[index].Validate(errors))
           flag = true;
       }
       return flag;
@@ -548,8 +548,8 @@ namespace eMMC
         this.Parameters.JobType = EcsdJobOperation.DefaultReadLfmSelection;
         this.Parameters.LoadType = LoadOperationFlag.ReadFromDevice;
         str = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
-        this.JobBceProcessEnum = (Enum)JobBceProcess.Default;
-        this.JobSecureProcessEnum = (Enum)JobSecureProcess.Default;
+        this.JobBceProcessEnum = JobBceProcess.Default;
+        this.JobSecureProcessEnum = JobSecureProcess.Default;
       }
       if (cmd == "algo_lfm")
       {
@@ -557,8 +557,8 @@ namespace eMMC
         this.Parameters.JobType = EcsdJobOperation.DefaultReadLfmSelection;
         this.Parameters.LoadType = LoadOperationFlag.LoadFromMaster;
         str = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
-        this.JobBceProcessEnum = (Enum)JobBceProcess.Default;
-        this.JobSecureProcessEnum = (Enum)JobSecureProcess.Default;
+        this.JobBceProcessEnum = JobBceProcess.Default;
+        this.JobSecureProcessEnum = JobSecureProcess.Default;
       }
       return str;
     }
@@ -575,7 +575,7 @@ namespace eMMC
       int count = pre.Count();
       for (int index = 0; index < count && str != "fail"; ++index)
       {
-        switch (((IOperation) pre[index]).Put(cmd))
+        switch (pre[index].Put(cmd))
         {
           case "ok":
             if (str == "unknown command")
@@ -595,7 +595,7 @@ namespace eMMC
       count = preSet2.Count();
       for (int index = 0; index < count && str != "fail"; ++index)
       {
-        switch (((IOperation) preSet2[index]).Put(cmd))
+        switch (preSet2[index].Put(cmd))
         {
           case "ok":
             if (str == "unknown command")
@@ -615,7 +615,7 @@ namespace eMMC
       count = post.Count();
       for (int index = 0; index < count && str != "fail"; ++index)
       {
-        switch (((IOperation) post[index]).Put(cmd))
+        switch (post[index].Put(cmd))
         {
           case "ok":
             if (str == "unknown command")
@@ -635,7 +635,7 @@ namespace eMMC
       count = postSet2.Count();
       for (int index = 0; index < count && str != "fail"; ++index)
       {
-        switch (((IOperation) postSet2[index]).Put(cmd))
+        switch (postSet2[index].Put(cmd))
         {
           case "ok":
             if (str == "unknown command")
