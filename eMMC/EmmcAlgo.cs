@@ -459,32 +459,32 @@ namespace eMMC
       IList<IRun> post,
       IList<IRun> postSet2)
     {
-      bool flag = false;
+      bool failed = false;
       int count = pre.Count;
       for (int index = 0; index < count; ++index)
       {
         if (pre[index].Validate(errors))
-          flag = true;
+          failed = true;
       }
       count = preSet2.Count;
       for (int index = 0; index < count; ++index)
       {
         if (preSet2[index].Validate(errors))
-          flag = true;
+          failed = true;
       }
       count = post.Count;
       for (int index = 0; index < count; ++index)
       {
         if (post[index].Validate(errors))
-          flag = true;
+          failed = true;
       }
       count = postSet2.Count;
       for (int index = 0; index < count; ++index)
       {
         if (postSet2[index].Validate(errors))
-          flag = true;
+          failed = true;
       }
-      return flag;
+      return failed;
     }
     
     public string GetMemoryRangeFileName()
@@ -496,17 +496,17 @@ namespace eMMC
     
     public List<uint> CreateAdapterListFromAdapterString(string adapterListString)
     {
-      string[] strArray = new string[0];
+      string[] adapterStrings = new string[0];
       if (!string.IsNullOrEmpty(adapterListString))
-        strArray = adapterListString.Split(',');
+        adapterStrings = adapterListString.Split(',');
 
       List<uint> adapterList = new List<uint>();
-      int num1 = strArray.Length;
-      for (int index = 0; index < num1; ++index)
+      int count = adapterStrings.Length;
+      for (int index = 0; index < count; ++index)
       {
-        if (strArray[index].Length == 6 && strArray[index].All(char.IsDigit))
+        if (adapterStrings[index].Length == 6 && adapterStrings[index].All(char.IsDigit))
         {
-          uint num2 = Convert.ToUInt32(strArray[index], 10);
+          uint num2 = Convert.ToUInt32(adapterStrings[index], 10);
           adapterList.Add(num2);
         }
       }
@@ -515,15 +515,15 @@ namespace eMMC
 
     public List<string> CreatePartNamesListFromPartNamesString(string partNamesString)
     {
-      string[] strArray = new string[0];
+      string[] names = new string[0];
       if (!string.IsNullOrEmpty(partNamesString))
-        strArray = partNamesString.Split(',');
+        names = partNamesString.Split(',');
 
       List<string> partNamesList = new List<string>();
-      int num1 = strArray.Length;
-      for (int index = 0; index < num1; ++index)
+      int count = names.Length;
+      for (int index = 0; index < count; ++index)
       {
-        partNamesList.Add(strArray[index]);
+        partNamesList.Add(names[index]);
       }
 
       return partNamesList;
@@ -541,13 +541,13 @@ namespace eMMC
     public override string Put(string cmd)
     {
       SdFpgaDesign.Logger.Info("Dut {0}: AlgoEmmc --> Put(string cmd) is called with: '{1}'", this.DutId, cmd);
-      string str = "unknown command";
+      string status = "unknown command";
       if (cmd == "algo_read")
       {
         SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for device 'Read' operation");
         this.Parameters.JobType = EcsdJobOperation.DefaultReadLfmSelection;
         this.Parameters.LoadType = LoadOperationFlag.ReadFromDevice;
-        str = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
+        status = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
         this.JobBceProcessEnum = JobBceProcess.Default;
         this.JobSecureProcessEnum = JobSecureProcess.Default;
       }
@@ -556,11 +556,11 @@ namespace eMMC
         SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for 'Load from Master' device read operation");
         this.Parameters.JobType = EcsdJobOperation.DefaultReadLfmSelection;
         this.Parameters.LoadType = LoadOperationFlag.LoadFromMaster;
-        str = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
+        status = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
         this.JobBceProcessEnum = JobBceProcess.Default;
         this.JobSecureProcessEnum = JobSecureProcess.Default;
       }
-      return str;
+      return status;
     }
 
     /// <summary>
@@ -571,21 +571,21 @@ namespace eMMC
     /// <returns>Status - "ok", "fail" or "unknown command".</returns>
     public string HandDownStringCommand(string cmd, IList<IRun> pre, IList<IRun> preSet2, IList<IRun> post, IList<IRun> postSet2)
     {
-      string str = "unknown command";
+      string status = "unknown command";
       int count = pre.Count();
-      for (int index = 0; index < count && str != "fail"; ++index)
+      for (int index = 0; index < count && status != "fail"; ++index)
       {
         switch (pre[index].Put(cmd))
         {
           case "ok":
-            if (str == "unknown command")
+            if (status == "unknown command")
             {
-              str = "ok";
+              status = "ok";
               continue;
             }
             continue;
           case "fail":
-            str = "fail";
+            status = "fail";
             continue;
           default:
             continue;
@@ -593,19 +593,19 @@ namespace eMMC
       }
       
       count = preSet2.Count();
-      for (int index = 0; index < count && str != "fail"; ++index)
+      for (int index = 0; index < count && status != "fail"; ++index)
       {
         switch (preSet2[index].Put(cmd))
         {
           case "ok":
-            if (str == "unknown command")
+            if (status == "unknown command")
             {
-              str = "ok";
+              status = "ok";
               continue;
             }
             continue;
           case "fail":
-            str = "fail";
+            status = "fail";
             continue;
           default:
             continue;
@@ -613,19 +613,19 @@ namespace eMMC
       }
       
       count = post.Count();
-      for (int index = 0; index < count && str != "fail"; ++index)
+      for (int index = 0; index < count && status != "fail"; ++index)
       {
         switch (post[index].Put(cmd))
         {
           case "ok":
-            if (str == "unknown command")
+            if (status == "unknown command")
             {
-              str = "ok";
+              status = "ok";
               continue;
             }
             continue;
           case "fail":
-            str = "fail";
+            status = "fail";
             continue;
           default:
             continue;
@@ -633,25 +633,25 @@ namespace eMMC
       }
       
       count = postSet2.Count();
-      for (int index = 0; index < count && str != "fail"; ++index)
+      for (int index = 0; index < count && status != "fail"; ++index)
       {
         switch (postSet2[index].Put(cmd))
         {
           case "ok":
-            if (str == "unknown command")
+            if (status == "unknown command")
             {
-              str = "ok";
+              status = "ok";
               continue;
             }
             continue;
           case "fail":
-            str = "fail";
+            status = "fail";
             continue;
           default:
             continue;
         }
       }
-      return str;
+      return status;
     }
 
     public ulong CalculateDriverId(uint deviceId, uint version, uint algoTversion, uint algoFlavour)
