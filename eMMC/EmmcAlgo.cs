@@ -506,8 +506,7 @@ namespace eMMC
       {
         if (adapterStrings[index].Length == 6 && adapterStrings[index].All(char.IsDigit))
         {
-          uint num2 = Convert.ToUInt32(adapterStrings[index], 10);
-          adapterList.Add(num2);
+          adapterList.Add(Convert.ToUInt32(adapterStrings[index], 10));
         }
       }
       return adapterList;
