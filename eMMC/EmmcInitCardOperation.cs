@@ -782,7 +782,7 @@ namespace eMMC
                     tune_val |= (1 << 17);
                 }
                 _api.SetTuningValue(tune_val);
-                _api.SendCommand(21, 0x00, SdResponseType.R1);
+                _api.SendCommand(EmmcCommand.SendTuningBlock, 0x00, SdResponseType.R1);
 
                 // Each tuning read compares only the first 128 bytes against TuningBlock.
                 byte[] data = new byte[512];
@@ -920,7 +920,7 @@ namespace eMMC
         private void TuneDataHs400()
         {
             var badIndices = new List<int>();
-            _api.SendCommand(18, 0, SdResponseType.R1);
+            _api.SendCommand(EmmcCommand.ReadMultiBlock, 0, SdResponseType.R1);
             for (int ix = 0; ix < 64; ix++)
             {
                 var val = (ix < 32) ? ix : ix - 32;
@@ -963,7 +963,7 @@ namespace eMMC
             goToTuningValue |= (uint)((maxDistFromBadIndex << 10) | (256 | 128 | 64 | 32 | 16 | 8 | 4 | 2 | 1 | (1 << 9)));
             _api.SetTuningValue(goToTuningValue);
             // The sweep runs inside a multi-block read (18), and the read is closed with 12.
-            _api.SendCommand(12, _parms.Rca, SdResponseType.R1);
+            _api.SendCommand(EmmcCommand.Cmd12StopTrans, _parms.Rca, SdResponseType.R1);
         }
 
         public Boolean Validate(Collection<DriverValidationError> errors)

@@ -195,7 +195,7 @@ namespace eMMC
 
         public void WriteCmd35StartEraseGroup(ISdApi api, uint startEraseGroup, bool checkStatus = true)
         {
-            SdResponse resp = api.SendCommand(35, startEraseGroup, SdResponseType.ResponseR1, false);
+            SdResponse resp = api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, startEraseGroup, SdResponseType.ResponseR1, false);
             // With checkStatus, any error bit in this mask, or a transport status other than Pass,
             // aborts the erase sequence. The card status is read again with CMD13 and logged before the throw.
             if (checkStatus && (((GetErrorCodeValue(resp) & 0x9AD80000) != 0) || (resp.Status != SdResponseStatus.Pass)))
@@ -209,7 +209,7 @@ namespace eMMC
 
         public void WriteCmd36EndEraseGroup(ISdApi api, uint endEraseGroup, bool checkStatus = true)
         {
-            SdResponse resp = api.SendCommand(36, endEraseGroup, SdResponseType.ResponseR1, false);
+            SdResponse resp = api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, endEraseGroup, SdResponseType.ResponseR1, false);
             // CMD36 uses a narrower mask than CMD35, so bits 31, 27 and 24 do not fail the
             // end-group step. Any change must keep the two masks in step with the rules for each
             // command.
@@ -224,7 +224,7 @@ namespace eMMC
 
         public void WriteCmd38Erase(ISdApi api, uint argument)
         {
-            SdResponse resp = api.SendCommand(38, argument, SdResponseType.ResponseR1B, true);
+            SdResponse resp = api.SendCommand(EmmcCommand.Cmd38Erase, argument, SdResponseType.ResponseR1B, true);
             // CMD38 is sent with a busy wait (R1b, true), so the check runs after the card
             // releases busy. Bit 15 (WP Erase Skip) fails the erase here, but it does not fail
             // CMD35 or CMD36.
