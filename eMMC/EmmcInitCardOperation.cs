@@ -232,8 +232,8 @@ namespace eMMC
 
             // CMD6 argument layout: access mode in bits 25:24 (3 = write byte), index in bits
             // 23:16, value in bits 15:8. For example, 0x03B90100 writes 1 to index 0xB9 = 185.
-            UInt32 temp = 0x03B90100; // Clear ByteA & Set HS Mode
-            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, temp, SdResponseType.R1b);
+            UInt32 switchArg = 0x03B90100; // Clear ByteA & Set HS Mode
+            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, switchArg, SdResponseType.R1b);
             SdResponse rspStatus = _api.SendCommand(EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
             // Bit 7 of the status is SWITCH_ERROR. Any switch the card rejected throws here
             // instead of leaving the card half-configured.
@@ -250,19 +250,19 @@ namespace eMMC
         /// </summary>
         private void SetBusMode()
         {
-            UInt32 temp = 0x03B70000; // Set 1 bit mode, ByteA, 2 indexed and ExtCSD reg 183: Bus Width mode
+            UInt32 switchArg = 0x03B70000; // Set 1 bit mode, ByteA, 2 indexed and ExtCSD reg 183: Bus Width mode
             if (_parms.DataMode == SdDataMode.Hs400)
             {
-                temp |= 0x0400;    // Set Bus DDR
+                switchArg |= 0x0400;    // Set Bus DDR
             }
 
             if (_parms.DataWidth == SdDataWidth.Width8Bit)
             {
-                temp |= 0x0200;    // Set 8 bit
+                switchArg |= 0x0200;    // Set 8 bit
             }
             else
             {
-                temp |= 0x0100;    // Set 4 bit
+                switchArg |= 0x0100;    // Set 4 bit
             }
 
             // WaitForCardNotBusy returns true on timeout, so the card must be idle before the
@@ -272,7 +272,7 @@ namespace eMMC
                 throw new ViperException(ErrorCodes.DeviceError, string.Format("DUT{0} - SetBusMode: CMD12 - EndRange - Time out error.", _parms.DutId));
             }
 
-            SdResponse rspStatus = _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, temp, SdResponseType.R1b);
+            SdResponse rspStatus = _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, switchArg, SdResponseType.R1b);
             // An R1b switch holds DAT0 busy while the card applies it, so the status is read only
             // after busy clears.
             if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
@@ -566,8 +566,8 @@ namespace eMMC
             // The card is always switched to 8-bit first, and the host width is changed only after
             // busy clears. The host then uses the configured width, even if that is narrower than
             // the width just requested.
-            UInt32 temp = 0x03B70200; // ByteA and 2 indexed (183:0) and 8 bit mode with no expectation of reply
-            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, temp, SdResponseType.R1b);
+            UInt32 switchArg = 0x03B70200; // ByteA and 2 indexed (183:0) and 8 bit mode with no expectation of reply
+            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, switchArg, SdResponseType.R1b);
             if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
             {
                 Console.WriteLine("   DUT{0} - CMD6 Timeout - Switch Error: Set 8 bit mode ", _parms.DutId);
@@ -575,8 +575,8 @@ namespace eMMC
             }
 
             _api.DataWidth = _parms.DataWidth;
-            temp = 0x03B90100; // Set High Speed mode
-            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, temp, SdResponseType.R1b);
+            switchArg = 0x03B90100; // Set High Speed mode
+            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, switchArg, SdResponseType.R1b);
             if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
             {
                 Console.WriteLine("   DUT{0} - CMD6 Timeout - Switch Error: Set HS mode ", _parms.DutId);
@@ -787,15 +787,15 @@ namespace eMMC
                 // Each tuning read compares only the first 128 bytes against TuningBlock.
                 byte[] data = new byte[512];
                 _api.ReadPageWithFifoNoCrc(out data, false, 0x200);
-                for (int ix2 = 0; ix2 < 128; ix2++)
+                for (int byteIndex = 0; byteIndex < 128; byteIndex++)
                 {
-                    for (int jx = 0; jx < 8; jx++)
+                    for (int lane = 0; lane < 8; lane++)
                     {
-                        // Bit jx of every byte belongs to data lane jx. Each failing tap is
+                        // Bit `lane` of every byte belongs to data lane `lane`. Each failing tap is
                         // recorded at most once per lane.
-                        if (((data[ix2] & (1 << jx)) != (TuningBlock[ix2] & (1 << jx))) && !badIndices[jx].Contains(ix))
+                        if (((data[byteIndex] & (1 << lane)) != (TuningBlock[byteIndex] & (1 << lane))) && !badIndices[lane].Contains(ix))
                         {
-                            badIndices[jx].Add(ix);
+                            badIndices[lane].Add(ix);
                         }
                     }
                 }
