@@ -61,22 +61,22 @@ namespace eMMC
         {
             // Byte 247 is in units of 10 ms. For example, 25 gives 250 ms, and 0 falls back to
             // InitTimeoutMs.
-            Int64 to = ((Int64)_EmmcEcsd.EcsdData[247] * 10);      // from -> TIMEOUT_VALUE from the ECSD
+            Int64 timeoutMs = ((Int64)_EmmcEcsd.EcsdData[247] * 10);      // from -> TIMEOUT_VALUE from the ECSD
 
             // The timeout is never shorter than InitTimeoutMs.
-            if (to < _parms.InitTimeoutMs)
+            if (timeoutMs < _parms.InitTimeoutMs)
             {
-                to = _parms.InitTimeoutMs;
+                timeoutMs = _parms.InitTimeoutMs;
             }
-            UInt32 temp = 0x03220300;  //Index 0x22 (power_off_notification), value 0x03; bits 15 to 8
+            UInt32 switchArg = 0x03220300;  //Index 0x22 (power_off_notification), value 0x03; bits 15 to 8
 
-            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, temp, SdPhy.SdResponseType.R1b, true);
+            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, switchArg, SdPhy.SdResponseType.R1b, true);
 
             // The switch error flag is checked before the busy wait, so a rejected switch throws
             // without waiting out the timeout.
             CheckSwitchResponse();
 
-            if (_api.WaitForCardNotBusy(to))
+            if (_api.WaitForCardNotBusy(timeoutMs))
             {
                 throw new ViperException(ErrorCodes.BusyTimeout, string.Format("DUT{0}: CMD6 - POWER_OFF_NOTIFICATION - Time out error.", _parms.DutId));
             }
