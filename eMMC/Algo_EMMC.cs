@@ -167,7 +167,7 @@ namespace eMMC
                     blStr += String.Format("{0:X2}-", _EmmcEcsd.EcsdData[i + k]);
                 }
                 // The 16th byte is added without a trailing dash, so each line ends cleanly.
-                blStr += String.Format("{0:X2}", (byte)_EmmcEcsd.EcsdData[i + 15]);
+                blStr += String.Format("{0:X2}", _EmmcEcsd.EcsdData[i + 15]);
                 Logger.Info(blStr);
             }
         }

@@ -265,7 +265,7 @@ namespace eMMC
             // The mask lets a caller ignore bits. Only the bits listed below are decoded, and
             // state bits 12-9 are left to GetCurrentStateString. A value with no listed bit gives
             // an empty string.
-            UInt32 value = (UInt32)(GetErrorCodeValue(resp) & mask);
+            UInt32 value = GetErrorCodeValue(resp) & mask;
 
             if ((value & 0x80000000) != 0)
             {

@@ -61,7 +61,7 @@ namespace eMMC
         {
             // Byte 247 is in units of 10 ms. For example, 25 gives 250 ms, and 0 falls back to
             // InitTimeoutMs.
-            Int64 timeoutMs = ((Int64)_EmmcEcsd.EcsdData[247] * 10);      // from -> TIMEOUT_VALUE from the ECSD
+            Int64 timeoutMs = (_EmmcEcsd.EcsdData[247] * 10);      // from -> TIMEOUT_VALUE from the ECSD
 
             // The timeout is never shorter than InitTimeoutMs.
             if (timeoutMs < _parms.InitTimeoutMs)
