@@ -937,7 +937,7 @@ namespace eMMC
                     // if the data is not what we expect
                     _api.ReadPageWithFifo(out _, false);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     if (!badIndices.Contains(ix))
                     {
