@@ -161,14 +161,14 @@ namespace eMMC
             // the last covers bytes 496 to 511.
             for (int i = 0; i < 512; i += 16)
             {
-                string blStr = String.Format("DUT{0} - [{1:D3}-{2:D3}]: ", _parms.DutId, i, i + 15);
+                string line = String.Format("DUT{0} - [{1:D3}-{2:D3}]: ", _parms.DutId, i, i + 15);
                 for (int k = 0; k < 15; k++)
                 {
-                    blStr += String.Format("{0:X2}-", _EmmcEcsd.EcsdData[i + k]);
+                    line += String.Format("{0:X2}-", _EmmcEcsd.EcsdData[i + k]);
                 }
                 // The 16th byte is added without a trailing dash, so each line ends cleanly.
-                blStr += String.Format("{0:X2}", _EmmcEcsd.EcsdData[i + 15]);
-                Logger.Info(blStr);
+                line += String.Format("{0:X2}", _EmmcEcsd.EcsdData[i + 15]);
+                Logger.Info(line);
             }
         }
     }
@@ -458,11 +458,11 @@ namespace eMMC
             }
 
             // start the multi block read
-            SdResponse response0 = _api.SendCommand(EmmcCommand.ReadMultiBlock, address, SdResponseType.R1, false);
-            Console.WriteLine("   DUT{0} - CMD25 Stat (31-0): {1:X} {2:X} {3:X} {4:X} @ offset:{5:X} - Count{6:X}", _parms.DutId, response0.ResponseData[3], response0.ResponseData[2], response0.ResponseData[1], response0.ResponseData[0], address, pageCount);
+            SdResponse readResponse = _api.SendCommand(EmmcCommand.ReadMultiBlock, address, SdResponseType.R1, false);
+            Console.WriteLine("   DUT{0} - CMD25 Stat (31-0): {1:X} {2:X} {3:X} {4:X} @ offset:{5:X} - Count{6:X}", _parms.DutId, readResponse.ResponseData[3], readResponse.ResponseData[2], readResponse.ResponseData[1], readResponse.ResponseData[0], address, pageCount);
 
             // ResponseData[3] holds status bits 31 to 24, so mask 0x80 tests bit 31.
-            if ((response0.ResponseData[3] & 0x80) == 0x80)  // check bit-31 ADDRESS_OUT_OF_RANGE
+            if ((readResponse.ResponseData[3] & 0x80) == 0x80)  // check bit-31 ADDRESS_OUT_OF_RANGE
             {
                 _api.SetCrcLoadValue(0x00000000, DutCrcMode.ENGINE_CLOSED);
                 throw new ViperException(ErrorCodes.CycleDataError, string.Format("Page: {0} - ADDRESS_OUT_OF_RANGE", address));

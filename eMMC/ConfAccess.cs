@@ -13,10 +13,10 @@ namespace eMMC
             // property is not null-checked.
             var property = callingClass.GetType().GetProperties().FirstOrDefault(x => x.Name == name);
             var customAttribs = property.GetCustomAttributes(true);
-            var mineAttrib = customAttribs.FirstOrDefault(x => x.GetType() == typeof(DataIO.Viper.DriverInterface.Driver.ConfigurableAttribute));
-            DataIO.Viper.DriverInterface.Driver.ConfigurableAttribute prop = mineAttrib as DataIO.Viper.DriverInterface.Driver.ConfigurableAttribute;
+            var configurableAttrib = customAttribs.FirstOrDefault(x => x.GetType() == typeof(DataIO.Viper.DriverInterface.Driver.ConfigurableAttribute));
+            DataIO.Viper.DriverInterface.Driver.ConfigurableAttribute configurable = configurableAttrib as DataIO.Viper.DriverInterface.Driver.ConfigurableAttribute;
 
-            if (prop != null) return prop.Access;
+            if (configurable != null) return configurable.Access;
 
             // return a value indicating we couldn't get the property
             return (DataIO.Viper.DriverInterface.Driver.ConfigurationAccess)1000000;
