@@ -52,11 +52,11 @@ namespace eMMC
         private EmmcParameters _parms;
         private EmmcEcsdAndCo _EmmcEcsd;
 
-        public EmmcInitCardOperation(SdPhy.ISdApi api, EmmcParameters parms, EmmcEcsdAndCo EmmcEcsd)
+        public EmmcInitCardOperation(SdPhy.ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd)
         {
             _api = api;
             _parms = parms;
-            _EmmcEcsd = EmmcEcsd;
+            _EmmcEcsd = emmcEcsd;
             Enabled = true;
         }
 

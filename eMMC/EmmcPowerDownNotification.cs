@@ -18,11 +18,11 @@ namespace eMMC
         private SdPhy.ISdApi _api;
         private EmmcEcsdAndCo _EmmcEcsd;
 
-        public EmmcPowerDownNotification(SdPhy.ISdApi api, EmmcParameters parameters, EmmcEcsdAndCo EmmcEcsd)
+        public EmmcPowerDownNotification(SdPhy.ISdApi api, EmmcParameters parameters, EmmcEcsdAndCo emmcEcsd)
         {
             _parms = parameters;
             _api = api;
-            _EmmcEcsd = EmmcEcsd;
+            _EmmcEcsd = emmcEcsd;
             Enabled = true;
         }
 

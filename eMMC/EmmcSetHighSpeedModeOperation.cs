@@ -22,7 +22,7 @@ namespace eMMC
         /// <summary>
         /// eMMC Set High Speed Mode Operation.
         /// </summary>
-        public EmmcSetHighSpeedModeOperation(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo EmmcEcsd)
+        public EmmcSetHighSpeedModeOperation(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd)
         {
             _api = api;
             _parms = parms;
