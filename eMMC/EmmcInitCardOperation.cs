@@ -773,15 +773,15 @@ namespace eMMC
                 // Taps 0-31 and 32-63 share the same 5-bit value at bits 14:10, and bit 17 selects
                 // the upper half. For example, tap 40 gives (8 << 10) | 511 | (1 << 17).
                 int val = (ix < 32) ? ix : ix - 32;
-                var bitshift = ix > 31;
+                var upperHalf = ix > 31;
 
                 // The low nine bits (511) are set for every tap during the sweep.
-                uint tune_val = (uint)((val << 10) | (256 | 128 | 64 | 32 | 16 | 8 | 4 | 2 | 1));
-                if (bitshift)
+                uint tuningValue = (uint)((val << 10) | (256 | 128 | 64 | 32 | 16 | 8 | 4 | 2 | 1));
+                if (upperHalf)
                 {
-                    tune_val |= (1 << 17);
+                    tuningValue |= (1 << 17);
                 }
-                _api.SetTuningValue(tune_val);
+                _api.SetTuningValue(tuningValue);
                 _api.SendCommand(EmmcCommand.SendTuningBlock, 0x00, SdResponseType.R1);
 
                 // Each tuning read compares only the first 128 bytes against TuningBlock.
@@ -924,10 +924,10 @@ namespace eMMC
             for (int ix = 0; ix < 64; ix++)
             {
                 var val = (ix < 32) ? ix : ix - 32;
-                var bitshift = ix > 31;
+                var upperHalf = ix > 31;
                 // set the lanes to monitor for each iteration
                 uint tuningValue = (uint)((val << 10) | (128 | 64 | 32 | 16 | 8 | 4 | 2 | 1 | (1 << 9)));
-                if (bitshift)
+                if (upperHalf)
                 {
                     tuningValue |= (1 << 17);
                 }

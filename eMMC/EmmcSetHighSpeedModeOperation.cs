@@ -288,10 +288,10 @@ namespace eMMC
             byte[] buf = new byte[512];
 
             //Send Block - Data test
-            SdResponse cmd8 = _api.SendCommand(SdCommand.SendTuningBlock, SdResponseType.R1, false);
+            SdResponse tuningResponse = _api.SendCommand(SdCommand.SendTuningBlock, SdResponseType.R1, false);
 
             Console.WriteLine("   CMD8  Stat (31-0): {0:X} {1:X} {2:X} {3:X}",
-                cmd8.ResponseData[3], cmd8.ResponseData[2], cmd8.ResponseData[1], cmd8.ResponseData[0]);
+                tuningResponse.ResponseData[3], tuningResponse.ResponseData[2], tuningResponse.ResponseData[1], tuningResponse.ResponseData[0]);
 
             // One block of 0x200 bytes fills buf exactly. A larger count or size would overrun it.
             _api.ReadData(1, 0x200, buf, _parms.BusyTimeoutMs);
