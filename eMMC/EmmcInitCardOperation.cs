@@ -890,7 +890,7 @@ namespace eMMC
                 if (val > 31)
                 {
                     val -= 32;
-                    tuningValue = (uint)(1 << 17);
+                    tuningValue = 1 << 17;
                 }
                 // Bit `lane` in the low byte selects the lane that this value programs. Each lane
                 // gets its own tap.
@@ -906,7 +906,7 @@ namespace eMMC
                 if (finalTuningVal > 31)
                 {
                     finalTuningVal -= 32;
-                    tuningValue = (uint)(1 << 17);
+                    tuningValue = 1 << 17;
                 }
                 tuningValue |= (uint)((finalTuningVal << 10) | (256));
                 _api.SetTuningValue(tuningValue);
@@ -958,7 +958,7 @@ namespace eMMC
             if (maxDistFromBadIndex > 31)
             {
                 maxDistFromBadIndex -= 32;
-                goToTuningValue = (uint)(1 << 17);
+                goToTuningValue = 1 << 17;
             }
             goToTuningValue |= (uint)((maxDistFromBadIndex << 10) | (256 | 128 | 64 | 32 | 16 | 8 | 4 | 2 | 1 | (1 << 9)));
             _api.SetTuningValue(goToTuningValue);
