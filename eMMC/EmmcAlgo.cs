@@ -168,17 +168,17 @@ namespace eMMC
       DeviceMenuName = "DummyAlgo";
       DevicePackage = "BGA153";
       AdapterListString = "110008,310008";
-      this.NumUserPages = (long) 0x747C000;
+      this.NumUserPages = 0x747C000;
       this.ChipId = new byte[8]
       {
-        (byte) 0x11,
-        (byte) 0x22,
-        (byte) 0x33,
-        (byte) 0x44,
-        (byte) 0x55,
-        (byte) 0x66,
-        (byte) 0x77,
-        (byte) 0x88
+        0x11,
+        0x22,
+        0x33,
+        0x44,
+        0x55,
+        0x66,
+        0x77,
+        0x88
       };
       EraseMethod = EmmcEraseMethod.Trim;
       this.IoVoltage = SdVoltage.Low;
@@ -208,9 +208,9 @@ namespace eMMC
       EnhanceUserAreaMaxSize = 0;
       EcsdJobOperation = EcsdJobOperation.DefaultReadLfmSelection;
       BlankState = 0;
-      this.JobProcessEnum = (Enum) JobProgVerifyProcess.Default;
-      this.JobBceProcessEnum = (Enum) JobBceProcess.Blank;
-      this.JobSecureProcessEnum =  (Enum) JobSecureProcess.Default;
+      this.JobProcessEnum = JobProgVerifyProcess.Default;
+      this.JobBceProcessEnum = JobBceProcess.Blank;
+      this.JobSecureProcessEnum =  JobSecureProcess.Default;
       BlankCheckTimeTurboBoost = 0.11;
       ProgrammingTimeTurboBoost = 0.11;
       VerifyTimeTurboBoost = 0.11;
@@ -285,21 +285,21 @@ namespace eMMC
       if (NumBoot1Pages != 0L) MemoryRegions.Add(Boot1);
       if (NumBoot2Pages != 0L) MemoryRegions.Add(Boot2);
 
-      this.PowerUp = (IRun) new EmmcPowerUpOperation(this.SdApi, this.Parameters);
-      this.PowerDown = (IRun) new EmmcPowerDownOperation(this.SdApi, this.Parameters);
+      this.PowerUp = new EmmcPowerUpOperation(this.SdApi, this.Parameters);
+      this.PowerDown = new EmmcPowerDownOperation(this.SdApi, this.Parameters);
       IRun initCard = new EmmcInitCardOperation(this.SdApi, this.Parameters, this.EmmcEcsd);
       this.PreRegionOperations.Add(initCard);
       // Write reliability has to be set before the partition setting is completed.
-      this.PreRegionOperations.Add((IRun) new EmmcEcsd167WriteRelSetting(this.SdApi, this.Parameters, this.EmmcEcsd));
-      this.PreRegionOperations.Add((IRun) new EmmcEcsd136_156PartitionConfigNoEnhancement(this.SdApi, this.Parameters, this.EmmcEcsd, this.PowerDown, this.PowerUp, initCard));
-      this.PreRegionOperations.Add((IRun) new EmmcEcsd162ResetPinConfig(this.SdApi, this.Parameters, this.EmmcEcsd));
-      this.PreRegionOperations.Add((IRun) new EmmcEcsd163BkopsEnable(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PreRegionOperations.Add(new EmmcEcsd167WriteRelSetting(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PreRegionOperations.Add(new EmmcEcsd136_156PartitionConfigNoEnhancement(this.SdApi, this.Parameters, this.EmmcEcsd, this.PowerDown, this.PowerUp, initCard));
+      this.PreRegionOperations.Add(new EmmcEcsd162ResetPinConfig(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PreRegionOperations.Add(new EmmcEcsd163BkopsEnable(this.SdApi, this.Parameters, this.EmmcEcsd));
 
-      this.EraseOperation = (IRun) new EmmcEraseOperationFull(this.SdApi, this.Parameters, this.EmmcEcsd, this.EraseMethod);
+      this.EraseOperation = new EmmcEraseOperationFull(this.SdApi, this.Parameters, this.EmmcEcsd, this.EraseMethod);
       
       User.BlankCheckOperation.Add(new EmmcBlankCheckOperation(SdApi, Parameters));
-      this.PreRegionOperationsSet2.Add((IRun) new EmmcPowerDownNotificationSetup(this.SdApi, this.Parameters, this.EmmcEcsd));
-      this.PreRegionOperationsSet2.Add((IRun) new EmmcDummyOperation(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PreRegionOperationsSet2.Add(new EmmcPowerDownNotificationSetup(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PreRegionOperationsSet2.Add(new EmmcDummyOperation(this.SdApi, this.Parameters, this.EmmcEcsd));
 
       //Operations with Read/Write/Verify
       User.Operations.Add(new EmmcWriteOperation(this.SdApi, this.Parameters, 0));
@@ -368,13 +368,13 @@ namespace eMMC
         GeneralUser4.SecureVerifyOperation.Add(new EmmcGeneralUser4VerifyOperation(this.SdApi, this.Parameters));
       }
 
-      this.PostRegionOperations.Add((IRun) new EmmcEcsd169FwConfig(this.SdApi, this.Parameters, this.EmmcEcsd));
-      this.PostRegionOperations.Add((IRun) new EmmcEcsd173174WpConfig(this.SdApi, this.Parameters, this.EmmcEcsd));
-      this.PostRegionOperations.Add((IRun) new EmmcReadFinalEcsd(this.SdApi, this.Parameters, this.EmmcEcsd));
-      this.PostRegionOperations.Add((IRun) new EmmcPowerDownNotification(this.SdApi, this.Parameters, this.EmmcEcsd));
-      this.PostRegionOperations.Add((IRun) new EmmcStandAloneCrc(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PostRegionOperations.Add(new EmmcEcsd169FwConfig(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PostRegionOperations.Add(new EmmcEcsd173174WpConfig(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PostRegionOperations.Add(new EmmcReadFinalEcsd(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PostRegionOperations.Add(new EmmcPowerDownNotification(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PostRegionOperations.Add(new EmmcStandAloneCrc(this.SdApi, this.Parameters, this.EmmcEcsd));
       User.SecureVerifyOperation.Add(new EmmcVerifyOperation(this.SdApi, this.Parameters));
-      this.PostRegionOperationsSet2.Add((IRun) new EmmcDummyOperation(this.SdApi, this.Parameters, this.EmmcEcsd));
+      this.PostRegionOperationsSet2.Add(new EmmcDummyOperation(this.SdApi, this.Parameters, this.EmmcEcsd));
     }
 
     public override bool Validate(ref Collection<DriverValidationError> errors)
@@ -459,32 +459,32 @@ namespace eMMC
       IList<IRun> post,
       IList<IRun> postSet2)
     {
-      bool flag = false;
+      bool failed = false;
       int count = pre.Count;
       for (int index = 0; index < count; ++index)
       {
-        if (((IOperation) pre[index]).Validate(errors))
-          flag = true;
+        if (pre[index].Validate(errors))
+          failed = true;
       }
       count = preSet2.Count;
       for (int index = 0; index < count; ++index)
       {
-        if (((IOperation) preSet2[index]).Validate(errors))
-          flag = true;
+        if (preSet2[index].Validate(errors))
+          failed = true;
       }
       count = post.Count;
       for (int index = 0; index < count; ++index)
       {
-        if (((IOperation) post[index]).Validate(errors))
-          flag = true;
+        if (post[index].Validate(errors))
+          failed = true;
       }
       count = postSet2.Count;
       for (int index = 0; index < count; ++index)
       {
-        if (((IOperation) postSet2[index]).Validate(errors))
-          flag = true;
+        if (postSet2[index].Validate(errors))
+          failed = true;
       }
-      return flag;
+      return failed;
     }
     
     public string GetMemoryRangeFileName()
@@ -496,18 +496,17 @@ namespace eMMC
     
     public List<uint> CreateAdapterListFromAdapterString(string adapterListString)
     {
-      string[] strArray = new string[0];
+      string[] adapterStrings = new string[0];
       if (!string.IsNullOrEmpty(adapterListString))
-        strArray = adapterListString.Split(',');
+        adapterStrings = adapterListString.Split(',');
 
       List<uint> adapterList = new List<uint>();
-      int num1 = strArray.Length;
-      for (int index = 0; index < num1; ++index)
+      int count = adapterStrings.Length;
+      for (int index = 0; index < count; ++index)
       {
-        if (strArray[index].Length == 6 && strArray[index].All(char.IsDigit))
+        if (adapterStrings[index].Length == 6 && adapterStrings[index].All(char.IsDigit))
         {
-          uint num2 = Convert.ToUInt32(strArray[index], 10);
-          adapterList.Add(num2);
+          adapterList.Add(Convert.ToUInt32(adapterStrings[index], 10));
         }
       }
       return adapterList;
@@ -515,15 +514,15 @@ namespace eMMC
 
     public List<string> CreatePartNamesListFromPartNamesString(string partNamesString)
     {
-      string[] strArray = new string[0];
+      string[] names = new string[0];
       if (!string.IsNullOrEmpty(partNamesString))
-        strArray = partNamesString.Split(',');
+        names = partNamesString.Split(',');
 
       List<string> partNamesList = new List<string>();
-      int num1 = strArray.Length;
-      for (int index = 0; index < num1; ++index)
+      int count = names.Length;
+      for (int index = 0; index < count; ++index)
       {
-        partNamesList.Add(strArray[index]);
+        partNamesList.Add(names[index]);
       }
 
       return partNamesList;
@@ -541,26 +540,26 @@ namespace eMMC
     public override string Put(string cmd)
     {
       SdFpgaDesign.Logger.Info("Dut {0}: AlgoEmmc --> Put(string cmd) is called with: '{1}'", this.DutId, cmd);
-      string str = "unknown command";
+      string status = "unknown command";
       if (cmd == "algo_read")
       {
         SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for device 'Read' operation");
         this.Parameters.JobType = EcsdJobOperation.DefaultReadLfmSelection;
         this.Parameters.LoadType = LoadOperationFlag.ReadFromDevice;
-        str = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
-        this.JobBceProcessEnum = (Enum)JobBceProcess.Default;
-        this.JobSecureProcessEnum = (Enum)JobSecureProcess.Default;
+        status = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
+        this.JobBceProcessEnum = JobBceProcess.Default;
+        this.JobSecureProcessEnum = JobSecureProcess.Default;
       }
       if (cmd == "algo_lfm")
       {
         SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for 'Load from Master' device read operation");
         this.Parameters.JobType = EcsdJobOperation.DefaultReadLfmSelection;
         this.Parameters.LoadType = LoadOperationFlag.LoadFromMaster;
-        str = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
-        this.JobBceProcessEnum = (Enum)JobBceProcess.Default;
-        this.JobSecureProcessEnum = (Enum)JobSecureProcess.Default;
+        status = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
+        this.JobBceProcessEnum = JobBceProcess.Default;
+        this.JobSecureProcessEnum = JobSecureProcess.Default;
       }
-      return str;
+      return status;
     }
 
     /// <summary>
@@ -571,21 +570,21 @@ namespace eMMC
     /// <returns>Status - "ok", "fail" or "unknown command".</returns>
     public string HandDownStringCommand(string cmd, IList<IRun> pre, IList<IRun> preSet2, IList<IRun> post, IList<IRun> postSet2)
     {
-      string str = "unknown command";
+      string status = "unknown command";
       int count = pre.Count();
-      for (int index = 0; index < count && str != "fail"; ++index)
+      for (int index = 0; index < count && status != "fail"; ++index)
       {
-        switch (((IOperation) pre[index]).Put(cmd))
+        switch (pre[index].Put(cmd))
         {
           case "ok":
-            if (str == "unknown command")
+            if (status == "unknown command")
             {
-              str = "ok";
+              status = "ok";
               continue;
             }
             continue;
           case "fail":
-            str = "fail";
+            status = "fail";
             continue;
           default:
             continue;
@@ -593,19 +592,19 @@ namespace eMMC
       }
       
       count = preSet2.Count();
-      for (int index = 0; index < count && str != "fail"; ++index)
+      for (int index = 0; index < count && status != "fail"; ++index)
       {
-        switch (((IOperation) preSet2[index]).Put(cmd))
+        switch (preSet2[index].Put(cmd))
         {
           case "ok":
-            if (str == "unknown command")
+            if (status == "unknown command")
             {
-              str = "ok";
+              status = "ok";
               continue;
             }
             continue;
           case "fail":
-            str = "fail";
+            status = "fail";
             continue;
           default:
             continue;
@@ -613,19 +612,19 @@ namespace eMMC
       }
       
       count = post.Count();
-      for (int index = 0; index < count && str != "fail"; ++index)
+      for (int index = 0; index < count && status != "fail"; ++index)
       {
-        switch (((IOperation) post[index]).Put(cmd))
+        switch (post[index].Put(cmd))
         {
           case "ok":
-            if (str == "unknown command")
+            if (status == "unknown command")
             {
-              str = "ok";
+              status = "ok";
               continue;
             }
             continue;
           case "fail":
-            str = "fail";
+            status = "fail";
             continue;
           default:
             continue;
@@ -633,25 +632,25 @@ namespace eMMC
       }
       
       count = postSet2.Count();
-      for (int index = 0; index < count && str != "fail"; ++index)
+      for (int index = 0; index < count && status != "fail"; ++index)
       {
-        switch (((IOperation) postSet2[index]).Put(cmd))
+        switch (postSet2[index].Put(cmd))
         {
           case "ok":
-            if (str == "unknown command")
+            if (status == "unknown command")
             {
-              str = "ok";
+              status = "ok";
               continue;
             }
             continue;
           case "fail":
-            str = "fail";
+            status = "fail";
             continue;
           default:
             continue;
         }
       }
-      return str;
+      return status;
     }
 
     public ulong CalculateDriverId(uint deviceId, uint version, uint algoTversion, uint algoFlavour)
