@@ -231,26 +231,26 @@ namespace Sd
             Console.WriteLine("   DUT{0} - CMD3 RCA - Status (31-0): {1:X8}, State: {2} ", _parameters.DutId, _parameters.GetErrorCodeValue(response), _parameters.GetCurrentStateString(response));
             _parameters.Rca = rcaValue;
 
-            SdResponse response1 = _api.SendCommand(SdCommand.SendCsd, _parameters.Rca, SdResponseType.Long136);
-            _parameters.Csd = response1.ResponseData;
+            SdResponse csdResponse = _api.SendCommand(SdCommand.SendCsd, _parameters.Rca, SdResponseType.Long136);
+            _parameters.Csd = csdResponse.ResponseData;
             Console.WriteLine("   DUT{0} - CMD 9  CSD (127-0): {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2} {8:X2} {9:X2} {10:X2} {11:X2} {12:X2} {13:X2} {14:X2} {15:X2} {16:X2}",
                 _parameters.DutId,
-                response1.ResponseData[15],
-                response1.ResponseData[14],
-                response1.ResponseData[13],
-                response1.ResponseData[12],
-                response1.ResponseData[11],
-                response1.ResponseData[10],
-                response1.ResponseData[9],
-                response1.ResponseData[8],
-                response1.ResponseData[7],
-                response1.ResponseData[6],
-                response1.ResponseData[5],
-                response1.ResponseData[4],
-                response1.ResponseData[3],
-                response1.ResponseData[2],
-                response1.ResponseData[1],
-                response1.ResponseData[0]);
+                csdResponse.ResponseData[15],
+                csdResponse.ResponseData[14],
+                csdResponse.ResponseData[13],
+                csdResponse.ResponseData[12],
+                csdResponse.ResponseData[11],
+                csdResponse.ResponseData[10],
+                csdResponse.ResponseData[9],
+                csdResponse.ResponseData[8],
+                csdResponse.ResponseData[7],
+                csdResponse.ResponseData[6],
+                csdResponse.ResponseData[5],
+                csdResponse.ResponseData[4],
+                csdResponse.ResponseData[3],
+                csdResponse.ResponseData[2],
+                csdResponse.ResponseData[1],
+                csdResponse.ResponseData[0]);
         }
 
         /// <summary>
@@ -269,26 +269,26 @@ namespace Sd
             // argument. For example, ResponseData[3] = 0x12 and [2] = 0x34 give 0x12340000.
             _parameters.Rca = (uint)((response.ResponseData[2] + (response.ResponseData[3] << 8)) << 16);
 
-            SdResponse response1 = _api.SendCommand(SdCommand.SendCsd, _parameters.Rca, SdResponseType.Long136);
-            _parameters.Csd = response1.ResponseData;
+            SdResponse csdResponse = _api.SendCommand(SdCommand.SendCsd, _parameters.Rca, SdResponseType.Long136);
+            _parameters.Csd = csdResponse.ResponseData;
             Console.WriteLine("   DUT{0} - CMD 9  CSD (127-0): {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2} {8:X2} {9:X2} {10:X2} {11:X2} {12:X2} {13:X2} {14:X2} {15:X2} {16:X2}",
                 _parameters.DutId,
-                response1.ResponseData[15],
-                response1.ResponseData[14],
-                response1.ResponseData[13],
-                response1.ResponseData[12],
-                response1.ResponseData[11],
-                response1.ResponseData[10],
-                response1.ResponseData[9],
-                response1.ResponseData[8],
-                response1.ResponseData[7],
-                response1.ResponseData[6],
-                response1.ResponseData[5],
-                response1.ResponseData[4],
-                response1.ResponseData[3],
-                response1.ResponseData[2],
-                response1.ResponseData[1],
-                response1.ResponseData[0]);
+                csdResponse.ResponseData[15],
+                csdResponse.ResponseData[14],
+                csdResponse.ResponseData[13],
+                csdResponse.ResponseData[12],
+                csdResponse.ResponseData[11],
+                csdResponse.ResponseData[10],
+                csdResponse.ResponseData[9],
+                csdResponse.ResponseData[8],
+                csdResponse.ResponseData[7],
+                csdResponse.ResponseData[6],
+                csdResponse.ResponseData[5],
+                csdResponse.ResponseData[4],
+                csdResponse.ResponseData[3],
+                csdResponse.ResponseData[2],
+                csdResponse.ResponseData[1],
+                csdResponse.ResponseData[0]);
         }
 
         private void SetBlockLength()
